@@ -1,0 +1,130 @@
+using System;
+using System.Collections;
+using System.Text.Json.Nodes;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.JsonSerializable;
+
+namespace Autodesk.AutoCAD.DataExtraction
+{
+    /// <summary>
+    /// Summary description for TableSettings.
+    /// </summary>
+    [Serializable()]
+    partial class TableSettings : IJsonSerializable
+    {
+        private string m_strTitle = "";
+        private ObjectId m_tableStyle = ObjectId.Null;
+        private bool m_bInsertTable = true;
+        private bool m_bNotify = true;
+
+        public TableSettings()
+        {
+        }
+
+        public void FromJsonNode(JsonNode jsonNode)
+        {
+            // When InsertTable is false, the method returns here, so title, notify and the table
+            // style keep their defaults and the later InsertTable fallback is never reached.
+            m_bInsertTable = JsonHelper.DeserializeFromJson<bool>(jsonNode["InsertTable"]);
+
+            if (!m_bInsertTable)
+                return;
+
+            // Look up the table style by name
+            string strSavedTableStyleName = JsonHelper.DeserializeFromJson<string>(jsonNode["TableStyleName"]);
+            Database db = HostApplicationServices.WorkingDatabase;
+            TransactionManager tm = db.TransactionManager;
+            // Get the current table style
+            TableStyle = db.Tablestyle;
+            using (ReadOnlyTransaction ropentr = new ReadOnlyTransaction(db))
+            {
+                using (DBDictionary ftsDict = (DBDictionary)ropentr.GetObject(db.TableStyleDictionaryId))
+                {
+                    if (ftsDict != null)
+                    {
+                        // Programmatically loop through entries
+                        foreach (DictionaryEntry de in ftsDict)
+                        {
+                            // The match is an exact, case-sensitive string comparison against the
+                            // dictionary key; the first matching entry wins.
+                            if (strSavedTableStyleName == (string)de.Key)
+                            {
+                                TableStyle = (ObjectId)de.Value;
+                                break;
+                            }
+                        }
+                    }
+                }
+            } // end using ReadOnlyTransaction
+            m_strTitle = JsonHelper.DeserializeFromJson<string>(jsonNode["title"]);
+
+            m_bNotify = JsonHelper.DeserializeFromJson<bool>(jsonNode["notify"]);
+            // This check only runs after InsertTable has already been read as true above, so it
+            // keeps the value true in practice.
+            if (jsonNode["InsertTable"] != null)
+                m_bInsertTable = JsonHelper.DeserializeFromJson<bool>(jsonNode["InsertTable"]);
+            else
+                m_bInsertTable = true;
+        }
+
+        /// <value>
+        /// Default Write Table title
+        /// </value>
+        public string Title
+        {
+            get
+            {
+                return m_strTitle;
+            }
+            set
+            {
+                m_strTitle = value;
+            }
+        }
+
+        /// <value>
+        /// Default Write Table Style
+        /// </value>
+        public ObjectId TableStyle
+        {
+            get
+            {
+                return m_tableStyle;
+            }
+            set
+            {
+                m_tableStyle = value;
+            }
+        }
+
+        /// <value>
+        /// Determines if table should be inserted after selection
+        /// </value>
+        public bool IsInsertTable
+        {
+            get
+            {
+                return m_bInsertTable;
+            }
+            set
+            {
+                m_bInsertTable = value;
+            }
+        }
+
+        /// <value>
+        /// Determines if notification should appear after extracting to table
+        /// </value>
+        public bool IsNotificationActive
+        {
+            get
+            {
+                return m_bNotify;
+            }
+            set
+            {
+                m_bNotify = value;
+            }
+        }
+    }
+}

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.OleDb;
+using OleDbConnection = System.Data.OleDb.OleDbConnection;
+using OleDbCommand = System.Data.OleDb.OleDbCommand;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;

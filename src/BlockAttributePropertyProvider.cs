@@ -4,6 +4,7 @@ using System.ComponentModel;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
+using AttributeCollection = Autodesk.AutoCAD.DatabaseServices.AttributeCollection;
 
 namespace Autodesk.AutoCAD.DataExtraction
 {

@@ -259,6 +259,11 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
 
         }
+
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
         #endregion
     }
 }

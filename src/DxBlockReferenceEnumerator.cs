@@ -83,6 +83,11 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
         }
 
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
+
         public bool IsSelectedObjectsMode
         {
             get

@@ -50,6 +50,12 @@ namespace Autodesk.AutoCAD.DataExtraction
             m_valueFormatter = JsonSerializable.JsonHelper.DeserializeFromJson<IDxValueFormatter>(jsonNode["formatter"]);
             m_flags = JsonSerializable.JsonHelper.DeserializeFromJson<PropertyFlags>(jsonNode["flags"]);
         }
+
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// The quantity column has no extractor, which is why its flags are set directly as
         /// report-only and never UI-editable.

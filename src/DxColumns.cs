@@ -22,6 +22,11 @@ namespace Autodesk.AutoCAD.DataExtraction
             m_dict = JsonSerializable.JsonHelper.DeserializeFromJson<Dictionary<string, IDxColumn>>(jsonNode["dictionary"]);
             m_values = JsonSerializable.JsonHelper.DeserializeFromJson<List<IDxColumn>>(jsonNode["values"]);
         }
+
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
         public DxColumns(int capacity)
         {
             m_dict = new Dictionary<string, IDxColumn>(capacity);

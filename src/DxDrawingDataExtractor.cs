@@ -1397,6 +1397,31 @@ namespace Autodesk.AutoCAD.DataExtraction
         }
 
 
+        /// <summary>
+        /// The one-argument form's columns, with the points of an entity inside blocks, and the
+        /// coordinates taken from them, brought by the transform of the outer references into the
+        /// outer drawing's coordinates.
+        /// </summary>
+        private Dictionary<string, object> ExtractPropertyValues(DBObject obj, Matrix3d transform)
+        {
+            Dictionary<string, object> results = ExtractPropertyValues(obj);
+            IDxTypeDescriptor td = this.FindBestTypeDescriptor(obj);
+            if (null == results || null == td)
+                return results;
+
+            foreach (var kvp in td.PropertyMap)
+            {
+                System.ComponentModel.PropertyDescriptor pd = kvp.Value.PropertyDescriptor;
+                if (!results.ContainsKey(kvp.Key) || null == pd || pd.PropertyType != typeof(Point3d))
+                    continue;
+                object val = ((Point3d)pd.GetValue(obj)).TransformBy(transform) * m_unitsFactor;
+                if (kvp.Value is DxSubPropertyDescriptor)
+                    val = System.ComponentModel.TypeDescriptor.GetProperties(val)[kvp.Key.Substring(kvp.Key.LastIndexOf('.') + 1)].GetValue(val);
+                results[kvp.Key] = (results[kvp.Key] is string) ? val.ToString() : val;
+            }
+            return results;
+        }
+
         private Dictionary<string, object> ExtractPropertyValues(DBObject obj)
         {
             IDxTypeDescriptor td = this.FindBestTypeDescriptor(obj);

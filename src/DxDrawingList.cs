@@ -35,6 +35,11 @@ namespace Autodesk.AutoCAD.DataExtraction
 			m_items = new Hashtable(itemsDictionary);
 		}
 
+		public JsonNode ToJsonNode()
+		{
+			throw new NotSupportedException();
+		}
+
 		protected Autodesk.AutoCAD.DatabaseServices.Database curdb { get { return Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase; } }
 
 		public DxDrawingList (DxDrawingList items)

@@ -32,6 +32,11 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
         }
 
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
+
         public void Add(IDxDwgObjectEnumerator item)
 		{
 			if (item != null)

@@ -3372,7 +3372,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
             foreach (IDxColumn2 dxCol in this)
             {
-                if (dxCol.CombineMode != DxCombineMode.None)
+                if (dxCol.CombineMode != DxCombineMode.Separate)
                 {
                     double nVal = 0;
                     if (row[dxCol.GlobalName] != DBNull.Value)

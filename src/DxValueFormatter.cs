@@ -54,6 +54,11 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
         }
 
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
+
         protected Dictionary<string, string> m_dict = new Dictionary<string, string>();
     }
     [Serializable]
@@ -258,6 +263,11 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
             m_floatType = JsonSerializable.JsonHelper.DeserializeFromJson<FloatType>(jsonNode["floatType"]);
             m_unitMode = JsonSerializable.JsonHelper.DeserializeFromJson<int>(jsonNode["unitMode"]);
+        }
+
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
         }
     }
 }

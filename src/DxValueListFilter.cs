@@ -27,6 +27,11 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
             m_valuesAreOk = JsonSerializable.JsonHelper.DeserializeFromJson<bool>(jsonNode["valuesOk"]);
         }
+
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
         public DxValueListFilter(int capacity)
         {
             m_dict = new Dictionary<string, string>(capacity);

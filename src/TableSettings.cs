@@ -67,6 +67,11 @@ namespace Autodesk.AutoCAD.DataExtraction
                 m_bInsertTable = true;
         }
 
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
+
         /// <value>
         /// Default Write Table title
         /// </value>

@@ -94,6 +94,11 @@ namespace Autodesk.AutoCAD.DataExtraction
             m_isNew = false;
         }
 
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// Property for hiding blocks without attributes
         /// </summary>

@@ -12,6 +12,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly Dictionary<long, DBObject> m_objects = new Dictionary<long, DBObject>();
         long m_nextHandle = 1;
+        /// <summary>Handles a drawing file gives its objects; new objects don't take them.</summary>
+        internal HashSet<long> ReservedHandles { get; } = new HashSet<long>();
 
         public Database() : this(true, true) { }
 
@@ -40,8 +42,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId Add(DBObject obj, ObjectId owner)
         {
             if (obj.m_handle == 0 || m_objects.ContainsKey(obj.m_handle))
-                obj.m_handle = m_nextHandle;
-            m_nextHandle = Math.Max(m_nextHandle, obj.m_handle + 1);
+            {
+                while (m_objects.ContainsKey(m_nextHandle) || ReservedHandles.Contains(m_nextHandle))
+                    m_nextHandle++;
+                obj.m_handle = m_nextHandle++;
+            }
             obj.m_database = this;
             obj.m_ownerId = owner;
             m_objects[obj.m_handle] = obj;

@@ -139,7 +139,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [Category("Geometry")] public Point3d Position { get; set; }
         [Category("Geometry"), UnitType(UnitType.Angle)] public double Rotation { get; set; }
         [Category("Geometry")] public Scale3d ScaleFactors { get; set; } = new Scale3d(1, 1, 1);
-        [Category("Misc")] public string Name => BlockTableRecord.Object is BlockTableRecord btr ? btr.Name : "";
+        public string Name => BlockTableRecord.Object is BlockTableRecord btr ? btr.Name : "";
         public string BlockName => Name;
         public AttributeCollection AttributeCollection { get; } = new AttributeCollection();
 

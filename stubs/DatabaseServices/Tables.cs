@@ -54,6 +54,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool IsAnonymous => Name.StartsWith("*", StringComparison.Ordinal) && !IsLayout;
         public bool IsLayout { get; set; }
+        /// <summary>For a paper-space layout block: the layout's name.</summary>
+        internal string LayoutName { get; set; }
         public bool IsDynamicBlock { get; set; }
         public bool IsFromExternalReference => PathName.Length > 0;
         /// <summary>For an xref, the path of its drawing file as written in the host drawing.</summary>

@@ -868,9 +868,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                     // The order of transforms is item placement, then the array's own block
                     // reference transform, then any outer transform passed in, so items inside
                     // nested blocks land in top-level coordinates.
-                    Matrix3d transform1 = itemMatrix.PostMultiplyBy(blkRefTransform);
+                    Matrix3d transform1 = itemMatrix.PreMultiplyBy(blkRefTransform);
 
-                    Matrix3d transform2 = transform1.PostMultiplyBy(matrix);
+                    Matrix3d transform2 = transform1.PreMultiplyBy(matrix);
 
                     List<ExtractedData> localResults = new List<ExtractedData>();
 

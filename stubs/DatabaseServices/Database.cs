@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -119,7 +120,39 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Filename = Path.GetFullPath(fileName);
         }
 
-        public void ResolveXrefs(bool useThreadEngine, bool doNewOnly) { }
+        /// <summary>
+        /// Loads the drawing of each xref block (its path absolute or relative to this drawing),
+        /// with its own xrefs. The xref block then holds the xref's model space, and the xref's
+        /// blocks show in this drawing as dependent blocks "XREF|NAME".
+        /// </summary>
+        public void ResolveXrefs(bool useThreadEngine, bool doNewOnly) => ResolveXrefs(new List<string>());
+
+        void ResolveXrefs(List<string> loading)
+        {
+            loading.Add(Filename);
+            foreach (ObjectId id in new ObjectIdCollection(((BlockTable)BlockTableId.Object).Cast<ObjectId>()))
+            {
+                var btr = (BlockTableRecord)id.Object;
+                if (!btr.IsFromExternalReference || btr.XrefDatabase != null)
+                    continue;
+                string path = Path.Combine(Path.GetDirectoryName(Filename) ?? "", btr.PathName);
+                if (!File.Exists(path) || loading.Contains(Path.GetFullPath(path)))
+                    continue;
+                var xref = new Database(false, true);
+                xref.ReadDwgFile(path, FileShare.Read, true, null);
+                xref.ResolveXrefs(loading);
+                foreach (ObjectId xid in (BlockTable)xref.BlockTableId.Object)
+                {
+                    var xbtr = (BlockTableRecord)xid.Object;
+                    if (xbtr.IsLayout || xbtr.IsAnonymous)
+                        continue;
+                    xbtr.Name = btr.Name + "|" + xbtr.Name;
+                    ((BlockTable)BlockTableId.Object).AddDependent(xid);
+                }
+                btr.XrefDatabase = xref;
+            }
+            loading.Remove(Filename);
+        }
     }
 
     public enum DwgVersion { Current = 0 }

@@ -473,7 +473,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         layouts.Add(new JsonObject { ["name"] = btr.LayoutName, ["entities"] = Entities(btr) });
                     continue;
                 }
-                if (btr.Name.StartsWith("*A", StringComparison.Ordinal))
+                if (btr.Name.StartsWith("*A", StringComparison.Ordinal) || btr.IsDependent)
                     continue;
                 var block = new JsonObject { ["name"] = btr.Name, ["dynamic"] = btr.IsDynamicBlock };
                 if (btr.PathName.Length > 0)
@@ -486,7 +486,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     btr.PreviewIcon.Save(ms, ImageFormat.Png);
                     block["preview"] = Convert.ToBase64String(ms.ToArray());
                 }
-                block["entities"] = Entities(btr);
+                block["entities"] = btr.IsFromExternalReference ? new JsonArray() : Entities(btr);
                 blocks.Add(block);
             }
             root["blocks"] = blocks;

@@ -140,7 +140,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [Category("Geometry"), UnitType(UnitType.Angle)] public double Rotation { get; set; }
         [Category("Geometry")] public Scale3d ScaleFactors { get; set; } = new Scale3d(1, 1, 1);
         public string Name => BlockTableRecord.Object is BlockTableRecord btr ? btr.Name : "";
-        public string BlockName => Name;
+        /// <summary>The name of the block (or layout) that holds this reference.</summary>
+        public string BlockName => OwnerId.Object is BlockTableRecord owner ? owner.Name : "";
         public AttributeCollection AttributeCollection { get; } = new AttributeCollection();
 
         /// <summary>The block the reference was made from; for an anonymous dynamic-block instance, the dynamic block.</summary>

@@ -37,6 +37,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
+        /// <summary>Lists a record of an xref's drawing here, as the host shows an xref's blocks.</summary>
+        internal void AddDependent(ObjectId id) => m_records.Add(id);
+
         public IEnumerator GetEnumerator() => m_records.GetEnumerator();
     }
 
@@ -84,7 +87,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public IEnumerator GetEnumerator() => m_entities.GetEnumerator();
+        /// <summary>The block's entities; for a loaded xref, the model space of its drawing.</summary>
+        public IEnumerator GetEnumerator() =>
+            XrefDatabase != null ? ((BlockTableRecord)XrefDatabase.ModelSpaceId.Object).GetEnumerator() : m_entities.GetEnumerator();
 
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
         {

@@ -1,11 +1,14 @@
 // Stand-in for the host CAD program's tables, data links and data-link engine. A Cell linked to
 // a DataLink is filled by the adapter that the providers registered with DataAdapterManager give
-// for the link's adapter id.
+// for the link's adapter id; the host's own spreadsheet adapter (ClosedXML) is always there.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.Runtime;
+using ClosedXML.Excel;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
@@ -65,10 +68,68 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public abstract DataAdapter GetDataAdapter(string adapterId);
     }
 
-    /// <summary>The host's registry of data-link adapter providers; providers are asked in turn.</summary>
+    /// <summary>
+    /// The host's own spreadsheet adapter: reads a range of a .xlsx file. Its connection string is
+    /// "file!sheet!range", e.g. C:\x\parts.xlsx!Sheet1!A1:B4; without the range the sheet's used
+    /// range, without the sheet the first sheet. Column names are the sheet's column letters.
+    /// A link to it is added to the drawing's data-link dictionary (Database.DataLinkDictionaryId).
+    /// </summary>
+    public sealed class SpreadsheetDataAdapter : DataAdapter
+    {
+        public const string AdapterId = "Host.SpreadsheetDataAdapter";
+        public override string DataAdapterId => AdapterId;
+        public override string Description => "Spreadsheet (.xlsx) range";
+        public override string Name => "Spreadsheet";
+
+        static string[] Parts(DataLink link) => link.ConnectionString.Split('!');
+
+        public override bool IsValid(DataLink dataLink) => File.Exists(Parts(dataLink)[0]);
+        public override LinkedData CreateDataObject(DataLink dataLink) => new LinkedTableData();
+
+        public override void Update(DataLink dataLink, LinkedData data, UpdateDirection direction, UpdateOption option)
+        {
+            if (direction != UpdateDirection.SourceToData)
+                throw new Runtime.Exception(ErrorStatus.NotApplicable);
+            string[] parts = Parts(dataLink);
+            using (var book = new XLWorkbook(parts[0]))
+            {
+                IXLWorksheet sheet = parts.Length > 1 ? book.Worksheet(parts[1]) : book.Worksheet(1);
+                IXLRange range = parts.Length > 2 ? sheet.Range(parts[2]) : sheet.RangeUsed();
+                data.DeleteRow(0, data.NumberOfRows);
+                data.DeleteColumn(0, data.NumberOfColumns);
+                if (range == null)
+                    return;
+                data.AppendColumn(range.ColumnCount());
+                data.AppendRow(range.RowCount());
+                for (int c = 0; c < range.ColumnCount(); c++)
+                {
+                    (data as LinkedTableData)?.SetColumnName(c, range.Cell(1, c + 1).WorksheetColumn().ColumnLetter());
+                    for (int r = 0; r < range.RowCount(); r++)
+                    {
+                        XLCellValue v = range.Cell(r + 1, c + 1).Value;
+                        data.SetValue(r, c, v.IsNumber ? v.GetNumber() : v.IsBoolean ? v.GetBoolean() : v.IsDateTime ? v.GetDateTime()
+                            : v.IsBlank ? null : (object)v.ToString(CultureInfo.InvariantCulture));
+                    }
+                }
+            }
+        }
+
+        public override ArrayList GetSourceFiles(DataLink dataLink, DataLinkGetSourceContext context) => new ArrayList { Parts(dataLink)[0] };
+
+        /// <summary>Nothing in the plug-in repaths a spreadsheet link.</summary>
+        public override void RepathSourceFiles(DataLink dataLink, string basePath, PathOption option) => throw new NotSupportedException();
+
+        public override void SourceFileModified(DataLink dataLink, string modifiedFile, out UpdateAction action) => action = UpdateAction.UpdateData;
+    }
+
+    /// <summary>
+    /// The host's registry of data-link adapter providers: the host's own spreadsheet adapter
+    /// answers its id; for any other id the registered providers are asked in turn.
+    /// </summary>
     public static class DataAdapterManager
     {
         static readonly List<DataAdapterProvider> s_providers = new List<DataAdapterProvider>();
+        static readonly SpreadsheetDataAdapter s_spreadsheet = new SpreadsheetDataAdapter();
 
         public static void RegisterAdapterProvider(DataAdapterProvider provider)
         {
@@ -80,6 +141,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public static DataAdapter GetDataAdapter(string adapterId)
         {
+            if (adapterId == SpreadsheetDataAdapter.AdapterId)
+                return s_spreadsheet;
             foreach (DataAdapterProvider provider in s_providers)
             {
                 DataAdapter adapter = provider.GetDataAdapter(adapterId);

@@ -410,7 +410,7 @@ namespace Autodesk.AutoCAD.DataExtraction
           sb = new StringBuilder(512);
           foreach (DataColumn dc in dt.Columns)
           {
-            if (sb.Length > 0)
+            if (dc.Ordinal > 0)
             {
               // Values are joined with the delimiter and no quoting, so a value containing the
               // delimiter or a newline shifts the columns when read back.
@@ -1484,11 +1484,13 @@ namespace Autodesk.AutoCAD.DataExtraction
 
         // The newer ACE provider is tried first. Any exception is swallowed and leaves conn null,
         // which is the signal to retry below with the Jet connection string through the
-        // Autodesk.AutoCAD.OleDb64 connection type.
+        // Autodesk.AutoCAD.OleDb64 connection type. Not under Mono, whose OleDb connections throw
+        // even from their finalizer, which ends the process.
         try
         {
           //Try the native access driver -- which will use the latest access driver 
-          conn = CreateEmptyDbFromDataSet(filename, ds2, ot);
+          if (Type.GetType("Mono.Runtime") == null)
+            conn = CreateEmptyDbFromDataSet(filename, ds2, ot);
         }
         catch (Exception)
         {

@@ -98,7 +98,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         protected static System.Collections.Generic.Dictionary<string, string> m_specialFolders;
 
         /// <summary>
-        /// Builds a map from "&lt;FolderName&gt;" to the lower-cased path of each special folder,
+        /// Builds a map from "&lt;FolderName&gt;" to the path of each special folder,
         /// with the trailing separator removed, so paths can be swapped for tokens and back.
         /// </summary>
         static DxFileReference()
@@ -112,7 +112,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // Folders that don't exist on this machine come back empty and are skipped.
                 // Several enum names can share one value, and since the key is taken from
                 // ToString, a duplicate simply overwrites the earlier entry.
-                string foldername = Environment.GetFolderPath(specialfile).ToLower().TrimEnd(System.IO.Path.DirectorySeparatorChar);
+                string foldername = Environment.GetFolderPath(specialfile).TrimEnd(System.IO.Path.DirectorySeparatorChar);
                 if (foldername.Length != 0)
                 {
                     string key = String.Concat("<", specialfile.ToString(), ">");
@@ -360,20 +360,19 @@ namespace Autodesk.AutoCAD.DataExtraction
                 }
             }
 
-            // The comparison is done in lower case because the special-folder paths were
-            // lower-cased when the map was built.
+            // The comparison is done in lower case, so a special-folder path matches in any case.
             string loweredTarget = targetPath.ToLower();
 
             foreach (KeyValuePair<string, string> kvp in m_specialFolders)
             {
-                string foldername = kvp.Value;
+                string foldername = kvp.Value.ToLower();
                 // The folder is only matched when it is followed by a separator, so a sibling
                 // folder that shares the prefix does not match. The first match wins and
-                // dictionary order decides ties, which means the stored special form is lower
-                // case.
+                // dictionary order decides ties; the stored special form keeps the target's case.
                 if (foldername.Length > 0 && loweredTarget.Contains(foldername + Path.DirectorySeparatorChar))
                 {
-                    m_special = loweredTarget.Replace(foldername, kvp.Key);
+                    int at = loweredTarget.IndexOf(foldername + Path.DirectorySeparatorChar, StringComparison.Ordinal);
+                    m_special = targetPath.Substring(0, at) + kvp.Key + targetPath.Substring(at + foldername.Length);
                     break;
                 }
             }
@@ -1097,10 +1096,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                     // we're told to selectively exclude
                     foreach (IDxFileReference ir in folder.SelectedFiles)
                     {
-                        // GetFullPath resolves the original string against the process's current
-                        // directory, not rootdir. This matters for comparing against the
-                        // enumerated full names below.
-                        string fullpath = System.IO.Path.GetFullPath(ir.ToString());
+                        // Resolved against rootdir, as the folder is, so the path compares with the
+                        // enumerated full names below even after the folder tree moved.
+                        string fullpath = ir.Resolve(rootdir);
                         if (!compiledExcludeFiles.Contains(fullpath))
                         {
                             compiledExcludeFiles.Add(fullpath);
@@ -1109,7 +1107,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                     foreach (IDxFileReference ir in folder.UnSelectedFiles)
                     {
-                        string fullpath = System.IO.Path.GetFullPath(ir.ToString());
+                        string fullpath = ir.Resolve(rootdir);
                         if (!compiledExcludeFiles.Contains(fullpath))
                         {
                             compiledExcludeFiles.Add(fullpath);

@@ -1484,13 +1484,11 @@ namespace Autodesk.AutoCAD.DataExtraction
 
         // The newer ACE provider is tried first. Any exception is swallowed and leaves conn null,
         // which is the signal to retry below with the Jet connection string through the
-        // Autodesk.AutoCAD.OleDb64 connection type. Not under Mono, whose OleDb connections throw
-        // even from their finalizer, which ends the process.
+        // Autodesk.AutoCAD.OleDb64 connection type.
         try
         {
           //Try the native access driver -- which will use the latest access driver 
-          if (Type.GetType("Mono.Runtime") == null)
-            conn = CreateEmptyDbFromDataSet(filename, ds2, ot);
+          conn = CreateEmptyDbFromDataSet(filename, ds2, ot);
         }
         catch (Exception)
         {

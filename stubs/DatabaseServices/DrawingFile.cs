@@ -34,9 +34,9 @@
 //     "dynamic": [{ "name", "value", "show", "visible", "units" (NoUnits, Distance, Angular, Area) }]
 //   MLeader: "block" (block content; none for text content), "attributes": { "<tag>": "<text>" }
 //   Table: "position", "rows", "columns", "cells": [["a", "b"], ...],
-//     "links": [{ "row", "column", "dataLink": "<handle>" }]
+//     "links": [{ "row", "column", "dataLink": "<handle>" }] (its graphics block "*T.." is made on reading)
 //   Array (an associative array): "position", "rotation", "source": [entities], "items": [[x, y, z], ...]
-//     (one displacement per item)
+//     (one displacement per item; its block "*A.." of the source entities is made on reading)
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -275,6 +275,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 switch (ent)
                 {
                     case Table table:
+                        table.BlockTableRecord = Block("*T" + (++m_anonymous), false).ObjectId;
                         ReadTable(table, n);
                         break;
                     case BlockReference array when array.ArrayItems != null:
@@ -473,7 +474,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         layouts.Add(new JsonObject { ["name"] = btr.LayoutName, ["entities"] = Entities(btr) });
                     continue;
                 }
-                if (btr.Name.StartsWith("*A", StringComparison.Ordinal) || btr.IsDependent)
+                if (btr.Name.StartsWith("*A", StringComparison.Ordinal) || btr.Name.StartsWith("*T", StringComparison.Ordinal) || btr.IsDependent)
                     continue;
                 var block = new JsonObject { ["name"] = btr.Name, ["dynamic"] = btr.IsDynamicBlock };
                 if (btr.PathName.Length > 0)

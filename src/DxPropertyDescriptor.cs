@@ -30,7 +30,7 @@ namespace Autodesk.AutoCAD.DataExtraction {
         [NonSerialized]
         public const string GeneralCategory = "General";
 
-        [NonSerialized]
+        // Serialized after all: ToJsonNode writes it.
         private Type m_propValueType;
 
         [NonSerialized]

@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
+    [Serializable]
     public struct Handle : IEquatable<Handle>
     {
         public Handle(long value) { Value = value; }
@@ -22,9 +23,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => Value.ToString("X");
     }
 
+    /// <summary>Binary-serializable as the settings classes hold ids; the id is valid only in its session.</summary>
+    [Serializable]
     public struct ObjectId : IEquatable<ObjectId>
     {
-        readonly DBObject m_object;
+        [NonSerialized] readonly DBObject m_object;
         internal ObjectId(DBObject obj) { m_object = obj; }
         internal DBObject Object => m_object;
 

@@ -146,52 +146,60 @@ namespace Autodesk.AutoCAD.DataExtraction
                         UpdateAtSaveButNothingChanged();
                     }
 
-                    // The only tables visited are those updated during this save, or those
-                    // recorded by SaveButNothingChanged.
-                    foreach (DatabaseServices.ObjectId ownerId in m_updateTableIds)
-                    {
-                        IDxExtractionSettings dxData = GetDxeFileFromObjectId(ownerId);
-                        if (!DebugUtil.Verify(dxData != null))
-                            continue;
-
-                        foreach (IDxFolder folder in dxData.DrawingDataExtractor.Settings.DrawingList.Folders)
-                        {
-                            foreach (IDxFileReference spd in folder.SelectedFiles)
-                            {
-                                string path = spd.Resolve(Path.GetDirectoryName(dxData.Filename));
-                                if (!(string.IsNullOrEmpty(path)))
-                                {
-                                    FileInfo fi = new FileInfo(path);
-                                    // A stored timestamp only ever moves forward. Missing files
-                                    // and unresolvable references keep their old value.
-                                    if (fi.Exists && fi.LastWriteTimeUtc > spd.LastWriteTime)
-                                    {
-                                        spd.LastWriteTime = fi.LastWriteTimeUtc;
-                                    }
-                                }
-                            }
-                        }
-
-                        foreach (IDxFileReference spd in dxData.DrawingDataExtractor.Settings.DrawingList.Files)
-                        {
-                            string path = spd.Resolve(Path.GetDirectoryName(dxData.Filename));
-                            if (!(string.IsNullOrEmpty(path)))
-                            {
-                                FileInfo fi = new FileInfo(path);
-                                if (fi.Exists && fi.LastWriteTimeUtc > spd.LastWriteTime)
-                                {
-                                    spd.LastWriteTime = fi.LastWriteTimeUtc;
-                                }
-                            }
-                        }
-
-                        SaveDxe(dxData);
-                    }
+                    RefreshSourceTimes();
                 }
             }
             catch (Autodesk.AutoCAD.Runtime.Exception)
             {
 
+            }
+        }
+
+        /// <summary>
+        /// Stores the sources' new write times in the .dxe of each table updated by this save or
+        /// open. The only tables visited are those updated, or those recorded by
+        /// SaveButNothingChanged.
+        /// </summary>
+        private void RefreshSourceTimes()
+        {
+            foreach (DatabaseServices.ObjectId ownerId in m_updateTableIds)
+            {
+                IDxExtractionSettings dxData = GetDxeFileFromObjectId(ownerId);
+                if (!DebugUtil.Verify(dxData != null))
+                    continue;
+
+                foreach (IDxFolder folder in dxData.DrawingDataExtractor.Settings.DrawingList.Folders)
+                {
+                    foreach (IDxFileReference spd in folder.SelectedFiles)
+                    {
+                        string path = spd.Resolve(Path.GetDirectoryName(dxData.Filename));
+                        if (!(string.IsNullOrEmpty(path)))
+                        {
+                            FileInfo fi = new FileInfo(path);
+                            // A stored timestamp only ever moves forward. Missing files
+                            // and unresolvable references keep their old value.
+                            if (fi.Exists && fi.LastWriteTimeUtc > spd.LastWriteTime)
+                            {
+                                spd.LastWriteTime = fi.LastWriteTimeUtc;
+                            }
+                        }
+                    }
+                }
+
+                foreach (IDxFileReference spd in dxData.DrawingDataExtractor.Settings.DrawingList.Files)
+                {
+                    string path = spd.Resolve(Path.GetDirectoryName(dxData.Filename));
+                    if (!(string.IsNullOrEmpty(path)))
+                    {
+                        FileInfo fi = new FileInfo(path);
+                        if (fi.Exists && fi.LastWriteTimeUtc > spd.LastWriteTime)
+                        {
+                            spd.LastWriteTime = fi.LastWriteTimeUtc;
+                        }
+                    }
+                }
+
+                SaveDxe(dxData);
             }
         }
 
@@ -657,7 +665,11 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // know the current date/time on the extraction file.
                 if (((short)doc.Database.DxEval & (short)DxEval.Open) == (short)DxEval.Open)
                 {
+                    m_updateTableIds.Clear();
                     this.CheckAndUpdate(doc.Database, false);
+                    RefreshSourceTimes();
+                    // As after a save, "update all" does not carry over to the next drawing.
+                    ResetNotificationSettings();
                 }
             }
             catch (System.Exception)
@@ -846,12 +858,12 @@ namespace Autodesk.AutoCAD.DataExtraction
             bool hasDocsWithSameName = false;
             Database workingDb = HostApplicationServices.WorkingDatabase;
 
-            // If no source file has changed, any open drawing that is unsaved counts as a change.
-            // While a sheet is being published, any in-memory drawing counts.
+            // If no source file has changed, an open source drawing that is unsaved counts as a
+            // change. While a sheet is being published, any source drawing in memory counts.
             foreach (ApplicationServices.Document iterDoc in ApplicationServices.Application.DocumentManager)
             {
                 Database iterDatabase = DatabaseWrapper.GetInMemoryDatabase(iterDoc.Name);
-                if (iterDatabase != null)
+                if (iterDatabase != null && fullPaths.Exists(path => CoreUtils.AreFilesSame(path, iterDoc.Name)))
                 {
                     if (m_bIsPublishingSheet)
                     {

@@ -100,8 +100,9 @@ namespace Autodesk.AutoCAD.DataExtraction
 					// Check whether the data link is ours
 					DataLink link = tr.GetObject(id) as DataLink;
 					if (link != null && link.IsValid && link.DataAdapterId == "Autodesk.AutoCAD.DataExtraction.DxDataLinkAdapter")
-						// Return file name as connection strings are just file names
-						return link.ConnectionString;
+						// Connection strings are file names; a relative one is resolved against the
+						// drawing's folder, as the adapter does
+						return System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(db.Filename), link.ConnectionString));
 				}
 			}
 

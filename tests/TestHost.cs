@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 
 // The host's application state is process-wide, as in the host itself: tests run one at a time.
@@ -32,6 +33,8 @@ namespace DataExtraction.Tests
 
         public void Dispose()
         {
+            foreach (Document doc in Application.DocumentManager)
+                Application.DocumentManager.Close(doc);
             try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
     }

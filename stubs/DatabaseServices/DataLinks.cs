@@ -257,6 +257,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             LinkedData data = adapter.CreateDataObject(link);
             adapter.Update(link, data, direction, option);
             m_table.SetSize(m_row + data.NumberOfRows, m_column + data.NumberOfColumns);
+            if (m_table.Database != null)
+                m_table.Database.Dbmod = 1;
             for (int r = 0; r < data.NumberOfRows; r++)
                 for (int c = 0; c < data.NumberOfColumns; c++)
                     m_table.m_values[m_row + r][m_column + c] = data.GetValue(r, c);

@@ -18,68 +18,97 @@ namespace DataExtraction.Tests
     /// <summary>J7 and J8: extraction settings saved as .dxex and loaded back, and legacy .dxe/.blk files.</summary>
     public class SettingsTests : IDisposable
     {
-        readonly string m_dir = Path.Combine(Path.GetTempPath(), "dxsettings-" + Guid.NewGuid().ToString("N"));
-
-        public SettingsTests()
-        {
-            Directory.CreateDirectory(Path.Combine(m_dir, "dwg"));
-            // The wizard runs inside the host, with a drawing open.
-            HostApplicationServices.WorkingDatabase = new Database(true, true);
-        }
-
-        public void Dispose() => Directory.Delete(m_dir, true);
+        readonly TestHost m_host = new TestHost();
+        string m_dir => m_host.Folder;
+        public void Dispose() => m_host.Dispose();
 
         static Type PluginType(string name) => typeof(DxReport).Assembly.GetType("Autodesk.AutoCAD.DataExtraction." + name);
 
-        /// <summary>Settings as the wizard leaves them, as far as they can be made without drawing files.</summary>
+        static string Block(string name, string preview = "")
+            => "{ 'name': '" + name + "', " + preview + "'entities': [ { 'type': 'AttributeDefinition', 'tag': 'WIDTH' } ] }";
+
+        static string Ref(string block, int x, int width)
+            => "{ 'type': 'BlockReference', 'block': '" + block + "', 'layer': 'OPEN', 'position': [" + x + ", 0, 0], 'attributes': [ { 'tag': 'WIDTH', 'text': '" + width + "' } ] }";
+
+        const string LineOn = "{ 'type': 'Line', 'layer': '";
+
+        /// <summary>plan.dwg beside the settings, and dwg/b.dwg to be found through a folder; DOOR's preview is one red pixel.</summary>
+        string Drawings()
+        {
+            m_host.Drawing("dwg/b.dwg", "{ 'blocks': [ " + Block("DOOR") + " ], 'modelSpace': [ " + Ref("DOOR", 20, 800) + ", " + LineOn + "WALL', 'end': [4, 0, 0] } ] }");
+            return m_host.Drawing("plan.dwg", "{ 'blocks': [ " + Block("DOOR", "'preview': 'iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC', ")
+                + ", " + Block("WINDOW") + " ], 'modelSpace': [ " + Ref("DOOR", 10, 900) + ", " + Ref("WINDOW", 30, 1200) + ", "
+                + LineOn + "WALL', 'end': [3, 0, 0] }, " + LineOn + "PIPE', 'end': [2, 0, 0] } ] }");
+        }
+
+        static string[] Rows(DataTable table)
+            => table.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray))
+                .Prepend(string.Join("|", table.Columns.Cast<DataColumn>().Select(c => c.Caption))).ToArray();
+
+        /// <summary>Extracts from the settings' drawings, as J10 does with a loaded .dxex.</summary>
+        string[] Extract(IDxExtractionSettings settings)
+        {
+            Assert.True(settings.DrawingDataExtractor.ExtractData(m_dir));
+            return Rows(settings.DrawingDataExtractor.ExtractedData);
+        }
+
+        static string[] Report(IDxExtractionSettings settings)
+            => Rows(settings.Report.CreateReport(settings.DrawingDataExtractor.ExtractedData, settings.DrawingDataExtractor.Settings.SelectedTypesAndProperties));
+
+        /// <summary>Discovers and selects as the wizard does; the selected names are the wizard's.</summary>
+        void Select(IDxExtractionSettings settings)
+        {
+            var extractor = settings.DrawingDataExtractor;
+            Assert.True(extractor.DiscoverTypesAndProperties(m_dir));
+            extractor.Settings.SetSelectedTypesAndProperties(extractor.DiscoveredTypesAndProperties,
+                settings.WizardSettings.SelectedTypeNames, settings.WizardSettings.SelectedPropertyNames);
+        }
+
+        /// <summary>Settings as the wizard leaves them: drawings, discovered selection, aliases, an edited report, output.</summary>
         DxExtractionSettings WizardSettings()
         {
             var settings = new DxExtractionSettings();
             var drawings = (DxFileList)settings.DrawingDataExtractor.Settings.DrawingList;
-            drawings.AddFile(new DxFileReference(m_dir, Path.Combine(m_dir, "plan.dwg")));
-            drawings.AddFolder(new DxFolder(new DxFileReference(m_dir, m_dir), "*.dwg", true, true, true));
+            drawings.AddFile(new DxFileReference(m_dir, Drawings()));
+            var folder = new DxFolder(new DxFileReference(m_dir, Path.Combine(m_dir, "dwg")), "*.dwg", true, true, true);
+            // The wizard lists what the wildcard finds; all found files are selected.
+            for (var found = folder.GetEnumerator(m_dir); found.MoveNext();)
+                folder.SelectedFiles.Add(new DxFileReference(m_dir, found.Current.FullName));
+            drawings.AddFolder(folder);
 
-            var extractor = settings.DrawingDataExtractor;
-            Assert.True(extractor.DiscoverTypesAndProperties(m_dir));
-            // What discovery gives for a block DOOR found in a drawing.
-            var door = (IDxTypeDescriptor)Activator.CreateInstance(PluginType("BlockReferenceTypeDescriptor"), "DOOR");
-            var discovered = extractor.DiscoveredTypesAndProperties.Append(door).ToList();
             string line = typeof(Line).FullName;
-            extractor.Settings.SetSelectedTypesAndProperties(discovered, new List<string> { line, door.GlobalName }, new List<string> { "Layer", "Length" });
-            extractor.Settings.BlockToImageMap["DOOR"] = new Bitmap(3, 2);
-            extractor.Settings.BlockToImageMap["DOOR"].SetPixel(1, 1, Color.Red);
+            var wizard = settings.WizardSettings;
+            wizard.SelectedTypeNames.AddRange(new[] { line, "BlockReferenceTypeDescriptor.DOOR" });
+            wizard.SelectedPropertyNames.AddRange(new[] { "Layer", "Length", "BlockReferenceAttribute.WIDTH", "Position.X", "AcDxObjectTypeGlobalName", "AcDxObjectTypeName" });
+            wizard.TypeNameAlias[line] = "Pipe";
+            wizard.PropertyNameAlias["Length"] = "Run";
+            Select(settings);
+            Extract(settings);
 
-            var raw = new DataTable();
-            foreach (string name in new[] { "AcDxHandleData", "AcDxObjectTypeGlobalName", "AcDxObjectTypeName", "Layer" })
-                raw.Columns.Add(name, typeof(string));
-            raw.Columns.Add("Length", typeof(double));
-            raw.Rows.Add("1A", line, "Line", "Pipes", 2.0);
-            raw.Rows.Add("1B", line, "Line", "Walls", 3.0);
-            raw.Rows.Add("1C", line, "Line", "Walls", 3.0);
             var report = (DxReport)settings.Report;
-            report.CreateReport(raw, extractor.Settings.SelectedTypesAndProperties);
-            report.HideColumn(report.IndexOf("AcDxObjectTypeName"));
-            Assert.True(report.AddFilter(report.IndexOf("Layer"), "[Layer] = 'Walls'"));
-            report.UpdateSortString("Length", false);
+            report.CreateReport(settings.DrawingDataExtractor.ExtractedData, settings.DrawingDataExtractor.Settings.SelectedTypesAndProperties);
+            report.UpdateDxReport(wizard.TypeNameAlias, wizard.PropertyNameAlias);
+            report.HideColumn(report.IndexOf("Position.X"));
+            Assert.True(report.AddFilter(report.IndexOf("Layer"), "[Layer] <> 'PIPE'"));
+            report.UpdateSortString("Layer", false);
+            report.InsertFormulaCol(report.Count, "Twice", "Length*2", "Run*2");
             report.AddFooter(report.IndexOf("Length"), DxSubTotalMode.Sum);
-            report.CreateTable();
 
             var output = settings.OutputSettings;
             output.OuputFlags = DxOuputFlags.File | DxOuputFlags.Table;
             output.FileName = Path.Combine(m_dir, "out.csv");
             output.FileOutputType = AdoOutput.OutputType.csvUnicode;
             output.TableStyleName = "Standard";
-            settings.WizardSettings.TypeNameAlias[line] = "Pipe";
-            settings.WizardSettings.PropertyNameAlias["Length"] = "Run";
             return settings;
         }
 
-        /// <summary>J7: the wizard saves settings, opens them again and saves them once more.</summary>
+        /// <summary>J7: the wizard saves settings, opens them again and saves them once more; the loaded settings extract and report as before.</summary>
         [Fact]
         public void SavedSettingsLoadBackAndSaveAgainUnchanged()
         {
             string file = Path.Combine(m_dir, "setup.dxex"), again = Path.Combine(m_dir, "again.dxex");
-            WizardSettings().Save(file);
+            DxExtractionSettings original = WizardSettings();
+            original.Save(file);
 
             var loaded = (DxExtractionSettings)DxExtractionSettings.FromFile(file);
             using (var stream = File.Open(again, FileMode.Create))
@@ -88,26 +117,15 @@ namespace DataExtraction.Tests
             Assert.Equal(File.ReadAllText(file), File.ReadAllText(again));
             Assert.Equal(again, loaded.Filename);
             Assert.Equal(new FileInfo(again).Length, loaded.Filesize);
-            var drawings = (DxFileList)loaded.DrawingDataExtractor.Settings.DrawingList;
-            Assert.Equal(Path.Combine(m_dir, "plan.dwg"), drawings.Files.Single().ToString());
-            Assert.Equal(m_dir, drawings.Folders.Single().Folder.Resolve(m_dir));
-            var types = loaded.DrawingDataExtractor.Settings.SelectedTypesAndProperties;
-            Assert.IsType<DxTypeDescriptor>(types[0]);
-            Assert.Equal(new[] { "Layer", "Length" }, types[0].PropertyMap.Keys.OrderBy(k => k));
-            Assert.Equal(PluginType("BlockReferenceTypeDescriptor"), types[1].GetType());
-            Assert.Equal("BlockReferenceTypeDescriptor.DOOR", types[1].GlobalName);
-            Assert.Equal(Color.Red.ToArgb(), loaded.DrawingDataExtractor.Settings.BlockToImageMap["DOOR"].GetPixel(1, 1).ToArgb());
-            var report = (DxReport)loaded.Report;
-            Assert.True(report.IsColumnVisible("Layer"));
-            Assert.False(report.IsColumnVisible("AcDxObjectTypeName"));
-            Assert.Equal("Length DESC", report.SortSpecification);
-            Assert.Equal("[Layer] = 'Walls'", report.FilterExpression);
-            Assert.Equal(DxSubTotalMode.Sum, report[report.IndexOf("Length")].SubTotalMode);
-            Assert.Equal("Walls", report.ReportTable.Rows[0]["Layer"]);
-            Assert.Equal("Standard", loaded.OutputSettings.TableStyleName);
-            Assert.Equal(AdoOutput.OutputType.csvUnicode, loaded.OutputSettings.FileOutputType);
-            Assert.Equal("Run", loaded.WizardSettings.PropertyNameAlias["Length"]);
-            Assert.Equal("Pipe", report.ObjectDisplayPair[typeof(Line).FullName]);
+            Assert.Equal(Color.Red.ToArgb(), loaded.DrawingDataExtractor.Settings.BlockToImageMap["BlockReferenceTypeDescriptor.DOOR"].GetPixel(0, 0).ToArgb());
+            Assert.Equal((DxOuputFlags.File | DxOuputFlags.Table, "Standard", AdoOutput.OutputType.csvUnicode),
+                (loaded.OutputSettings.OuputFlags, loaded.OutputSettings.TableStyleName, loaded.OutputSettings.FileOutputType));
+
+            Assert.Equal(Rows(original.DrawingDataExtractor.ExtractedData), Extract(loaded));
+            string[] report = { "Count|Layer|Run|Name|WIDTH|Twice", "1|WALL|76.2000|Pipe||152.4000", "1|WALL|101.6000|Pipe||203.2000",
+                                "1|OPEN||DOOR|900|", "1|OPEN||DOOR|800|", "||177.8000|||" };
+            Assert.Equal(report, Report(original));
+            Assert.Equal(report, Report(loaded));
 
             var copy = new DxExtractionSettings();
             copy.CopyFrom(loaded);
@@ -174,10 +192,9 @@ namespace DataExtraction.Tests
 
             Assert.Equal(dxe, loaded.Filename);
             Assert.Equal(new FileInfo(dxe).Length, loaded.Filesize);
-            Assert.Equal(original.DrawingDataExtractor.Settings.SelectedTypesAndProperties.Select(t => t.GlobalName),
-                         loaded.DrawingDataExtractor.Settings.SelectedTypesAndProperties.Select(t => t.GlobalName));
             Assert.Equal(original.Report.Select(c => c.GlobalName), loaded.Report.Select(c => c.GlobalName));
             Assert.Equal("Pipe", loaded.WizardSettings.TypeNameAlias[typeof(Line).FullName]);
+            Assert.Equal(Rows(original.DrawingDataExtractor.ExtractedData), Extract(loaded));
         }
 
         /// <summary>BFMigrator exits 0 only when it wrote the JSON; a .dxe it can't convert loads as null.</summary>
@@ -217,10 +234,15 @@ namespace DataExtraction.Tests
             Assert.Equal(new[] { "BlockReferenceTypeDescriptor.DOOR", "BlockReferenceTypeDescriptor.WINDOW" }, settings.WizardSettings.SelectedTypeNames);
             Assert.Equal(new[] { "Position.X", "Layer", "BlockReferenceAttribute.WIDTH", "AcDxObjectTypeGlobalName", "AcDxObjectTypeName" },
                          settings.WizardSettings.SelectedPropertyNames);
-            Assert.Equal("X insertion point", settings.WizardSettings.PropertyNameAlias["Position.X"]);
-            Assert.Equal(new[] { "AcDxCount", "AcDxHandleData", "Position.X", "Layer", "BlockReferenceAttribute.WIDTH", "AcDxObjectTypeName" },
-                         settings.Report.Select(c => c.GlobalName));
-            Assert.False(((DxReport)settings.Report).IsColumnVisible("AcDxObjectTypeName"));
+
+            // A template names no drawings: the wizard adds them, discovers, and selects the template's names.
+            Assert.Empty(settings.DrawingDataExtractor.Settings.DrawingList.Files);
+            settings.DrawingDataExtractor.Settings.DrawingList.AddFile(new DxFileReference(m_dir, Drawings()));
+            Select(settings);
+            Assert.Equal(new[] { "AcDxHandleData|Position X|Layer|WIDTH|Name|Name", "B|254|OPEN|900|BlockReferenceTypeDescriptor.DOOR|DOOR",
+                                 "D|762|OPEN|1200|BlockReferenceTypeDescriptor.WINDOW|WINDOW" }, Extract(settings));
+            // The report has the template's count column and alias, and hides the object type.
+            Assert.Equal(new[] { "Count|X insertion point|Layer|WIDTH", "1|254.0000|OPEN|900", "1|762.0000|OPEN|1200" }, Report(settings));
         }
 
         /// <summary>Save As into another folder keeps every drawing reference on the same drawing, also after the tree moves.</summary>
@@ -229,7 +251,7 @@ namespace DataExtraction.Tests
         {
             string plans = Path.Combine(m_dir, "plans"), drawing = Path.Combine(m_dir, "dwg", "a.dwg");
             Directory.CreateDirectory(plans);
-            File.WriteAllText(drawing, "");
+            m_host.Drawing("dwg/a.dwg", "{}");
             var settings = new DxExtractionSettings();
             var drawings = (DxFileList)settings.DrawingDataExtractor.Settings.DrawingList;
             drawings.AddFile(new DxFileReference(m_dir, drawing));

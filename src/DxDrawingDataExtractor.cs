@@ -331,6 +331,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                 m_dbw = new DatabaseWrapper(db);
                 m_cachedBlockData = new Dictionary<ObjectId, List<ExtractedData>>();
+                m_allTypeDescriptors = new Dictionary<string, IDxTypeDescriptor>();
                 DwgSummaryCache.Clear();
 
                 var typemap = m_dbw.GetEntityTypeIndex(this.Settings.ExtractFlags);

@@ -1084,11 +1084,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                 {
                     List<String> cols = ParseColNames(dxCol.Formula);
                     bool bNeedUpdate = false;
-                    // this[index] uses the raw table column index as a column list index; this is
-                    // only correct while both are in the same order.
                     foreach (String col in cols)
                     {
-                        int index = RawReportData.Columns.IndexOf(col);
+                        int index = IndexOf(col);
                         if (index >= 0)
                         {
                             if (this[index].CombineMode == DxCombineMode.Sum)
@@ -1158,13 +1156,14 @@ namespace Autodesk.AutoCAD.DataExtraction
             foreach (String colToDelete in colsToDelete)
             {
                 int nIndex = IndexOf(colToDelete);
+                // An earlier nested removal may have removed this column already.
+                if (nIndex < 0)
+                    continue;
                 String strExpr = this[nIndex].Formula;
                 List<String> colsParsed = ParseColNames(strExpr);
                 String globalName = col.GlobalName;
                 if (colsParsed.IndexOf(globalName) >= 0)
                 {
-                    // This column may already have been removed by an earlier nested removal;
-                    // IndexOf would then return -1 and RemoveFormulaCol throws.
                     RemoveFormulaCol(IndexOf(colToDelete));
                 }
             }
@@ -1190,7 +1189,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             SortSpecification = ReplaceColFromSortString(SortSpecification, strGlobalName, "");
             RawReportData.AcceptChanges();
 
-            m_ColLists.RemoveAt(nColIndex);
+            m_ColLists.Remove(col);
 
             if (bTablePersistent)
                 EndDataTablePersistentOperation();
@@ -3051,16 +3050,17 @@ namespace Autodesk.AutoCAD.DataExtraction
             String strOldSpecification = ReportView.RowFilter;
             col.Filter = strFilter;
             bool bSuccess = true;
-            // If the combined filter does not parse, the view and the column's filter go back to
-            // their previous values.
+            // If the combined filter does not parse, the view, the report's and the column's filter
+            // go back to their previous values.
             try
             {
                 IntegrateFilters();
                 ReportView.RowFilter = m_strFilter;
             }
-            catch (EvaluateException)
+            catch (InvalidExpressionException)
             {
                 ReportView.RowFilter = strOldSpecification;
+                m_strFilter = strOldSpecification;
                 // go back
                 col.Filter = strOldFilter;
                 bSuccess = false;
@@ -3398,7 +3398,8 @@ namespace Autodesk.AutoCAD.DataExtraction
         }
         /// <summary>
         /// Concatenates the grouping columns' text. Doubles are rounded to 4 places, so 1.00001 and
-        /// 1.00004 group together. An empty value adds "\a" so it still takes up a position.
+        /// 1.00004 group together. An empty value adds "\a" so it still takes up a position, and
+        /// each value ends with "\0" so that neighbouring values cannot run into each other.
         /// </summary>
         private string GetRowHashCode(DataRow dr)
         {
@@ -3420,7 +3421,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     else
                         sData = dr[dxCol.GlobalName].ToString();
 
-                    val += String.IsNullOrEmpty(sData) ? "\a" : sData;
+                    val += (String.IsNullOrEmpty(sData) ? "\a" : sData) + "\0";
                 }
             }
             return val;

@@ -85,13 +85,8 @@ namespace Autodesk.AutoCAD.Geometry
         public static Matrix3d Displacement(Vector3d v) => new Matrix3d(new double[] {
             1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
 
-        /// <summary>this * right</summary>
-        public Matrix3d PostMultiplyBy(Matrix3d right) => Multiply(this, right);
-
         /// <summary>left * this</summary>
         public Matrix3d PreMultiplyBy(Matrix3d left) => Multiply(left, this);
-
-        public static Matrix3d operator *(Matrix3d a, Matrix3d b) => Multiply(a, b);
 
         static Matrix3d Multiply(Matrix3d a, Matrix3d b)
         {

@@ -76,7 +76,6 @@ namespace Autodesk.AutoCAD.Internal
     {
         public static string Source() => "AcadTaskDialogs";
         public const string AcDxFilesNotFound = "AcDxFilesNotFound";
-        public const int AcDxFilesNotFound_UpdateButon = 1001;
         public const int AcDxFilesNotFound_DoNotUpdateButon = 1002;
         public const string AcDxOutdatedTable = "AcDxOutdatedTable";
         public const int AcDxOutdatedTable_UpdateButon = 2001;

@@ -104,6 +104,5 @@ namespace Autodesk.AutoCAD.PlottingServices
     {
         readonly DsdEntryCollection m_entries = new DsdEntryCollection();
         public DsdEntryCollection GetDsdEntryCollection() => m_entries;
-        public void SetDsdEntryCollection(DsdEntryCollection entries) { m_entries.Clear(); m_entries.AddRange(entries); }
     }
 }

@@ -79,7 +79,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId OwnerId => m_ownerId;
         public bool IsErased => m_erased;
         public ObjectId ExtensionDictionary { get; internal set; }
-        public virtual void Erase() { m_erased = true; }
     }
 
     public class Transaction : DisposableWrapper
@@ -99,7 +98,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void Commit() { }
-        public void Abort() { }
     }
 
     public class TransactionManager

@@ -295,7 +295,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public RowsCollection Rows { get; }
         public RowsCollection Columns { get; }
         public CellRange Cells { get; }
-        public bool IsRegenerateTableSuppressed { get; private set; }
 
         public void SetSize(int rows, int columns)
         {
@@ -311,7 +310,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             m_columns = columns;
         }
 
-        public void SuppressRegenerateTable(bool suppress) => IsRegenerateTableSuppressed = suppress;
+        /// <summary>The stand-in draws nothing, so there is no regeneration to hold back.</summary>
+        public void SuppressRegenerateTable(bool suppress) { }
 
         public ObjectIdCollection GetDataLink()
         {

@@ -34,7 +34,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 blockTable.Add(new BlockTableRecord { Name = SymbolUtilityServices.BlockModelSpaceName, IsLayout = true });
                 blockTable.Add(new BlockTableRecord { Name = SymbolUtilityServices.BlockPaperSpaceName, IsLayout = true });
                 var style = new TableStyle { Name = "Standard" };
-                ((DBDictionary)TableStyleDictionaryId.Object).SetAt(style.Name, AddObject(style, TableStyleDictionaryId));
+                ((DBDictionary)TableStyleDictionaryId.Object).SetAt(style.Name, Add(style, TableStyleDictionaryId));
                 Tablestyle = style.ObjectId;
             }
         }
@@ -53,9 +53,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             m_objects[obj.m_handle] = obj;
             return new ObjectId(obj);
         }
-
-        /// <summary>Adds an object to this database and returns its id; the owner keeps the id.</summary>
-        public ObjectId AddObject(DBObject obj, ObjectId owner) => Add(obj, owner);
 
         internal IEnumerable<DBObject> Objects => m_objects.Values;
 

@@ -35,7 +35,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string Name { get; set; } = "";
         public string Description { get; set; } = "";
-        public string SubLocation { get; set; } = "";
         public string DisplayString => Description.Length > 0 ? Description : Name;
     }
 
@@ -68,8 +67,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         [Category("Geometry")] public Point3d Center { get; set; }
         [Category("Geometry"), UnitType(UnitType.Distance)] public double Radius { get; set; }
-        [Category("Geometry"), UnitType(UnitType.Distance)] public double Diameter => 2 * Radius;
-        [Category("Geometry"), UnitType(UnitType.Distance)] public double Circumference => 2 * Math.PI * Radius;
         [Category("Geometry"), UnitType(UnitType.Area)] public double Area => Math.PI * Radius * Radius;
     }
 
@@ -77,7 +74,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         [Category("Text")] public string TextString { get; set; } = "";
         [Category("Geometry")] public Point3d Position { get; set; }
-        [Category("Text"), UnitType(UnitType.Distance)] public double Height { get; set; } = 1;
     }
 
     public class MText : Entity
@@ -89,7 +85,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class AttributeDefinition : DBText
     {
         public string Tag { get; set; } = "";
-        public string Prompt { get; set; } = "";
         public bool Constant { get; set; }
         public bool IsMTextAttributeDefinition => false;
         public MText MTextAttributeDefinition => new MText { Contents = TextString };

@@ -49,10 +49,12 @@ namespace DataExtraction.Tests
  'header': { 'INSUNITS': 1 },
  'modelSpace': [ { 'type': 'Circle', 'radius': 2 } ] }");
 
-        IDxDrawingDataExtractor Discover(ExtractFlags flags, params string[] drawings)
+        IDxDrawingDataExtractor Discover(ExtractFlags flags, IDxFolder folder, params string[] drawings)
         {
             var extractor = new DxExtractionSettings().DrawingDataExtractor;
             extractor.Settings.ExtractFlags = flags;
+            if (folder != null)
+                extractor.Settings.DrawingList.AddFolder(folder);
             foreach (string drawing in drawings)
                 extractor.Settings.DrawingList.AddFile(new DxFileReference(m_host.Folder, drawing));
             Assert.True(extractor.DiscoverTypesAndProperties(m_host.Folder));
@@ -66,7 +68,12 @@ namespace DataExtraction.Tests
         [Fact]
         public void DiscoversTypesAndPropertiesOfTheDrawings()
         {
-            var extractor = (DxDrawingDataExtractor)Discover(ExtractFlags.Nested | ExtractFlags.XrefDependent, FirstDrawing(), SecondDrawing());
+            SecondDrawing();
+            var drawings = new DxFolder(new DxFileReference(m_host.Folder, m_host.Folder), "*.dwg", true, true, false);
+            // The wizard lists the folder's drawings as its selected files.
+            for (var found = drawings.GetEnumerator(m_host.Folder); found.MoveNext();)
+                drawings.SelectedFiles.Add(new DxFileReference(m_host.Folder, found.Current.FullName));
+            var extractor = (DxDrawingDataExtractor)Discover(ExtractFlags.Nested | ExtractFlags.XrefDependent, drawings, FirstDrawing());
 
             IDxTypeDescriptor door = Type(extractor, "BlockReferenceTypeDescriptor.DOOR");
             Assert.True(door.IsInUse);
@@ -97,7 +104,7 @@ namespace DataExtraction.Tests
         [Fact]
         public void BlockPropertiesFollowTheDefinitionsAndReferences()
         {
-            var extractor = Discover(ExtractFlags.Nested, FirstDrawing());
+            var extractor = Discover(ExtractFlags.Nested, null, FirstDrawing());
             var panel = Type(extractor, "BlockReferenceTypeDescriptor.PANEL").PropertyMap.Keys;
             Assert.Contains("BlockReferenceAttribute.ID", panel);
             Assert.Contains("BlockReferenceAttribute.ID(1)", panel);
@@ -107,7 +114,7 @@ namespace DataExtraction.Tests
 
             Assert.True(((DxDrawingDataExtractor)extractor).IsDrawingHaveSameUnits());
 
-            extractor = Discover(ExtractFlags.None, FirstDrawing());
+            extractor = Discover(ExtractFlags.None, null, FirstDrawing());
             Assert.DoesNotContain(extractor.DiscoveredTypesAndProperties, t => t.GlobalName == "BlockReferenceTypeDescriptor.SPARE");
         }
     }

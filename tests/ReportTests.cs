@@ -120,6 +120,8 @@ namespace DataExtraction.Tests
             Database db = HostApplicationServices.WorkingDatabase;
             var link = new DataLink { DataAdapterId = SpreadsheetDataAdapter.AdapterId, ConnectionString = file + "!Prices!A1:B3" };
             ((DBDictionary)db.TransactionManager.GetObject(db.DataLinkDictionaryId, OpenMode.ForWrite)).SetAt("Parts", link);
+            // Without the top row as column names, the range's first row is data.
+            Assert.Equal("PART", MergeSetting.GenerateTable(link.ObjectId, false).Rows[0][0]);
 
             Report.MergeTableRemovePrevious(new MergeSetting { DataLinkHandle = link.ObjectId.Handle.ToString(), UseTopRowAsColName = true,
                 ExtractedDataKey = Tag, ExternalDataKey = "PART", AdditionalCols = new List<string> { "PRICE" } });

@@ -32,7 +32,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public Vector3d TransformBy(Matrix3d m) { var p = m.Apply(X, Y, Z, 0); return new Vector3d(p.X, p.Y, p.Z); }
         public static Vector3d operator *(Vector3d v, double f) => new Vector3d(v.X * f, v.Y * f, v.Z * f);
         public override string ToString() => string.Format(CultureInfo.CurrentCulture, "({0},{1},{2})", X, Y, Z);
     }

@@ -34,8 +34,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static ObjectId Null => default(ObjectId);
         public bool IsNull => m_object == null;
         public bool IsValid => m_object != null;
-        public bool IsErased => m_object != null && m_object.IsErased;
-        public bool IsEffectivelyErased => m_object != null && (m_object.IsErased || m_object.OwnerId.IsEffectivelyErased);
+        /// <summary>The stand-in never erases objects.</summary>
+        public bool IsErased => false;
+        public bool IsEffectivelyErased => false;
         public Handle Handle => m_object?.Handle ?? default(Handle);
         public Database Database => m_object?.Database;
         /// <summary>The database the object was read from; for xref content, the xref's own drawing.</summary>
@@ -70,21 +71,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Database m_database;
         internal long m_handle;
         internal ObjectId m_ownerId;
-        internal bool m_erased;
 
         public Database Database => m_database;
         public Handle Handle => new Handle(m_handle);
         public ObjectId ObjectId => m_database == null ? ObjectId.Null : new ObjectId(this);
         public ObjectId Id => ObjectId;
         public ObjectId OwnerId => m_ownerId;
-        public bool IsErased => m_erased;
+        public bool IsErased => false;
         public ObjectId ExtensionDictionary { get; internal set; }
     }
 
     public class Transaction : DisposableWrapper
     {
-        readonly Database m_db;
-        internal Transaction(Database db) { m_db = db; }
+        internal Transaction() { }
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
@@ -92,8 +91,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (id.IsNull)
                 throw new Runtime.Exception(ErrorStatus.NullObjectPointer);
-            if (id.IsErased && !openErased)
-                throw new Runtime.Exception(ErrorStatus.WasErased);
             return id.Object;
         }
 
@@ -102,13 +99,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class TransactionManager
     {
-        readonly Database m_db;
-        internal TransactionManager(Database db) { m_db = db; }
-        public Transaction StartTransaction() => new Transaction(m_db);
+        internal TransactionManager() { }
+        public Transaction StartTransaction() => new Transaction();
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
-            => new Transaction(m_db).GetObject(id, mode, openErased, forceOpenOnLockedLayer);
+            => new Transaction().GetObject(id, mode, openErased, forceOpenOnLockedLayer);
     }
 
     public class DatabaseSummaryInfo

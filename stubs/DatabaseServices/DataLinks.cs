@@ -139,6 +139,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public static void UnregisterAdapterProvider(DataAdapterProvider provider) => s_providers.Remove(provider);
 
+        /// <summary>The data-link engine: the link's adapter makes and fills the linked data.</summary>
+        internal static LinkedData Read(ObjectId dataLinkId, ErrorStatus noLink, UpdateDirection direction, UpdateOption option)
+        {
+            var link = dataLinkId.Object as DataLink ?? throw new Runtime.Exception(noLink);
+            DataAdapter adapter = GetDataAdapter(link.DataAdapterId) ?? throw new Runtime.Exception(ErrorStatus.DataLinkSourceNotFound);
+            LinkedData data = adapter.CreateDataObject(link);
+            adapter.Update(link, data, direction, option);
+            return data;
+        }
+
         public static DataAdapter GetDataAdapter(string adapterId)
         {
             if (adapterId == SpreadsheetDataAdapter.AdapterId)
@@ -197,12 +207,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Binds the link to a cell and, with update, reads the link's source into this data.</summary>
         public void SetDataLink(int row, int column, ObjectId dataLinkId, bool update)
         {
-            var link = dataLinkId.Object as DataLink ?? throw new Runtime.Exception(ErrorStatus.InvalidInput);
+            if (!(dataLinkId.Object is DataLink))
+                throw new Runtime.Exception(ErrorStatus.InvalidInput);
             if (!update)
                 return;
-            DataAdapter adapter = DataAdapterManager.GetDataAdapter(link.DataAdapterId) ?? throw new Runtime.Exception(ErrorStatus.DataLinkSourceNotFound);
-            LinkedData source = adapter.CreateDataObject(link);
-            adapter.Update(link, source, UpdateDirection.SourceToData, UpdateOption.None);
+            LinkedData source = DataAdapterManager.Read(dataLinkId, ErrorStatus.InvalidInput, UpdateDirection.SourceToData, UpdateOption.None);
             m_cells.Clear();
             m_columns = 0;
             AppendColumn(source.NumberOfColumns);
@@ -252,10 +261,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// </summary>
         public void UpdateDataLink(UpdateDirection direction, UpdateOption option)
         {
-            var link = DataLink.Object as DataLink ?? throw new Runtime.Exception(ErrorStatus.DataLinkNotFound);
-            DataAdapter adapter = DataAdapterManager.GetDataAdapter(link.DataAdapterId) ?? throw new Runtime.Exception(ErrorStatus.DataLinkSourceNotFound);
-            LinkedData data = adapter.CreateDataObject(link);
-            adapter.Update(link, data, direction, option);
+            LinkedData data = DataAdapterManager.Read(DataLink, ErrorStatus.DataLinkNotFound, direction, option);
             m_table.SetSize(m_row + data.NumberOfRows, m_column + data.NumberOfColumns);
             if (m_table.Database != null)
                 m_table.Database.Dbmod = 1;

@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
-            TransactionManager = new TransactionManager(this);
+            TransactionManager = new TransactionManager();
             var blockTable = new BlockTable();
             BlockTableId = Add(blockTable, ObjectId.Null);
             var namedObjects = new DBDictionary();

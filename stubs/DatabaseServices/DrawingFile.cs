@@ -500,8 +500,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var list = new JsonArray();
             foreach (ObjectId id in btr)
-                if (!id.IsErased)
-                    list.Add(EntityNode((Entity)id.Object));
+                list.Add(EntityNode((Entity)id.Object));
             return list;
         }
 

@@ -11,24 +11,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly List<ObjectId> m_records = new List<ObjectId>();
 
-        public ObjectId this[string name]
-        {
-            get
-            {
-                foreach (ObjectId id in m_records)
-                    if (string.Equals(((SymbolTableRecord)id.Object).Name, name, StringComparison.OrdinalIgnoreCase))
-                        return id;
-                throw new Runtime.Exception(ErrorStatus.KeyNotFound);
-            }
-        }
+        public ObjectId this[string name] => Has(name) ? Find(name) : throw new Runtime.Exception(ErrorStatus.KeyNotFound);
 
-        public bool Has(string name)
-        {
-            foreach (ObjectId id in m_records)
-                if (string.Equals(((SymbolTableRecord)id.Object).Name, name, StringComparison.OrdinalIgnoreCase))
-                    return true;
-            return false;
-        }
+        public bool Has(string name) => !Find(name).IsNull;
+
+        ObjectId Find(string name) => m_records.Find(id => string.Equals(((SymbolTableRecord)id.Object).Name, name, StringComparison.OrdinalIgnoreCase));
 
         public ObjectId Add(SymbolTableRecord record)
         {
@@ -97,7 +84,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (Database == null)
                 return ids;
             foreach (DBObject obj in Database.Objects)
-                if (obj is BlockReference br && !br.IsErased && br.BlockTableRecord == ObjectId)
+                if (obj is BlockReference br && br.BlockTableRecord == ObjectId)
                     ids.Add(br.ObjectId);
             return ids;
         }

@@ -687,6 +687,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                     try
                     {
                         DataTable dt = ExtractDataFromOneFile(filename, rootdir);
+                        if (bEnableProgressHandler && m_progressEventArgs.CancelExport)
+                            return false;
                         if (null == dt)
                             continue;
 
@@ -801,7 +803,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     {
                         ++processedCount;
                         // Progress fires only every 50 objects to keep the event cheap on large
-                        // drawings; cancelling returns null, and the caller then skips this file.
+                        // drawings; cancelling returns null, and the caller then stops.
                         if (processedCount % 50 == 0 && !this.NotifyProgress())
                             return null;
                     }
@@ -905,9 +907,10 @@ namespace Autodesk.AutoCAD.DataExtraction
                                 localResults.Add(data);
                             }
 
-                            //Recurse, for nesting.
+                            //Recurse, for nesting, only when the Nested flag is set.
                             BlockReference blockRef = obj as BlockReference;
-                            if (null != blockRef && this.IsDesirableBlockRef(blockRef))
+                            if (null != blockRef && this.IsDesirableBlockRef(blockRef)
+                                && (this.Settings.ExtractFlags & ExtractFlags.Nested) == ExtractFlags.Nested)
                             {
                                 Matrix3d transform = blockRef.BlockTransform;
                                 Matrix3d transformTotal = transform.PreMultiplyBy(transform2);
@@ -1166,9 +1169,15 @@ namespace Autodesk.AutoCAD.DataExtraction
                                     formattedStr = typeNameAlias[valueOfTypeFieldStr];
                             }
 
-                            // Get the aliases for the column names.
-                            if (columnNameAlias.ContainsKey(dt.Columns[i].ColumnName))
-                                results[columnNameAlias[dt.Columns[i].ColumnName]] = formattedStr;
+                            // Get the aliases for the column names, by the name the column had
+                            // before the report renamed it.
+                            string columnName = dt.Columns[i].ColumnName;
+                            if (Parent != null)
+                                foreach (KeyValuePair<string, string> pair in (Parent.Report as DxReport).GlobalNameColumnNamePair)
+                                    if (pair.Value == columnName)
+                                        columnName = pair.Key;
+                            if (columnNameAlias.ContainsKey(columnName))
+                                results[columnNameAlias[columnName]] = formattedStr;
                             else
                                 results[dt.Columns[i].Caption] = formattedStr;
 
@@ -1350,8 +1359,10 @@ namespace Autodesk.AutoCAD.DataExtraction
             switch (dxprop.UnitType)
             {
                 case (UnitType.Distance):
-                    if (val is Double)
-                        val = (val is Double) ? ((double)val * m_unitsFactor) : val;
+                    // Points and vectors are scaled by the Unitless case below.
+                    if (!(val is Double))
+                        goto case (UnitType.Unitless);
+                    val = (val is Double) ? ((double)val * m_unitsFactor) : val;
                     break;
                 case (UnitType.Area):
                     if (val is Double)
@@ -1885,16 +1896,14 @@ namespace Autodesk.AutoCAD.DataExtraction
                         m_allTypeDescriptors[btrName] = td_br = new BlockReferenceTypeDescriptor(btr.Name);
                         td_br.IsInUse = false;
 
-                        // This icon map is keyed by the raw block name, while the earlier
-                        // discovery keys it by the descriptor key name.
-                        if (!this.Settings.BlockToImageMap.ContainsKey(btr.Name))
+                        if (!this.Settings.BlockToImageMap.ContainsKey(btrName))
                         {
                             Bitmap bmp = null;
                             if (btr.HasPreviewIcon)
                                 bmp = btr.PreviewIcon;
                             if (null != bmp)
                             {
-                                this.Settings.BlockToImageMap.Add(btr.Name, bmp);
+                                this.Settings.BlockToImageMap.Add(btrName, bmp);
                             }
                         }
                     }

@@ -33,7 +33,7 @@ namespace DataExtraction.Tests
      { 'type': 'AttributeDefinition', 'tag': 'MAKER', 'text': 'Acme', 'constant': true } ] },
   { 'name': 'PANEL', 'entities': [ { 'type': 'AttributeDefinition', 'tag': 'ID' }, { 'type': 'AttributeDefinition', 'tag': 'ID' } ] },
   { 'name': 'WINDOW', 'dynamic': true, 'entities': [ { 'type': 'Line', 'end': [1, 0, 0] } ] },
-  { 'name': 'SPARE', 'entities': [ { 'type': 'AttributeDefinition', 'tag': 'NOTE' } ] },
+  { 'name': 'SPARE', 'preview': '" + Preview() + @"', 'entities': [ { 'type': 'AttributeDefinition', 'tag': 'NOTE' } ] },
   { 'name': 'BUBBLE', 'entities': [ { 'type': 'AttributeDefinition', 'tag': 'NUM' } ] } ],
  'modelSpace': [
   { 'type': 'BlockReference', 'block': 'DOOR', 'handle': '30', 'position': [1, 2, 0],
@@ -86,7 +86,8 @@ namespace DataExtraction.Tests
             Assert.True(Type(extractor, "Autodesk.AutoCAD.DatabaseServices.Circle").IsInUse);
             Assert.Contains(Type(extractor, "Autodesk.AutoCAD.DatabaseServices.MLeader").PropertyMap.Keys, k => k.Contains("NUM"));
             Assert.False(Type(extractor, "Autodesk.AutoCAD.DatabaseServices.Table").IsInUse);
-            Assert.True(extractor.Settings.BlockToImageMap.ContainsKey("BlockReferenceTypeDescriptor.DOOR"));
+            // Previews of blocks in use and not in use alike are keyed by the type's name.
+            Assert.Equal(new[] { "BlockReferenceTypeDescriptor.DOOR", "BlockReferenceTypeDescriptor.SPARE" }, extractor.Settings.BlockToImageMap.Keys.OrderBy(k => k));
             Assert.False(extractor.IsDrawingHaveSameUnits());
 
             extractor.Settings.SetSelectedTypesAndProperties(extractor.DiscoveredTypesAndProperties,

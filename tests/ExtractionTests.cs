@@ -50,7 +50,7 @@ namespace DataExtraction.Tests
             extractor.Settings.SetSelectedTypesAndProperties(extractor.DiscoveredTypesAndProperties,
                 new List<string> { "BlockReferenceTypeDescriptor.DOOR", "BlockReferenceTypeDescriptor.XR|DOOR",
                     "Autodesk.AutoCAD.DatabaseServices.Line", "Autodesk.AutoCAD.DatabaseServices.Circle" },
-                new List<string> { "BlockReferenceAttribute.TAG", "Position.X", "Position.Y", "Center", "Length", "Layer",
+                new List<string> { "BlockReferenceAttribute.TAG", "Position.X", "Position.Y", "Center", "Length", "EndPoint", "Layer",
                     "AcDxDwgSummaryDwgTitle", "CustomProperty.Client" });
             return extractor;
         }
@@ -85,10 +85,11 @@ namespace DataExtraction.Tests
             Assert.Equal(new[] { "(199,1,0)", "(199,11,0)", "(199,6,0)" },
                 extractor.ExtractedData.Rows.Cast<DataRow>().Where(r => (string)r["AcDxHandleData"] == "10").Select(r => (string)r["Center"]).OrderBy(c => c));
             Assert.Equal(50.8, (double)Row(extractor, "30")["Length"], 6);
+            Assert.Equal("(50.8,0,0)", Row(extractor, "30")["EndPoint"]);
             Assert.Equal("SHEET", Row(extractor, "70")["Layer"]);
         }
 
-        /// <summary>Nested blocks, xref content and paper space each follow their flag.</summary>
+        /// <summary>Nested blocks (also those an array repeats), xref content and paper space each follow their flag.</summary>
         [Fact]
         public void FlagsDecideWhichContentIsExtracted()
         {
@@ -101,6 +102,14 @@ namespace DataExtraction.Tests
             extractor.Settings.ExtractFlags = ExtractFlags.XrefDependent;
             Assert.True(extractor.ExtractData(m_host.Folder));
             Assert.Equal(new[] { "10", "10", "10", "50", "51", "70" }, Handles(extractor));
+
+            extractor = Extractor(ExtractFlags.None, m_host.Drawing("array.dwg", @"{ 'blocks': [ { 'name': 'DOOR', 'entities': [ { 'type': 'Circle', 'radius': 1 } ] } ],
+ 'modelSpace': [ { 'type': 'Array', 'source': [ { 'type': 'BlockReference', 'handle': '20', 'block': 'DOOR' } ], 'items': [ [0, 0, 0], [5, 0, 0] ] } ] }"));
+            Assert.True(extractor.ExtractData(m_host.Folder));
+            Assert.Equal(new[] { "20", "20" }, Handles(extractor));
+            extractor.Settings.ExtractFlags = ExtractFlags.Nested;
+            Assert.True(extractor.ExtractData(m_host.Folder));
+            Assert.Equal(4, Handles(extractor).Length);
         }
 
         /// <summary>Only the selected objects are read when the wizard passes a selection.</summary>
@@ -137,7 +146,7 @@ namespace DataExtraction.Tests
             Assert.Null(extractor.ExtractedData);
         }
 
-        /// <summary>The wizard's progress handler can cancel the run.</summary>
+        /// <summary>The wizard's progress handler can cancel the run, also inside a drawing (it is called every 50 objects).</summary>
         [Fact]
         public void ProgressCanCancel()
         {
@@ -146,6 +155,12 @@ namespace DataExtraction.Tests
             extractor.OnProgress += (sender, e) => { files.Add(e.FileName); e.CancelExport = true; };
             Assert.False(extractor.ExtractData(m_host.Folder));
             Assert.Single(files);
+
+            extractor = Extractor(ExtractFlags.None, Host(), m_host.Drawing("lines.dwg",
+                "{ 'modelSpace': [ " + string.Join(", ", Enumerable.Repeat("{ 'type': 'Line' }", 50)) + " ] }"));
+            extractor.OnProgress += (sender, e) => { files.Add(e.FileName); e.CancelExport = files.Count == 4; };
+            Assert.False(extractor.ExtractData(m_host.Folder));
+            Assert.EndsWith("lines.dwg", files.Last());
         }
     }
 }

@@ -26,14 +26,15 @@ namespace DataExtraction.Tests
         {
             string sheet = m_host.Drawing("sheet.dwg", @"{ 'summary': { 'title': 'Sheet' },
  'blocks': [
-  { 'name': 'DOOR', 'entities': [ { 'type': 'AttributeDefinition', 'tag': 'TAG' }, { 'type': 'AttributeDefinition', 'tag': 'WIDTH' } ] },
+  { 'name': 'DOOR', 'entities': [ { 'type': 'AttributeDefinition', 'tag': 'TAG' }, { 'type': 'AttributeDefinition', 'tag': 'WIDTH' },
+     { 'type': 'AttributeDefinition', 'tag': 'LINE-NO' } ] },
   { 'name': 'ROOM', 'entities': [ " + Door + @"'handle': '60', 'position': [1, 0, 0],
      'attributes': [ { 'tag': 'TAG', 'text': 'R1' }, { 'tag': 'WIDTH', 'text': '800' } ] } ] },
   { 'name': 'FLOOR', 'entities': [ { 'type': 'BlockReference', 'handle': '62', 'block': 'ROOM', 'position': [0, 10, 0] } ] },
   { 'name': 'WINDOW', 'dynamic': true, 'entities': [ { 'type': 'Line', 'end': [1, 0, 0] } ] },
   { 'name': '*U1', 'dynamicBlock': 'WINDOW', 'entities': [ { 'type': 'Line', 'end': [2, 0, 0] } ] } ],
  'modelSpace': [
-  " + Door + @"'handle': '30', 'position': [1234.5, 2, 0], 'attributes': [ { 'tag': 'TAG', 'text': 'D1' }, { 'tag': 'WIDTH', 'text': '900' } ] },
+  " + Door + @"'handle': '30', 'position': [1234.5, 2, 0], 'attributes': [ { 'tag': 'TAG', 'text': 'D1' }, { 'tag': 'WIDTH', 'text': '900' }, { 'tag': 'LINE-NO', 'text': 'L1' } ] },
   " + Door + @"'handle': '31', 'position': [20, 0, 0], 'rotation': 1.5707963267948966,
     'attributes': [ { 'tag': 'TAG', 'text': 'D2' }, { 'tag': 'WIDTH', 'text': '1000' } ] },
   { 'type': 'BlockReference', 'handle': '32', 'block': 'ROOM', 'position': [100, 50, 0] },
@@ -108,7 +109,7 @@ namespace DataExtraction.Tests
         {
             var selected = Extractor.Settings.SelectedTypesAndProperties;
             Assert.Equal(new[] { "BlockReferenceTypeDescriptor.DOOR", "BlockReferenceTypeDescriptor.WINDOW" }, selected.Select(t => t.GlobalName));
-            Assert.Equal(new[] { "AcDxObjectTypeGlobalName", "AcDxObjectTypeName", "BlockReferenceAttribute.TAG", "BlockReferenceAttribute.WIDTH",
+            Assert.Equal(new[] { "AcDxObjectTypeGlobalName", "AcDxObjectTypeName", "BlockReferenceAttribute.LINE-NO", "BlockReferenceAttribute.TAG", "BlockReferenceAttribute.WIDTH",
                     "Color", "Layer", "LineWeight", "Linetype", "PlotStyleName", "Position.X", "Position.Y", "Position.Z", "Rotation",
                     "ScaleFactors.X", "ScaleFactors.Y", "ScaleFactors.Z" },
                 selected[0].PropertyMap.Keys.OrderBy(k => k, StringComparer.Ordinal));
@@ -135,17 +136,21 @@ namespace DataExtraction.Tests
             Assert.Null(Extractor.ExtractPublishDataForOneObject(ObjectId.Null, new ObjectIdCollection(), m_settings.WizardSettings));
         }
 
-        /// <summary>The wizard settings passed in rename columns and types; a column without an alias keeps its caption.</summary>
+        /// <summary>
+        /// The wizard settings passed in rename columns (also those the report renamed for a character
+        /// such as '-') and types; a column without an alias keeps its caption.
+        /// </summary>
         [Fact]
         public void AliasesOfTheWizardSettingsRenameColumnsAndTypes()
         {
             var ws = m_settings.WizardSettings;
             ws.PropertyNameAlias.Remove("Position.X");
             ws.PropertyNameAlias["BlockReferenceAttribute.WIDTH"] = "Door width";
+            ws.PropertyNameAlias["BlockReferenceAttribute.LINE-NO"] = "Line number";
             ws.TypeNameAlias["BlockReferenceTypeDescriptor.DOOR"] = "Door";
 
             var door = Data(0x30);
-            Assert.Equal(("1234.5000", "900", "Door"), (door["Position X"], door["Door width"], door["Name"]));
+            Assert.Equal(("1234.5000", "900", "Door", "L1"), (door["Position X"], door["Door width"], door["Name"], door["Line number"]));
             Assert.DoesNotContain("WIDTH", door.Keys);
             Assert.Equal("WINDOW", Data(0x33)["Name"]);
         }

@@ -392,11 +392,11 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
           if (sb.Length > 0)
           {
-            sb.AppendFormat("{0}{1}", delimiter, dc.ColumnName);
+            sb.AppendFormat("{0}{1}", delimiter, quoteTxtValue(dc.ColumnName, delimiter));
           }
           else
           {
-            sb.AppendFormat("{0}", dc.ColumnName);
+            sb.AppendFormat("{0}", quoteTxtValue(dc.ColumnName, delimiter));
           }
         }
         sw.WriteLine(sb.ToString());
@@ -412,13 +412,11 @@ namespace Autodesk.AutoCAD.DataExtraction
           {
             if (dc.Ordinal > 0)
             {
-              // Values are joined with the delimiter and no quoting, so a value containing the
-              // delimiter or a newline shifts the columns when read back.
-              sb.AppendFormat("{0}{1}", delimiter, dr[dc].ToString());
+              sb.AppendFormat("{0}{1}", delimiter, quoteTxtValue(dr[dc].ToString(), delimiter));
             }
             else
             {
-              sb.AppendFormat("{0}", dr[dc].ToString());
+              sb.AppendFormat("{0}", quoteTxtValue(dr[dc].ToString(), delimiter));
             }
           }
           sw.WriteLine(sb.ToString());
@@ -1608,9 +1606,21 @@ namespace Autodesk.AutoCAD.DataExtraction
     /// <returns></returns>
     private static Encoding getEncoding(OutputType ot)
     {
-      // The same UTF-8 encoding is returned for every output type, including the Ansi and
-      // SystemDefault ones.
+      if (ot == OutputType.csvSystemDefault || ot == OutputType.tabSystemDefault)
+        return Encoding.Default;
+      if (ot == OutputType.csvAnsi || ot == OutputType.tabAnsi)
+        return Encoding.GetEncoding(1252);
       return Encoding.UTF8;
+    }
+    /// <summary>
+    /// Quotes a tab or csv value that holds the delimiter, a double quote or a line break,
+    /// doubling the quotes inside.
+    /// </summary>
+    private static string quoteTxtValue(string value, string delimiter)
+    {
+      if (value.Contains(delimiter) || value.IndexOfAny(new char[] { '"', '\r', '\n' }) >= 0)
+        return "\"" + value.Replace("\"", "\"\"") + "\"";
+      return value;
     }
     #endregion
 

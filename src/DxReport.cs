@@ -2274,8 +2274,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                 {
                     // The ColumnName in RawReportData has been changed, so we need to
                     // find out the actual column name in RawReportData.
-                    String strCurrentColumnName =
-                              GetGlobalNameFromRawTableColName(strNewColumnName);
+                    String strCurrentColumnName = m_invalidColumnNames.ContainsKey(strNewColumnName) ?
+                              (string)m_invalidColumnNames[strNewColumnName] : strNewColumnName;
 
                     int nColIndex = IndexOf(strCurrentColumnName);
                     if (nColIndex >= 0)

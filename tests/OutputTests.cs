@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using Autodesk.AutoCAD.DataExtraction;
 using ClosedXML.Excel;
+using Microsoft.VisualBasic.FileIO;
 using Xunit;
 using OleDb64 = Autodesk.AutoCAD.OleDb64;
 using OutputType = Autodesk.AutoCAD.DataExtraction.AdoOutput.OutputType;
@@ -29,7 +30,7 @@ namespace DataExtraction.Tests
             t.Columns.Add("Length", typeof(double));
             t.Columns.Add("Created", typeof(DateTime));
             var created = new DateTime(2024, 5, 3, 10, 30, 0);
-            t.Rows.Add(2, "Door", "Türen", DBNull.Value, created);
+            t.Rows.Add(2, "Bolt, M8", "Türen", DBNull.Value, created);
             t.Rows.Add(1, "O'Neil 36\" door", "Doors", DBNull.Value, created);
             t.Rows.Add(DBNull.Value, "", "Lines", 12.75, created);
             return t;
@@ -38,6 +39,10 @@ namespace DataExtraction.Tests
         static string[][] Expected(DataTable t) =>
             new[] { t.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToArray() }
             .Concat(t.Rows.Cast<DataRow>().Select(r => r.ItemArray.Select(v => Convert.ToString(v)).ToArray())).ToArray();
+
+        /// <summary>The encoding a csv/tab type names: the system's default, ANSI Latin-1 or UTF-8; null for other types.</summary>
+        static Encoding TextEncoding(OutputType ot) => ot.ToString().EndsWith("SystemDefault") ? Encoding.Default
+            : ot.ToString().EndsWith("Ansi") ? Encoding.GetEncoding(1252) : ot.ToString().EndsWith("Unicode") ? Encoding.UTF8 : null;
 
         static string JetConnectionString(string file) => "Provider=Microsoft.Jet.OLEDB.4.0; Data Source='" + file + "'";
 
@@ -71,10 +76,17 @@ namespace DataExtraction.Tests
                     }
                     break;
                 default:
+                    Encoding encoding = TextEncoding(ot);
                     byte[] bytes = File.ReadAllBytes(file);
-                    Assert.Equal(Encoding.UTF8.GetPreamble(), bytes.Take(3));
-                    char delimiter = ot.ToString().StartsWith("csv") ? ',' : '\t';
-                    tables["text"] = File.ReadAllLines(file, Encoding.UTF8).Select(l => l.Split(delimiter)).ToArray();
+                    Assert.Equal(encoding.GetPreamble(), bytes.Take(encoding.GetPreamble().Length));
+                    var rows = new List<string[]>();
+                    using (var parser = new TextFieldParser(new MemoryStream(bytes), encoding, false) { TrimWhiteSpace = false })
+                    {
+                        parser.SetDelimiters(ot.ToString().StartsWith("csv") ? "," : "\t");
+                        while (!parser.EndOfData)
+                            rows.Add(parser.ReadFields());
+                    }
+                    tables["text"] = rows.ToArray();
                     break;
             }
             return tables;
@@ -115,12 +127,16 @@ namespace DataExtraction.Tests
                 string file = Path.Combine(m_dir, "report." + ot);
                 AdoOutput.SaveDataTableToFile(file, report, ot);
 
-                // csv/tab: UTF-8 with a delimiter between every value, also after an empty first
-                // value; xlsx: one sheet "Summary"; xml and mdb: one table, named as the data set
-                // names an unnamed one.
+                // csv/tab: in the type's encoding, read back by a csv/tab reader (a value with a
+                // comma or a quote is quoted), with a delimiter between every value, also after an
+                // empty first value; xlsx: one sheet "Summary"; xml and mdb: one table, named as
+                // the data set names an unnamed one.
                 var tables = ReadBack(file, ot, new DataSet { Tables = { report.Copy() } });
                 Assert.Equal(new[] { ot == OutputType.xlsx ? "Summary" : ot == OutputType.xml || ot == OutputType.mdb ? "Table1" : "text" }, tables.Keys);
-                Assert.Equal(expected, tables.Values.Single());
+                // The system's default encoding may lack a letter (Mono under an ASCII locale).
+                Encoding encoding = TextEncoding(ot);
+                Assert.Equal(encoding == null ? expected : expected.Select(r => r.Select(v => encoding.GetString(encoding.GetBytes(v))).ToArray()).ToArray(),
+                    tables.Values.Single());
             }
             Assert.Equal("", report.TableName);
         }

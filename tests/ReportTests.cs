@@ -90,9 +90,11 @@ namespace DataExtraction.Tests
 
             report.HideColumn(layer);
             report.UpdateDxReport(new Dictionary<string, string> { { "BlockReferenceTypeDescriptor.DOOR", "Door leaf" } }, null);
+            // The wizard's whole alias map: a property the report lacks is skipped.
+            report.UpdateDxReport(null, new Dictionary<string, string> { { "Material", "Finish" }, { Tag, "Mark" } });
             report.ChangeColumnPos(report.Select(c => c.GlobalName).Reverse().ToList());
             table = report.CreateAcDbTable();
-            Assert.Equal(new[] { "Length", "Name", "WIDTH", "TAG", "Total", "Count" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new[] { "Length", "Name", "WIDTH", "Mark", "Total", "Count" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new[] { "", "Door leaf", "Door leaf", "Line" }, Sorted(Rows(table, "Name")));
 
             HostApplicationServices.WorkingDatabase.Lunits = 2;

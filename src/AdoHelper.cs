@@ -1,7 +1,7 @@
 namespace Autodesk.AutoCAD.DataExtraction
 {
     /// <summary>
-    /// Shared helpers for the ADO output code; imported statically where output settings are kept.
+    /// An empty class: the file that holds the output settings imports it statically and uses nothing from it.
     /// </summary>
     internal static class AdoHelper
     {

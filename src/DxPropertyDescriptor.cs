@@ -30,7 +30,8 @@ namespace Autodesk.AutoCAD.DataExtraction {
         [NonSerialized]
         public const string GeneralCategory = "General";
 
-        // Serialized after all: ToJsonNode writes it.
+        // Serialized, unlike its neighbours: de-serializing needs it to rebuild the property descriptor
+        // even if the type is not loaded.
         private Type m_propValueType;
 
         [NonSerialized]

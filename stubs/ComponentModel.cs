@@ -29,7 +29,6 @@ namespace Autodesk.AutoCAD.ComponentModel
 
     public interface ITypeDescriptor
     {
-        Type Type { get; }
         void AddProperty(PropertyDescriptor property);
         void RemoveProperty(PropertyDescriptor property);
         void AddPerInstancePropertyProvider(IPropertyProvider provider);

@@ -46,19 +46,9 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => string.Format(CultureInfo.CurrentCulture, "({0},{1},{2})", X, Y, Z);
     }
 
-    public struct Vector2d
-    {
-        public Vector2d(double x, double y) { X = x; Y = y; }
-        public double X { get; }
-        public double Y { get; }
-    }
+    public struct Vector2d { }
 
-    public struct Scale2d
-    {
-        public Scale2d(double x, double y) { X = x; Y = y; }
-        public double X { get; }
-        public double Y { get; }
-    }
+    public struct Scale2d { }
 
     public struct Matrix3d
     {

@@ -58,7 +58,7 @@ namespace Autodesk.AutoCAD.Publishing
         /// <summary>
         /// Publishes the sheets as the host does. In the foreground the events run in this process;
         /// in background mode the foreground part raises AboutToBeginBackgroundPublishing and the
-        /// background process (backgroundHandlers, run with Application.IsInBackgroundMode set by
+        /// background process (runInBackground, run with Application.IsInBackgroundMode set by
         /// the caller) sees the sections written there.
         /// </summary>
         public void Publish(DsdData data, bool background, Action<Action> runInBackground = null)
@@ -84,8 +84,6 @@ namespace Autodesk.AutoCAD.Publishing
             AboutToEndPublishing?.Invoke(this, new PublishEventArgs());
             EndPublish?.Invoke(this, new PublishEventArgs());
         }
-
-        public void Cancel() => CancelledOrFailedPublishing?.Invoke(this, new PublishEventArgs());
     }
 }
 

@@ -33,7 +33,6 @@ namespace Autodesk.AutoCAD.Runtime
 
     public class Exception : System.Exception
     {
-        public Exception() : this(ErrorStatus.NotApplicable) { }
         public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
         public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
         public ErrorStatus ErrorStatus { get; }
@@ -48,8 +47,7 @@ namespace Autodesk.AutoCAD.Runtime
 
     public abstract class DisposableWrapper : MarshalByRefObject, IDisposable
     {
-        public bool IsDisposed { get; private set; }
-        public virtual void Dispose() { IsDisposed = true; }
+        public virtual void Dispose() { }
     }
 
     /// <summary>Runtime class information: one per managed type.</summary>
@@ -58,7 +56,6 @@ namespace Autodesk.AutoCAD.Runtime
         static readonly Dictionary<Type, RXClass> s_classes = new Dictionary<Type, RXClass>();
         RXClass(Type type) { Type = type; }
         public Type Type { get; }
-        public string Name => Type.Name;
         public bool IsDerivedFrom(RXClass other) => other != null && (Type == other.Type || Type.IsSubclassOf(other.Type));
         internal static RXClass Get(Type type)
         {

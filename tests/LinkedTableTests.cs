@@ -221,6 +221,10 @@ namespace DataExtraction.Tests
             Assert.Equal(ErrorStatus.DataLinkFileNotFoundInDescriptor,
                 Assert.Throws<Autodesk.AutoCAD.Runtime.Exception>(() => adapter.RepathSourceFiles(link, "", PathOption.NoPath)).ErrorStatus);
             Assert.Equal("doors.dxex", link.ConnectionString);
+            // A link whose .dxex is gone reports its source missing.
+            File.Delete(dxex);
+            Assert.Equal(ErrorStatus.DataLinkSourceNotFound,
+                Assert.Throws<DataAdapterSourceFilesException>(() => adapter.GetSourceFiles(link, DataLinkGetSourceContext.Other)).ErrorStatus);
         }
 
         /// <summary>

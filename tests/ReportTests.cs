@@ -131,6 +131,9 @@ namespace DataExtraction.Tests
             DataTable table = Report.CreateAcDbTable();
             Assert.Null(table.Columns["PRICE"]);
             Assert.Equal(before, Sorted(Rows(table, "Count", "TAG")));
+            // A link whose spreadsheet is gone gives the empty table.
+            File.Delete(file);
+            Assert.Empty(MergeSetting.GenerateTable(link.ObjectId, false).Columns);
         }
 
         /// <summary>

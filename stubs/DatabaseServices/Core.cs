@@ -77,7 +77,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ObjectId => m_database == null ? ObjectId.Null : new ObjectId(this);
         public ObjectId Id => ObjectId;
         public ObjectId OwnerId => m_ownerId;
-        public bool IsErased => false;
         public ObjectId ExtensionDictionary { get; internal set; }
     }
 
@@ -102,7 +101,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager() { }
         public Transaction StartTransaction() => new Transaction();
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
             => new Transaction().GetObject(id, mode, openErased, forceOpenOnLockedLayer);
     }

@@ -38,15 +38,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Name { get; set; } = "";
         public string DataAdapterId { get; set; } = "";
         public string ConnectionString { get; set; } = "";
-        public string Description { get; set; } = "";
-        public bool IsValid => DataAdapterManager.GetDataAdapter(DataAdapterId) != null && ConnectionString.Length > 0;
+        public bool IsValid => DataAdapterManager.GetDataAdapter(DataAdapterId)?.IsValid(this) == true;
         public bool IsWriteEnabled => true;
     }
 
     public class DataAdapterSourceFilesException : Runtime.Exception
     {
-        public DataAdapterSourceFilesException(ErrorStatus status, ArrayList sourceFiles) : base(status) { SourceFiles = sourceFiles; }
-        public ArrayList SourceFiles { get; }
+        public DataAdapterSourceFilesException(ErrorStatus status, ArrayList sourceFiles) : base(status) { }
     }
 
     /// <summary>A data-link adapter: makes and fills the linked data of a data link.</summary>
@@ -247,7 +245,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => m_table.m_values[m_row][m_column];
             set => m_table.m_values[m_row][m_column] = value;
         }
-        public string TextString => Value?.ToString() ?? "";
         public bool? IsLinked => !DataLink.IsNull;
         public ObjectId DataLink
         {
@@ -332,12 +329,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>An object id that also names the xref block it was reached through.</summary>
     public class XrefObjectId
     {
-        public XrefObjectId(ObjectId id) { Id = id; }
-        public XrefObjectId(ObjectId xrefBlockId, Handle handle) { XrefBlockId = xrefBlockId; Handle = handle; }
-        public ObjectId Id { get; }
-        public ObjectId XrefBlockId { get; }
-        public Handle Handle { get; }
-        public bool IsXref => !XrefBlockId.IsNull;
+        public XrefObjectId(ObjectId id) { }
+        public XrefObjectId(ObjectId xrefBlockId, Handle handle) { }
 
         /// <summary>
         /// Reads one id from the front of the buffer: a 330 (the id, or the xref block) and, for an
@@ -365,13 +358,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 used = 1;
             rest = values.Length > used ? new ResultBuffer(new ArraySegment<TypedValue>(values, used, values.Length - used).ToArray()) : null;
             return result;
-        }
-
-        public void Serialize(ResultBuffer buffer)
-        {
-            buffer.Add(new TypedValue(330, IsXref ? XrefBlockId : Id));
-            if (IsXref)
-                buffer.Add(new TypedValue(5, Handle.ToString()));
         }
     }
 }

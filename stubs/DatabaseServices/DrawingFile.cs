@@ -450,7 +450,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
             var styles = new JsonArray();
             foreach (System.Collections.DictionaryEntry e in (DBDictionary)db.TableStyleDictionaryId.Object)
-                styles.Add((string)e.Key);
+                styles.Add((JsonNode)(string)e.Key);
             root["tableStyles"] = styles;
 
             var links = new JsonArray();

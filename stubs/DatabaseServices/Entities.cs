@@ -101,7 +101,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly List<ObjectId> m_ids = new List<ObjectId>();
         public int Count => m_ids.Count;
-        public ObjectId this[int index] => m_ids[index];
         internal void Add(ObjectId id) => m_ids.Add(id);
         public IEnumerator GetEnumerator() => m_ids.GetEnumerator();
     }
@@ -169,7 +168,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class MLeaderStyle : DBObject
     {
-        public string Name { get; set; } = "";
         public ContentType ContentType { get; set; } = ContentType.MTextContent;
     }
 

@@ -46,6 +46,8 @@ namespace Autodesk.AutoCAD.Runtime
         void Terminate();
     }
 
+    /// <summary>Marked serializable for the databases' sake (see Database).</summary>
+    [Serializable]
     public abstract class DisposableWrapper : MarshalByRefObject, IDisposable
     {
         public bool IsDisposed { get; private set; }

@@ -5,6 +5,7 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text.Json.Nodes;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -202,18 +203,68 @@ namespace DataExtraction.Tests
         public void MigratorDeclinesWhatItCannotConvert()
         {
             string good = Path.Combine(m_dir, "good.dxe"), damaged = Path.Combine(m_dir, "damaged.dxe");
-            string template = Path.Combine(m_dir, "template.blk"), json = Path.Combine(m_dir, "out.json");
+            string blockList = Path.Combine(m_dir, "blocks.blk"), json = Path.Combine(m_dir, "out.json");
             using (var stream = File.Create(good))
                 new BinaryFormatter().Serialize(stream, new DxExtractionSettings());
             File.WriteAllBytes(damaged, File.ReadAllBytes(good).Take(200).ToArray());
-            using (var stream = File.Create(template))
-                new BinaryFormatter().Serialize(stream, new Template { ExtractSettings = null });
+            // The block-list form of a .blk is left to the plug-in's own reader.
+            using (var stream = File.Create(blockList))
+                new BinaryFormatter().Serialize(stream, Activator.CreateInstance(PluginType("DxLegacyBinaryTemplate"), true));
 
             Assert.True(DxUtil.RunBFMigrator(good, json));
             Assert.Equal("0.4.0.0", (string)JsonNode.Parse(File.ReadAllText(json))["verFile"]);
             Assert.False(DxUtil.RunBFMigrator(damaged, json));
-            Assert.False(DxUtil.RunBFMigrator(template, json));
+            Assert.False(DxUtil.RunBFMigrator(blockList, json));
             Assert.Null(DxExtractionSettings.FromFile(damaged));
+        }
+
+        /// <summary>J8: a block template (.blk) saved by the binary formatter is converted by BFMigrator into settings with its blocks, columns, sort, filter and output.</summary>
+        [Fact]
+        public void BinaryTemplateBecomesSettings()
+        {
+            var template = new Template();
+            void Column(string name, string caption, string alias, string extractor, Type type, PropertyFlags flags, params string[] values)
+            {
+                var column = (IDxColumn)Activator.CreateInstance(PluginType("DxColumn"), name, caption, alias, extractor, type);
+                column.Flags = flags | PropertyFlags.Extract | PropertyFlags.Selected;
+                if (values.Length > 0)
+                    column.ValueFilter = (IDxFilter)Activator.CreateInstance(PluginType("DxValueListFilter"), new ArrayList(values));
+                template.ExtractSettings.Columns.Add(column);
+            }
+            Column("AcDxPropName_BlockName", "Name", "Name", "AcDxPropName_BlockName", typeof(BlockReference), 0, "DOOR", "WINDOW");
+            Column("AcDxPropName_BlockAttributes.WIDTH_0", "WIDTH", "Width", "AcDxPropName_BlockAttributes", typeof(AttributeReference), PropertyFlags.Visible);
+            Column("AcDxPropName_EntityLayer", "Layer", "Level", "AcDxPropName_EntityLayer", typeof(Entity), PropertyFlags.Visible, "OPEN");
+            Column("AcDxPropName_BlockPositionX", "Position X", "X", "AcDxPropName_BlockPositionX", typeof(BlockReference), 0);
+            template.ExtractSettings.SortExpression = "[Width] DESC";
+            object Internal(string property) => typeof(Template).GetProperty(property, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(template);
+            object table = Internal("TableSettings"), file = Internal("ExtractToFileSettings");
+            table.GetType().GetProperty("Title").SetValue(table, "Doors");
+            foreach (var (name, value) in new (string, object)[] { ("FileName", "doors.csv"), ("Ext", AdoOutput.OutputType.csvUnicode), ("IsExportFile", true) })
+                file.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(file, value);
+            string blk = Path.Combine(m_dir, "doors.blk");
+            using (var stream = File.Create(blk))
+                new BinaryFormatter().Serialize(stream, template);
+
+            var settings = (DxExtractionSettings)DxExtractionSettings.FromFile(blk);
+
+            Assert.Equal(new[] { "BlockReferenceTypeDescriptor.DOOR", "BlockReferenceTypeDescriptor.WINDOW" }, settings.WizardSettings.SelectedTypeNames);
+            var report = (DxReport)settings.Report;
+            Assert.Equal(new[] { "Count", "AcDxHandleData", "Width", "Level", "X hidden", "Name hidden" },
+                         report.Select(c => c.DisplayName + ((c.Flags & DxColumnFlags.Hidden) != 0 ? " hidden" : "")));
+            Assert.Equal(("[BlockReferenceAttribute.WIDTH] DESC", "[Layer] in ('OPEN', )"), (report.SortSpecification, report.FilterExpression));
+            var output = settings.OutputSettings;
+            Assert.Equal((DxOuputFlags.File | DxOuputFlags.Table, "doors.csv", AdoOutput.OutputType.csvUnicode, "Doors"),
+                         (output.OuputFlags, output.FileName, output.FileOutputType, output.TableTitle));
+
+            // Two drawings: a block the template doesn't name, a door on a layer its filter leaves out.
+            var drawings = settings.DrawingDataExtractor.Settings.DrawingList;
+            drawings.AddFile(new DxFileReference(m_dir, m_host.Drawing("a.dwg", "{ 'blocks': [ " + Block("DOOR") + ", " + Block("DESK") + " ], 'modelSpace': [ "
+                + Ref("DOOR", 10, 900) + ", " + Ref("DOOR", 15, 950).Replace("OPEN", "SHUT") + ", " + Ref("DESK", 5, 1500) + " ] }")));
+            drawings.AddFile(new DxFileReference(m_dir, m_host.Drawing("b.dwg", "{ 'blocks': [ " + Block("DOOR") + ", " + Block("WINDOW") + " ], 'modelSpace': [ "
+                + Ref("DOOR", 20, 800) + ", " + Ref("WINDOW", 30, 1200) + " ] }")));
+            Select(settings);
+            Extract(settings);
+            Assert.Equal(new[] { "Count|Width|Level", "1|1200|OPEN", "1|900|OPEN", "1|800|OPEN" }, Report(settings));
         }
 
         /// <summary>J8: a pre-JSON block template (.blk) becomes settings for its blocks and columns.</summary>

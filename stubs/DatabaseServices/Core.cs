@@ -51,6 +51,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + Handle.ToString() + ")";
     }
 
+    /// <summary>Binary-serializable as the template classes hold a collection of ids.</summary>
+    [Serializable]
     public class ObjectIdCollection : IEnumerable
     {
         readonly List<ObjectId> m_ids = new List<ObjectId>();

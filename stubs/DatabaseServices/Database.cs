@@ -9,6 +9,11 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
+    /// <summary>
+    /// Marked serializable as the template classes have fields of this type: Mono's binary formatter
+    /// wants it even of a field that is null. A database itself is not written that way.
+    /// </summary>
+    [Serializable]
     public class Database : DisposableWrapper
     {
         readonly Dictionary<long, DBObject> m_objects = new Dictionary<long, DBObject>();

@@ -251,7 +251,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 IDxExtractionSettings settings = DxExtractionSettings.FromFile(this.GetDxeFilePathName(dataLink), false, false);
                 if (DebugUtil.Verify(settings != null, "IDxExtractionSettings is invalid (null)"))
                 {
-                    foreach (IDxFileReference current in settings.DrawingDataExtractor.Settings.DrawingList.GetAllFiles(settings.Filename))
+                    foreach (IDxFileReference current in settings.DrawingDataExtractor.Settings.DrawingList.GetAllFiles(System.IO.Path.GetDirectoryName(settings.Filename)))
                     {
                         list.Add(current.Resolve(System.IO.Path.GetDirectoryName(settings.Filename)));
                     }

@@ -1188,9 +1188,9 @@ namespace Autodesk.AutoCAD.DataExtraction
         }
 
         /// <summary>
-        /// Refreshes live folders from disk. Selected files are rebuilt from every file in the
-        /// folder, except those already listed as unselected, which are matched by their string
-        /// form.
+        /// Refreshes live folders from disk, resolved against the .dxex's folder. Selected files
+        /// are rebuilt from every drawing in the folder, except those already listed as
+        /// unselected, which are matched by their resolved path.
         /// </summary>
         internal void UpdateDxeContent()
         {
@@ -1203,7 +1203,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 if (folder.LiveFolder)
                 {
-                    string s = folder.Folder!.ToString()!;
+                    string s = Path.GetDirectoryName(Filename)!;
 
                     IEnumerator<FileInfo> enumerator = folder.GetEnumerator(s);
 
@@ -1213,12 +1213,14 @@ namespace Autodesk.AutoCAD.DataExtraction
                     while (enumerator.MoveNext())
                     {
                         FileInfo fi = enumerator.Current;
+                        if (Path.GetExtension(fi.FullName).ToUpper() != ".DWG")
+                            continue;
                         DxFileReference fileReference = new DxFileReference(s, fi.FullName);
 
                         bool exists = false;
                         foreach (IDxFileReference unselFileReference in folder.UnSelectedFiles)
                         {
-                            if (unselFileReference!.ToString() == fileReference.ToString())
+                            if (unselFileReference!.Resolve(s) == fi.FullName)
                             {
                                 exists = true; break;
                             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -156,9 +157,9 @@ namespace Autodesk.AutoCAD.DataExtraction
         }
 
         /// <summary>
-        /// Stores the sources' new write times in the .dxe of each table updated by this save or
-        /// open. The only tables visited are those updated, or those recorded by
-        /// SaveButNothingChanged.
+        /// Stores the sources' new write times (files, live folders' drawings and xrefs) in the
+        /// .dxe of each table updated by this save, open, plot or publish. The only tables
+        /// visited are those updated, or those recorded by SaveButNothingChanged.
         /// </summary>
         private void RefreshSourceTimes()
         {
@@ -167,6 +168,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 IDxExtractionSettings dxData = GetDxeFileFromObjectId(ownerId);
                 if (!DebugUtil.Verify(dxData != null))
                     continue;
+                (dxData as DxExtractionSettings)?.UpdateDxeContent();
 
                 foreach (IDxFolder folder in dxData.DrawingDataExtractor.Settings.DrawingList.Folders)
                 {
@@ -186,7 +188,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     }
                 }
 
-                foreach (IDxFileReference spd in dxData.DrawingDataExtractor.Settings.DrawingList.Files)
+                foreach (IDxFileReference spd in dxData.DrawingDataExtractor.Settings.DrawingList.Files.Concat(dxData.DrawingDataExtractor.Settings.DrawingList.XrefFiles))
                 {
                     string path = spd.Resolve(Path.GetDirectoryName(dxData.Filename));
                     if (!(string.IsNullOrEmpty(path)))
@@ -260,6 +262,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     else if ((etype & DxEval.Plot) == DxEval.Plot)
                         CheckAndUpdate(db, false);
 
+                    RefreshSourceTimes();
                     ResetNotificationSettings();
                 }
                 else if (string.Compare(e.GlobalCommandName, "Etransmit", StringComparison.OrdinalIgnoreCase) == 0)
@@ -446,11 +449,13 @@ namespace Autodesk.AutoCAD.DataExtraction
                     // This keeps the publish-time update from leaving the drawing marked as
                     // modified.
                     doc.PushDbmod();
+                    m_updateTableIds.Clear();
                     // This flag makes IsUpdateNeeded treat any in-memory drawing as a reason to
                     // update. It must be cleared again right after CheckAndUpdate.
                     m_bIsPublishingSheet = true;
                     CheckAndUpdate(dbW.db, auto);
                     m_bIsPublishingSheet = false;
+                    RefreshSourceTimes();
                     doc.PopDbmod();
                 }
             }
@@ -586,8 +591,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         Dictionary<string, string> mapping = new Dictionary<string, string>();
                         mapping.Add("FullPathAndNameOfDXEFile", dxfileFull);
 
-                        string[] dxNameParts = dxfileFull.Split(new char[] { '\\' });
-                        mapping.Add("DXEFileNameWithExtension", dxNameParts[dxNameParts.Length - 1]);
+                        mapping.Add("DXEFileNameWithExtension", Path.GetFileName(dxfileFull));
 
                         TaskDialog dialog = TaskDialog.CreateFromFile(AcadTaskDialogs.Source(),
                             AcadTaskDialogs.AcDxOutdatedTable, mapping);
@@ -1077,10 +1081,8 @@ namespace Autodesk.AutoCAD.DataExtraction
             Dictionary<string, string> mapping = new Dictionary<string, string>();
             mapping.Add("FullPathAndNameOfDXEFile", es.Filename);
 
-            // The file name shown in the dialog is the text after the last backslash. For example,
-            // C:\a\b.dxe gives b.dxe.
-            string[] parts = es.Filename.Split(new char[] { '\\' });
-            mapping.Add("DXEFileNameWithExtension", parts[parts.Length - 1]);
+            // The dialog shows the file name. For example, C:\a\b.dxe gives b.dxe.
+            mapping.Add("DXEFileNameWithExtension", Path.GetFileName(es.Filename));
 
             TaskDialog dialog = TaskDialog.CreateFromFile(AcadTaskDialogs.Source(),
                 AcadTaskDialogs.AcDxOutdatedTable, mapping);

@@ -100,9 +100,10 @@ namespace Autodesk.AutoCAD.DataExtraction
 					// Check whether the data link is ours
 					DataLink link = tr.GetObject(id) as DataLink;
 					if (link != null && link.IsValid && link.DataAdapterId == "Autodesk.AutoCAD.DataExtraction.DxDataLinkAdapter")
-						// Connection strings are file names; a relative one is resolved against the
-						// drawing's folder, as the adapter does
-						return System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(db.Filename), link.ConnectionString));
+						// Connection strings are file names; a rooted one is returned as it is, a
+						// relative one is resolved against the drawing's folder when it has one
+						return System.IO.Path.IsPathRooted(link.ConnectionString) || string.IsNullOrEmpty(db.Filename) ? link.ConnectionString
+							: System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(db.Filename), link.ConnectionString));
 				}
 			}
 

@@ -1131,7 +1131,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                             // elsewhere.
                             if (!compiledExcludeFiles.Contains(fullpath.FullName))
                             {
-                                DxFileReference dfr = new DxFileReference(folder.Folder.Resolve(rootdir), fullpath.FullName);
+                                DxFileReference dfr = new DxFileReference(rootdir, fullpath.FullName);
                                 // The last write time is cleared on files found this way, so they
                                 // carry no recorded time.
                                 dfr.LastWriteTime = DateTime.MinValue;

@@ -84,24 +84,28 @@ namespace DataExtraction.Tests
             Assert.Equal(new[] { "a.dwg", "e.DWG" }, Names(new DxFolder(here, "*.txt", true, false, false).GetEnumerator(m_tmp)));
         }
 
-        /// <summary>A live folder adds drawings that arrive later, never other files nor unselected ones, also after a move; a plain folder keeps its selection.</summary>
+        /// <summary>
+        /// A live folder adds drawings that arrive later, never other files nor unselected ones, also
+        /// after a move, and not a drawing of the same name beside the root; a plain folder keeps its selection.
+        /// </summary>
         [Fact]
         public void OnlyALiveFolderPicksUpLaterDrawings()
         {
             string tree = Path.Combine(m_tmp, "a"), moved = Path.Combine(m_tmp, "b");
-            string a = Make(tree, "A.dwg"), b = Make(tree, "B.dwg");
+            string a = Make(tree, "dwg/A.dwg"), b = Make(tree, "dwg/B.dwg");
             var list = new DxFileList();
-            var live = new DxFolder(new DxFileReference(tree, tree), "*", false, true, true);
+            var live = new DxFolder(new DxFileReference(tree, Path.Combine(tree, "dwg")), "*", false, true, true);
             live.SelectedFiles.Add(new DxFileReference(tree, a));
             live.UnSelectedFiles.Add(new DxFileReference(tree, b));
             list.AddFolder(live);
             Directory.Move(tree, moved);
-            string c = Make(moved, "C.dwg");
-            Make(moved, "D.txt");
+            string c = Make(moved, "dwg/C.dwg");
+            Make(moved, "dwg/D.txt");
+            Make(moved, "C.dwg");
 
-            Assert.Equal(new[] { Path.Combine(moved, "A.dwg"), c }, Resolved(list.GetAllFiles(moved), moved));
+            Assert.Equal(new[] { Path.Combine(moved, "dwg/A.dwg"), c }, Resolved(list.GetAllFiles(moved), moved));
             live.LiveFolder = false;
-            Assert.Equal(new[] { Path.Combine(moved, "A.dwg") }, Resolved(list.GetAllFiles(moved), moved));
+            Assert.Equal(new[] { Path.Combine(moved, "dwg/A.dwg") }, Resolved(list.GetAllFiles(moved), moved));
         }
 
         /// <summary>The reference as another user saved it: the same file under that user's home folder.</summary>

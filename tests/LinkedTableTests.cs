@@ -34,13 +34,24 @@ namespace DataExtraction.Tests
  'blocks': [ { 'name': 'DOOR', 'entities': [ { 'type': 'AttributeDefinition', 'tag': 'TAG' } ] } ],
  'modelSpace': [ " + string.Join(", ", tags.Select(t => "{ 'type': 'BlockReference', 'block': 'DOOR', 'attributes': [ { 'tag': 'TAG', 'text': '" + t + "' } ] }")) + " ] }");
 
-        /// <summary>Discovery, selection, extraction and report of the doors, saved as doors.dxex.</summary>
-        string Settings()
+        /// <summary>
+        /// Discovery, selection, extraction and report of the doors, saved as doors.dxex; with
+        /// live, of the live folder src/ where b.dwg is unselected.
+        /// </summary>
+        string Settings(bool live = false)
         {
             var settings = new DxExtractionSettings();
             var extractor = settings.DrawingDataExtractor;
-            extractor.Settings.DrawingList.AddFile(new DxFileReference(m_host.Folder, Source("src/a.dwg", "A1", "A2")));
-            extractor.Settings.DrawingList.AddFile(new DxFileReference(m_host.Folder, Source("src/b.dwg", "B1")));
+            var a = new DxFileReference(m_host.Folder, Source("src/a.dwg", "A1", "A2"));
+            var b = new DxFileReference(m_host.Folder, Source("src/b.dwg", "B1"));
+            if (live)
+                extractor.Settings.DrawingList.AddFolder(new DxFolder(new DxFileReference(m_host.Folder, Path.Combine(m_host.Folder, "src")), "*", false, true, true)
+                    { SelectedFiles = { a }, UnSelectedFiles = { b } });
+            else
+            {
+                extractor.Settings.DrawingList.AddFile(a);
+                extractor.Settings.DrawingList.AddFile(b);
+            }
             Assert.True(extractor.DiscoverTypesAndProperties(m_host.Folder));
             extractor.Settings.SetSelectedTypesAndProperties(extractor.DiscoveredTypesAndProperties,
                 new List<string> { "BlockReferenceTypeDescriptor.DOOR" }, new List<string> { "BlockReferenceAttribute.TAG" });
@@ -62,7 +73,10 @@ namespace DataExtraction.Tests
         static string[] Cells(Table table) => Enumerable.Range(0, table.Rows.Count)
             .Select(r => string.Join(",", Enumerable.Range(0, table.Columns.Count).Select(c => table.Cells[r, c].Value))).ToArray();
 
-        /// <summary>J10: the host's data-link engine fills the linked table, and refreshes it after a source changes.</summary>
+        /// <summary>
+        /// J10: the host's data-link engine fills the linked table, and refreshes it after a source
+        /// changes; with a live folder, also after the tree moves, and eTransmit then lists its drawings.
+        /// </summary>
         [Fact]
         public void DataLinkFillsAndRefreshesTheTable()
         {
@@ -76,6 +90,23 @@ namespace DataExtraction.Tests
             Source("src/b.dwg", "B1", "B2");
             table.Cells[0, 0].UpdateDataLink(UpdateDirection.SourceToData, UpdateOption.None);
             Assert.Contains("1,B2", Cells(table));
+
+            // A drawing added to the live folder joins, the unselected one and other files don't,
+            // nor does a drawing of the same name beside the .dxex.
+            Settings(live: true);
+            Source("src/c.dwg", "C1");
+            Source("src/d.dxf", "D1");
+            Source("c.dwg", "X1");
+            string moved = m_host.Folder + "-moved";
+            Directory.Move(m_host.Folder, moved);
+            Document movedDoc = Application.DocumentManager.Open(Path.Combine(moved, "host.dwg"));
+            TableOf(movedDoc).Cells[0, 0].UpdateDataLink(UpdateDirection.SourceToData, UpdateOption.None);
+            var link = (DataLink)movedDoc.Database.TransactionManager.GetObject(movedDoc.Database.GetObjectId(false, new Handle(0x40), 0), OpenMode.ForRead);
+            string[] sources = DataAdapterManager.GetDataAdapter(DxDataAdapter.AdapterId).GetSourceFiles(link, DataLinkGetSourceContext.Etransmit)
+                .Cast<string>().Select(f => f.Substring(moved.Length)).OrderBy(f => f).ToArray();
+            Directory.Move(moved, m_host.Folder);
+            Assert.Equal(new[] { "1,A1", "1,A2", "1,C1", "Count,TAG" }, Cells(TableOf(movedDoc)).OrderBy(r => r));
+            Assert.Equal(new[] { "/doors.dxex", "/src/a.dwg", "/src/c.dwg" }, sources);
         }
 
         static void Touch(string file) => File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(1));
@@ -85,22 +116,37 @@ namespace DataExtraction.Tests
 
         /// <summary>
         /// J11: opening a drawing whose table is out of date asks through the host's task dialog;
-        /// Update refreshes the table and the .dxex keeps the source's new time.
+        /// Update refreshes the table and the .dxex keeps the sources' new times, so a changed xref
+        /// or a drawing added to a live folder asks only once.
         /// </summary>
         [Fact]
         public void OutOfDateTableIsUpdatedWhenTheDrawingOpens()
         {
             string dxex = Settings();
+            string xref = Source("src/x.dwg");
+            var settings = (DxExtractionSettings)DxExtractionSettings.FromFile(dxex);
+            settings.DrawingDataExtractor.Settings.DrawingList.AddXrefFile(new DxFileReference(m_host.Folder, xref));
+            settings.Save(dxex);
             string host = HostDrawing(1);
             Touch(Source("src/b.dwg", "B1", "B2"));
+            Touch(xref);
             TaskDialog.ClearAnswers();
             TaskDialog.SetAnswer(AcadTaskDialogs.AcDxOutdatedTable,
                 AcadTaskDialogs.AcDxOutdatedTable_UpdateButon);
 
             Document doc = Application.DocumentManager.Open(host);
             Assert.Single(TaskDialog.Shown);
+            Assert.Equal("doors.dxex", TaskDialog.Shown[0].Value["DXEFileNameWithExtension"]);
             Assert.Contains("1,B2", Cells(TableOf(doc)));
             Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(m_host.Folder, "src/b.dwg")), StoredTime(dxex, "b.dwg"));
+
+            // Opened again, neither the xref nor a drawing added to a live folder asks again.
+            Application.DocumentManager.Open(host);
+            Settings(live: true);
+            Source("src/c.dwg", "C1");
+            Application.DocumentManager.Open(host);
+            Application.DocumentManager.Open(host);
+            Assert.Equal(2, TaskDialog.Shown.Count);
         }
 
         /// <summary>
@@ -135,13 +181,14 @@ namespace DataExtraction.Tests
 
         /// <summary>
         /// A publish of the host drawing's sheet asks once, before the sheets, and updates the
-        /// table as its sheet is published.
+        /// table as its sheet is published; a PLOT then asks no more until a source changes, and
+        /// once after that.
         /// </summary>
         [Fact]
         public void PublishAsksOnceAndUpdatesTheSheet()
         {
             Settings();
-            string host = HostDrawing(0x8);
+            string host = HostDrawing(0x8 | 0x4);
             Document doc = Application.DocumentManager.Open(host);
             Touch(Source("src/b.dwg", "B1", "B2"));
             TaskDialog.ClearAnswers();
@@ -152,8 +199,16 @@ namespace DataExtraction.Tests
             sheets.GetDsdEntryCollection().Add(new DsdEntry { DwgName = host, OriginalSheetPath = host, Layout = "Layout1" });
             Application.Publisher.Publish(sheets, false);
             Assert.Single(TaskDialog.Shown);
+            Assert.Equal("doors.dxex", TaskDialog.Shown[0].Value["DXEFileNameWithExtension"]);
             Assert.Contains("1,B2", Cells(TableOf(doc)));
             Assert.Equal(0, doc.Database.Dbmod);
+
+            doc.RunCommand("PLOT");
+            Touch(Source("src/b.dwg", "B1", "B3"));
+            doc.RunCommand("PLOT");
+            doc.RunCommand("PLOT");
+            Assert.Equal(2, TaskDialog.Shown.Count);
+            Assert.Contains("1,B3", Cells(TableOf(doc)));
         }
 
         /// <summary>Update all and Skip all answer for every out-of-date table of the drawing.</summary>
@@ -180,11 +235,14 @@ namespace DataExtraction.Tests
             Assert.Equal(updated, Cells(second).Contains("1,B2"));
         }
 
-        /// <summary>eTransmit: the tables found out of date are updated in the transmitted copy.</summary>
+        /// <summary>
+        /// eTransmit: the tables found out of date are updated in the transmitted copy; so are
+        /// those of a drawing not saved yet, its table linked by a rooted path.
+        /// </summary>
         [Fact]
         public void TransmittedCopyIsUpdated()
         {
-            Settings();
+            string dxex = Settings();
             string host = HostDrawing(0x100);
             Touch(Source("src/b.dwg", "B1", "B2"));
             DxNotificationManager.GetNotificationManager().SetEtransmitFiles(new List<string> { host });
@@ -193,6 +251,17 @@ namespace DataExtraction.Tests
             DxNotificationManager.GetNotificationManager().UpdateTransmittedDwgDxTables(copy);
             Table table = (Table)copy.TransactionManager.GetObject(copy.GetObjectId(false, new Handle(0x50), 0), OpenMode.ForRead);
             Assert.Contains("1,B2", Cells(table));
+
+            // A drawing not saved yet, so without a file name.
+            var unsaved = new Database(true, true);
+            var blocks = (BlockTable)unsaved.TransactionManager.GetObject(unsaved.BlockTableId, OpenMode.ForWrite);
+            var newTable = new Table { BlockTableRecord = blocks.Add(new BlockTableRecord { Name = "*T1" }) };
+            ((BlockTableRecord)unsaved.TransactionManager.GetObject(unsaved.ModelSpaceId, OpenMode.ForWrite)).AppendEntity(newTable);
+            newTable.SetSize(1, 1);
+            newTable.Cells[0, 0].DataLink = ((DBDictionary)unsaved.TransactionManager.GetObject(unsaved.DataLinkDictionaryId, OpenMode.ForWrite))
+                .SetAt("Doors", new DataLink { DataAdapterId = DxDataAdapter.AdapterId, ConnectionString = dxex });
+            DxNotificationManager.GetNotificationManager().CheckAndUpdate(unsaved, true);
+            Assert.Contains("1,B2", Cells(newTable));
         }
 
         /// <summary>The link's source files (eTransmit adds the drawings) and its re-pathing options.</summary>

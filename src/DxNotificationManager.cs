@@ -170,30 +170,15 @@ namespace Autodesk.AutoCAD.DataExtraction
                     continue;
                 (dxData as DxExtractionSettings)?.UpdateDxeContent();
 
-                foreach (IDxFolder folder in dxData.DrawingDataExtractor.Settings.DrawingList.Folders)
-                {
-                    foreach (IDxFileReference spd in folder.SelectedFiles)
-                    {
-                        string path = spd.Resolve(Path.GetDirectoryName(dxData.Filename));
-                        if (!(string.IsNullOrEmpty(path)))
-                        {
-                            FileInfo fi = new FileInfo(path);
-                            // A stored timestamp only ever moves forward. Missing files
-                            // and unresolvable references keep their old value.
-                            if (fi.Exists && fi.LastWriteTimeUtc > spd.LastWriteTime)
-                            {
-                                spd.LastWriteTime = fi.LastWriteTimeUtc;
-                            }
-                        }
-                    }
-                }
-
-                foreach (IDxFileReference spd in dxData.DrawingDataExtractor.Settings.DrawingList.Files.Concat(dxData.DrawingDataExtractor.Settings.DrawingList.XrefFiles))
+                IDxFileList drawings = dxData.DrawingDataExtractor.Settings.DrawingList;
+                foreach (IDxFileReference spd in drawings.Folders.SelectMany(folder => folder.SelectedFiles).Concat(drawings.Files).Concat(drawings.XrefFiles))
                 {
                     string path = spd.Resolve(Path.GetDirectoryName(dxData.Filename));
                     if (!(string.IsNullOrEmpty(path)))
                     {
                         FileInfo fi = new FileInfo(path);
+                        // A stored timestamp only ever moves forward. Missing files
+                        // and unresolvable references keep their old value.
                         if (fi.Exists && fi.LastWriteTimeUtc > spd.LastWriteTime)
                         {
                             spd.LastWriteTime = fi.LastWriteTimeUtc;

@@ -284,25 +284,23 @@ namespace Autodesk.AutoCAD.DataExtraction
         // instead of reading the folder again.
         if (m_files == null)
           m_files = new FileInfo[0];
-        else
+
+        // If there are files, grab the first one and return
+        if (m_files.Length > 0)
         {
-          // If there are files, grab the first one and return
-          if (m_files.Length > 0)
-          {
-            m_filePosition = 0; // just set for debugging
-            m_current = m_files[m_filePosition];
-            return true;
-          }
+          m_filePosition = 0; // just set for debugging
+          m_current = m_files[m_filePosition];
+          return true;
+        }
 
-          // we do not expect sub dirs, we are done. 
-          if (!mIncludeSubDirs)
-          {
-            // Reset clears m_done, so it is set again after the reset.
-            Reset();
-            m_done = true;
+        // we do not expect sub dirs, we are done. 
+        if (!mIncludeSubDirs)
+        {
+          // Reset clears m_done, so it is set again after the reset.
+          Reset();
+          m_done = true;
 
-            return false;
-          }
+          return false;
         }
       }
       else
@@ -358,6 +356,10 @@ namespace Autodesk.AutoCAD.DataExtraction
       while (++m_folderPosition < m_folders.Length) 
       {
         string folderPath = m_folders[m_folderPosition].FullName;
+
+        // An excluded folder is skipped with everything below it; names compare without case.
+        if (mExcludeDirs != null && Array.Exists(mExcludeDirs, dir => string.Equals(dir, m_folders[m_folderPosition].Name, StringComparison.OrdinalIgnoreCase)))
+          continue;
 
         // start recursion (make a copy for current attributes) 
         m_iter = new FileIterator();

@@ -71,7 +71,7 @@ namespace DataExtraction.Tests
             Assert.Equal(new[] { Path.Combine(moved, "xref/X.dwg") }, Resolved(list.XrefFiles, root));
         }
 
-        /// <summary>The folder's wildcard: several specs, any case, sub-folders only when asked, drawings only without it.</summary>
+        /// <summary>The folder's wildcard: several specs, any case, sub-folders only when asked, drawings only without it; excluded folders and files.</summary>
         [Fact]
         public void AFolderListsTheFilesItsWildcardMatches()
         {
@@ -82,6 +82,14 @@ namespace DataExtraction.Tests
             Assert.Equal(new[] { "B.DXF", "a.dwg" }, Names(new DxFolder(here, "*.Dwg; *.dxf", false, true, false).GetEnumerator(m_tmp)));
             Assert.Equal(new[] { "B.DXF", "a.dwg", "e.DWG" }, Names(new DxFolder(here, "?.dwg;*.dxf", true, true, false).GetEnumerator(m_tmp)));
             Assert.Equal(new[] { "a.dwg", "e.DWG" }, Names(new DxFolder(here, "*.txt", true, false, false).GetEnumerator(m_tmp)));
+
+            // Excluded folders and an exclude wildcard, as a caller of the finder sets them.
+            var finder = new DxFolder(here, "*.dwg", true, true, false).GetEnumerator(m_tmp);
+            ((FileFinderBase)finder).ExcludeDirs = "SUB";
+            Assert.Equal(new[] { "a.dwg" }, Names(finder));
+            finder = new DxFolder(here, "*.dwg", false, true, false).GetEnumerator(m_tmp);
+            ((FileFinderBase)finder).WcExclude = "a.*";
+            Assert.Empty(Names(finder));
         }
 
         /// <summary>

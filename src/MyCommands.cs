@@ -1127,9 +1127,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                                 continue;
                             }
 
-                            // This comparison is case-sensitive, unlike the lower-cased keys used
-                            // elsewhere.
-                            if (!compiledExcludeFiles.Contains(fullpath.FullName))
+                            // Compared as files, so a path stored in another letter case or form
+                            // still matches.
+                            if (!compiledExcludeFiles.Exists(f => CoreUtils.AreFilesSame(f, fullpath.FullName)))
                             {
                                 DxFileReference dfr = new DxFileReference(rootdir, fullpath.FullName);
                                 // The last write time is cleared on files found this way, so they

@@ -117,6 +117,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             if( m_doclist.ContainsKey(e.Document) )
             {
                 e.Document.CommandWillStart -= new Autodesk.AutoCAD.ApplicationServices.CommandEventHandler(this.Document_CommandWillStart);
+                e.Document.CommandEnded -= new Autodesk.AutoCAD.ApplicationServices.CommandEventHandler(this.Document_CommandEnded);
 
                 m_doclist.Remove(e.Document);                
             }
@@ -413,35 +414,44 @@ namespace Autodesk.AutoCAD.DataExtraction
                 return;
             }
 
-            DxEval etype = (DxEval)(short)dbW.db.DxEval;
-            if ((etype & DxEval.PublishAutoUpdate) != DxEval.PublishAutoUpdate &&
-                (etype & DxEval.Publish) != DxEval.Publish)
+            using (dbW)
             {
-                return;
-            }
-
-            Document doc = DxUtil.GetDatabaseDoc(dbW.db);
-            // Tables are only updated when the sheet's drawing is open as a document that can be
-            // locked. Otherwise the sheet is left alone.
-            if (doc != null)
-            {
-                using (doc.LockDocument())
+                DxEval etype = (DxEval)(short)dbW.db.DxEval;
+                if ((etype & DxEval.PublishAutoUpdate) != DxEval.PublishAutoUpdate &&
+                    (etype & DxEval.Publish) != DxEval.Publish)
                 {
-                    // Sheets flagged for auto update are updated without asking. Sheets with plain
-                    // Publish reuse the skip choices made in OnBeginPublish.
-                    bool auto = (etype & DxEval.PublishAutoUpdate) == DxEval.PublishAutoUpdate;
-                    // DBMOD is pushed before the sheet's tables are updated and popped afterwards.
-                    // This keeps the publish-time update from leaving the drawing marked as
-                    // modified.
-                    doc.PushDbmod();
-                    m_updateTableIds.Clear();
-                    // This flag makes IsUpdateNeeded treat any in-memory drawing as a reason to
-                    // update. It must be cleared again right after CheckAndUpdate.
-                    m_bIsPublishingSheet = true;
-                    CheckAndUpdate(dbW.db, auto);
-                    m_bIsPublishingSheet = false;
-                    RefreshSourceTimes();
-                    doc.PopDbmod();
+                    return;
+                }
+
+                Document doc = DxUtil.GetDatabaseDoc(dbW.db);
+                // Tables are only updated when the sheet's drawing is open as a document that can be
+                // locked. Otherwise the sheet is left alone.
+                if (doc != null)
+                {
+                    using (doc.LockDocument())
+                    {
+                        // Sheets flagged for auto update are updated without asking. Sheets with plain
+                        // Publish reuse the skip choices made in OnBeginPublish.
+                        bool auto = (etype & DxEval.PublishAutoUpdate) == DxEval.PublishAutoUpdate;
+                        // DBMOD is pushed before the sheet's tables are updated and popped afterwards.
+                        // This keeps the publish-time update from leaving the drawing marked as
+                        // modified.
+                        doc.PushDbmod();
+                        try
+                        {
+                            m_updateTableIds.Clear();
+                            // This flag makes IsUpdateNeeded treat any in-memory drawing as a reason to
+                            // update. It is cleared again below, also when CheckAndUpdate throws.
+                            m_bIsPublishingSheet = true;
+                            CheckAndUpdate(dbW.db, auto);
+                            RefreshSourceTimes();
+                        }
+                        finally
+                        {
+                            m_bIsPublishingSheet = false;
+                            doc.PopDbmod();
+                        }
+                    }
                 }
             }
         }
@@ -506,121 +516,124 @@ namespace Autodesk.AutoCAD.DataExtraction
                     continue;
                 }
 
-                if (dbW.ErrorStatus != ErrorStatus.OK)
+                using (dbW)
                 {
-                    continue;
-                }
-
-                ht.Add(path, true);
-
-                DxEval etype = (DxEval)(short)dbW.db.DxEval;
-                // Auto-update drawings need no question now. Their tables are updated when each
-                // sheet begins.
-                if ((etype & DxEval.PublishAutoUpdate) == DxEval.PublishAutoUpdate)
-                {
-                    continue;
-                }
-
-                if ((etype & DxEval.Publish) != DxEval.Publish)
-                {
-                    continue;
-                }
-
-                Hashtable dxeHt = new Hashtable();
-                foreach (DatabaseServices.ObjectId refId in GetDxTableIds(dbW.db))
-                {
-                    DxTableWrapper2 dxw = new DxTableWrapper2(refId);
-
-                    string dxfileFull = dxw.GetExtractionFilename();
-                    if (string.IsNullOrEmpty(dxfileFull))
-                        continue;
-
-                    if (!File.Exists(dxfileFull))
-                        continue;
-
-                    // Each extraction file is examined once per drawing, even if several tables
-                    // share it.
-                    if (dxeHt.Contains(dxfileFull))
-                        continue;
-
-                    IDxExtractionSettings es;
-                    try
-                    {
-                        es = DxExtractionSettings.FromFile(dxfileFull, false, false);
-                    }
-                    catch (System.Exception)
+                    if (dbW.ErrorStatus != ErrorStatus.OK)
                     {
                         continue;
                     }
 
-                    dxeHt.Add(dxfileFull, true);
+                    ht.Add(path, true);
 
-                    if (IsUpdateNeeded(es))
+                    DxEval etype = (DxEval)(short)dbW.db.DxEval;
+                    // Auto-update drawings need no question now. Their tables are updated when each
+                    // sheet begins.
+                    if ((etype & DxEval.PublishAutoUpdate) == DxEval.PublishAutoUpdate)
                     {
-                        // After "skip all", every further stale extraction file is recorded as
-                        // skipped without showing a dialog.
-                        if (skipAllUpdates)
+                        continue;
+                    }
+
+                    if ((etype & DxEval.Publish) != DxEval.Publish)
+                    {
+                        continue;
+                    }
+
+                    Hashtable dxeHt = new Hashtable();
+                    foreach (DatabaseServices.ObjectId refId in GetDxTableIds(dbW.db))
+                    {
+                        DxTableWrapper2 dxw = new DxTableWrapper2(refId);
+
+                        string dxfileFull = dxw.GetExtractionFilename();
+                        if (string.IsNullOrEmpty(dxfileFull))
+                            continue;
+
+                        if (!File.Exists(dxfileFull))
+                            continue;
+
+                        // Each extraction file is examined once per drawing, even if several tables
+                        // share it.
+                        if (dxeHt.Contains(dxfileFull))
+                            continue;
+
+                        IDxExtractionSettings es;
+                        try
                         {
-                            // Keys are lower-cased drawing names. Values are '*'-joined .dxe
-                            // paths, matched later in GetUpdateTableHandles.
-                            if (m_htPublishSkipDxUpdate.Contains(entry.DwgName.ToLower()))
-                            {
-                                string prevSkip = (string)m_htPublishSkipDxUpdate[entry.DwgName.ToLower()];
-                                m_htPublishSkipDxUpdate[entry.DwgName.ToLower()] = prevSkip + "*" + dxfileFull;
-                            }
-                            else
-                                m_htPublishSkipDxUpdate.Add(entry.DwgName.ToLower(), dxfileFull);
+                            es = DxExtractionSettings.FromFile(dxfileFull, false, false);
+                        }
+                        catch (System.Exception)
+                        {
                             continue;
                         }
 
-                        Dictionary<string, string> mapping = new Dictionary<string, string>();
-                        mapping.Add("FullPathAndNameOfDXEFile", dxfileFull);
+                        dxeHt.Add(dxfileFull, true);
 
-                        mapping.Add("DXEFileNameWithExtension", Path.GetFileName(dxfileFull));
-
-                        TaskDialog dialog = TaskDialog.CreateFromFile(AcadTaskDialogs.Source(),
-                            AcadTaskDialogs.AcDxOutdatedTable, mapping);
-
-                        if (dialog == null)
+                        if (IsUpdateNeeded(es))
                         {
-                            // Without a dialog, prompting stops for all remaining sheets, but
-                            // publishing still stays active.
-                            return;
-                        }
-
-                        int dialogResult = dialog.Show(Application.MainWindow.Handle);
-
-                        if (dialogResult == AcadTaskDialogs.AcDxOutdatedTable_SkipAllUpdatesButon)
-                        {
-                            skipAllUpdates = true;
-                            if (m_htPublishSkipDxUpdate.Contains(entry.DwgName.ToLower()))
+                            // After "skip all", every further stale extraction file is recorded as
+                            // skipped without showing a dialog.
+                            if (skipAllUpdates)
                             {
-                                string prevSkip = (string)m_htPublishSkipDxUpdate[entry.DwgName.ToLower()];
-                                m_htPublishSkipDxUpdate[entry.DwgName.ToLower()] = prevSkip + "*" + dxfileFull;
+                                // Keys are lower-cased drawing names. Values are '*'-joined .dxe
+                                // paths, matched later in GetUpdateTableHandles.
+                                if (m_htPublishSkipDxUpdate.Contains(entry.DwgName.ToLower()))
+                                {
+                                    string prevSkip = (string)m_htPublishSkipDxUpdate[entry.DwgName.ToLower()];
+                                    m_htPublishSkipDxUpdate[entry.DwgName.ToLower()] = prevSkip + "*" + dxfileFull;
+                                }
+                                else
+                                    m_htPublishSkipDxUpdate.Add(entry.DwgName.ToLower(), dxfileFull);
+                                continue;
                             }
-                            else
-                                m_htPublishSkipDxUpdate.Add(entry.DwgName.ToLower(), dxfileFull);
-                        }
-                        // A single skip is recorded for this drawing and this extraction file
-                        // only.
-                        if (dialogResult == AcadTaskDialogs.AcDxOutdatedTable_SkipUpdateButon)
-                        {
-                            if (m_htPublishSkipDxUpdate.Contains(entry.DwgName.ToLower()))
-                            {
-                                string prevSkip = (string)m_htPublishSkipDxUpdate[entry.DwgName.ToLower()];
-                                m_htPublishSkipDxUpdate[entry.DwgName.ToLower()] = prevSkip + "*" + dxfileFull;
-                            }
-                            else
-                                m_htPublishSkipDxUpdate.Add(entry.DwgName.ToLower(), dxfileFull);
 
-                        }
-                        if (dialogResult == AcadTaskDialogs.AcDxOutdatedTable_UpdateAllButon)
-                        {
-                            // "Update all" discards every skip recorded so far and stops
-                            // prompting. All tables are then updated as their sheets are
-                            // published.
-                            m_htPublishSkipDxUpdate.Clear();
-                            return;
+                            Dictionary<string, string> mapping = new Dictionary<string, string>();
+                            mapping.Add("FullPathAndNameOfDXEFile", dxfileFull);
+
+                            mapping.Add("DXEFileNameWithExtension", Path.GetFileName(dxfileFull));
+
+                            TaskDialog dialog = TaskDialog.CreateFromFile(AcadTaskDialogs.Source(),
+                                AcadTaskDialogs.AcDxOutdatedTable, mapping);
+
+                            if (dialog == null)
+                            {
+                                // Without a dialog, prompting stops for all remaining sheets, but
+                                // publishing still stays active.
+                                return;
+                            }
+
+                            int dialogResult = dialog.Show(Application.MainWindow.Handle);
+
+                            if (dialogResult == AcadTaskDialogs.AcDxOutdatedTable_SkipAllUpdatesButon)
+                            {
+                                skipAllUpdates = true;
+                                if (m_htPublishSkipDxUpdate.Contains(entry.DwgName.ToLower()))
+                                {
+                                    string prevSkip = (string)m_htPublishSkipDxUpdate[entry.DwgName.ToLower()];
+                                    m_htPublishSkipDxUpdate[entry.DwgName.ToLower()] = prevSkip + "*" + dxfileFull;
+                                }
+                                else
+                                    m_htPublishSkipDxUpdate.Add(entry.DwgName.ToLower(), dxfileFull);
+                            }
+                            // A single skip is recorded for this drawing and this extraction file
+                            // only.
+                            if (dialogResult == AcadTaskDialogs.AcDxOutdatedTable_SkipUpdateButon)
+                            {
+                                if (m_htPublishSkipDxUpdate.Contains(entry.DwgName.ToLower()))
+                                {
+                                    string prevSkip = (string)m_htPublishSkipDxUpdate[entry.DwgName.ToLower()];
+                                    m_htPublishSkipDxUpdate[entry.DwgName.ToLower()] = prevSkip + "*" + dxfileFull;
+                                }
+                                else
+                                    m_htPublishSkipDxUpdate.Add(entry.DwgName.ToLower(), dxfileFull);
+
+                            }
+                            if (dialogResult == AcadTaskDialogs.AcDxOutdatedTable_UpdateAllButon)
+                            {
+                                // "Update all" discards every skip recorded so far and stops
+                                // prompting. All tables are then updated as their sheets are
+                                // published.
+                                m_htPublishSkipDxUpdate.Clear();
+                                return;
+                            }
                         }
                     }
                 }
@@ -1165,7 +1178,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         if (!string.IsNullOrEmpty(loc))
                         {
                             FileInfo tfi = new FileInfo(loc);
-                            if (tfi.Exists && tfi.FullName == fi.FullName && tfi.LastAccessTimeUtc == spd.LastWriteTime)
+                            if (tfi.Exists && tfi.FullName == fi.FullName && tfi.LastWriteTimeUtc == spd.LastWriteTime)
                             {
                                 if (!m_updateTableIds.Contains(id))
                                     m_updateTableIds.Add(id);
@@ -1182,7 +1195,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     if (!string.IsNullOrEmpty(loc))
                     {
                         FileInfo tfi = new FileInfo(loc);
-                        if (tfi.Exists && tfi.FullName == fi.FullName && tfi.LastAccessTimeUtc == spd.LastWriteTime)
+                        if (tfi.Exists && tfi.FullName == fi.FullName && tfi.LastWriteTimeUtc == spd.LastWriteTime)
                         {
                             if (!m_updateTableIds.Contains(id))
                                 m_updateTableIds.Add(id);
@@ -1215,7 +1228,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                             FileInfo tfi = new FileInfo(loc);
                             if (tfi.Exists && tfi.FullName == fi.FullName)
                             {
-                                spd.LastWriteTime = tfi.LastAccessTimeUtc;
+                                spd.LastWriteTime = tfi.LastWriteTimeUtc;
                             }
                         }
                     }
@@ -1231,7 +1244,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         FileInfo tfi = new FileInfo(loc);
                         if (tfi.Exists && tfi.FullName == fi.FullName)
                         {
-                            spd.LastWriteTime = tfi.LastAccessTimeUtc;
+                            spd.LastWriteTime = tfi.LastWriteTimeUtc;
                         }
                     }
                 }

@@ -151,7 +151,8 @@ namespace DataExtraction.Tests
 
         /// <summary>
         /// With the Save bits, a save asks (or, with SaveAutoUpdate, updates without asking) only
-        /// when a source of the table changed, whatever else is modified; Skip leaves the table.
+        /// when a source of the table changed, whatever else is modified; Skip leaves the table; a save
+        /// of the unchanged drawing keeps its new time in the tables that list it.
         /// </summary>
         [Fact]
         public void SaveUpdatesOnlyTablesWhoseSourcesChanged()
@@ -177,6 +178,14 @@ namespace DataExtraction.Tests
             doc.RunCommand("SAVE");
             Assert.Single(TaskDialog.Shown);
             Assert.Contains("1,B2", Cells(TableOf(doc)));
+
+            // Saved unchanged, a table listing the drawing itself keeps the drawing's new time.
+            File.SetLastWriteTimeUtc(host, DateTime.UtcNow.AddHours(-1));
+            var settings = (DxExtractionSettings)DxExtractionSettings.FromFile(Path.Combine(m_host.Folder, "doors.dxex"));
+            settings.DrawingDataExtractor.Settings.DrawingList.AddFile(new DxFileReference(m_host.Folder, host));
+            settings.Save(settings.Filename);
+            doc.RunCommand("QSAVE");
+            Assert.Equal(File.GetLastWriteTimeUtc(host), StoredTime(settings.Filename, "host.dwg"));
         }
 
         /// <summary>

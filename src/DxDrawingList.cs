@@ -60,10 +60,10 @@ namespace Autodesk.AutoCAD.DataExtraction
 		public void CopyTo(Array array, int index)
 		{
 			// In current-drawing mode one element, the working database, is written, even though
-			// the array may expect file entries.
+			// the array may expect file entries; with no working database nothing is written.
 			if (m_currentDwgOnly)
 			{
-				array.SetValue(curdb, index); 
+				if (curdb != null) array.SetValue(curdb, index); 
 			}
 			else
 			{
@@ -104,10 +104,10 @@ namespace Autodesk.AutoCAD.DataExtraction
 		{
 			get
 			{
-				// Reports 1 only when a working database exists; with none it falls back to the
-				// stored item count.
-				if (m_currentDwgOnly && curdb != null)
-					return 1;
+				// In current-drawing mode, 1 when a working database exists and 0 without one, as
+				// the enumerator yields.
+				if (m_currentDwgOnly)
+					return curdb != null ? 1 : 0;
 
 				return m_items.Count;
 			}

@@ -905,12 +905,12 @@ namespace Autodesk.AutoCAD.DataExtraction
           DataColumn prentCol = fkey.RelatedColumns[0];
 
           // The foreign-key test runs before the primary-key test, so a column that is both gets
-          // only the REFERENCES constraint and no IDENTITY. The later <COLUMNNAME> replacement
-          // fills every occurrence, so the referenced parent column is written using this column's
-          // adjusted name.
-          defString = "[<COLUMNNAME>] <DATATYPE> " +
-          "CONSTRAINT FK_<TABLENAME>_<COLUMNNAME>_TO_<PARENTTABLENAME>_<COLUMNNAME> " +
-          "REFERENCES [<PARENTTABLENAME>]([<COLUMNNAME>])".Replace("<PARENTTABLENAME>", prentCol.Table.TableName);
+          // only the REFERENCES constraint and no IDENTITY. The referenced parent column is written
+          // using the parent column's adjusted name.
+          defString = ("[<COLUMNNAME>] <DATATYPE> " +
+          "CONSTRAINT FK_<TABLENAME>_<COLUMNNAME>_TO_<PARENTTABLENAME>_<PARENTCOLUMNNAME> " +
+          "REFERENCES [<PARENTTABLENAME>]([<PARENTCOLUMNNAME>])").Replace("<PARENTTABLENAME>", prentCol.Table.TableName);
+          defString = defString.Replace("<PARENTCOLUMNNAME>", NameToAdoName(prentCol.ColumnName));
           defString = defString.Replace("<TABLENAME>", dc.Table.TableName);
         }
         else if (ColumnIsPrimaryKey(dc.Table, dc))
@@ -1196,8 +1196,8 @@ namespace Autodesk.AutoCAD.DataExtraction
       // {sb} -- colname), ([sd] - col, {then again for the value}
 
       bool bHasData = false;
-      // At most the first 256 columns of a row are placed in the INSERT.
-      int colsToWrite = dr.Table.Columns.Count > 256 ? 256 : dr.Table.Columns.Count;
+      // At most the first 255 columns of a row are placed in the INSERT, as CREATE TABLE makes.
+      int colsToWrite = dr.Table.Columns.Count > 255 ? 255 : dr.Table.Columns.Count;
       for (int i = 0; i < colsToWrite; i++)
       {
         DataColumn dc = dr.Table.Columns[i];
@@ -1213,8 +1213,8 @@ namespace Autodesk.AutoCAD.DataExtraction
         // Get our data as a string and adjust as needed 
         string strdata;
         // Only strings and dates are quoted, with embedded single quotes doubled. For example,
-        // O'Neil becomes 'O''Neil'. Numbers are written with ToString() in the current culture,
-        // which is the notation issue noted in the class summary.
+        // O'Neil becomes 'O''Neil'. Numbers are written in the invariant culture, so a decimal
+        // comma never splits one value into two.
         if (data is string || data is DateTime)
         {
           strdata = data.ToString();
@@ -1223,7 +1223,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         }
         else
         {
-          strdata = data.ToString();
+          strdata = Convert.ToString(data, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // An empty string is skipped the same way as a null. Quoted values can never reach here

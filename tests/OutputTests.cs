@@ -4,6 +4,8 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Globalization;
+using System.Threading;
 using Autodesk.AutoCAD.DataExtraction;
 using ClosedXML.Excel;
 using Microsoft.VisualBasic.FileIO;
@@ -139,6 +141,14 @@ namespace DataExtraction.Tests
                     tables.Values.Single());
             }
             Assert.Equal("", report.TableName);
+
+            // Under a decimal-comma culture a number is still one value of the mdb row.
+            string mdb = Path.Combine(m_dir, "comma.mdb");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try { AdoOutput.SaveDataTableToFile(mdb, report, OutputType.mdb); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+            Assert.Equal(expected.Select(r => r[3]), ReadBack(mdb, OutputType.mdb, null).Values.Single().Select(r => r[3]));
         }
 
         /// <summary>A data set of two tables: xlsx and mdb keep both, text formats the first.</summary>
@@ -160,6 +170,24 @@ namespace DataExtraction.Tests
                 Assert.Equal(ot == OutputType.tabAnsi ? expected.Take(1) : expected, tables.Values);
                 if (ot == OutputType.xlsx)
                     Assert.Equal(new[] { "Summary", "Lines" }, tables.Keys);
+            }
+
+            // A key column that refers to a parent column of another name keeps its reference in mdb.
+            DataTable doors = new DataSet().Tables.Add("Doors"), hinges = doors.DataSet.Tables.Add("Hinges");
+            doors.Columns.Add("Tag");
+            hinges.Columns.Add("Door");
+            doors.DataSet.Relations.Add(doors.Columns[0], hinges.Columns[0]);
+            string keyed = Path.Combine(m_dir, "keyed.mdb");
+            AdoOutput.SaveDataSetToFile(keyed, doors.DataSet, OutputType.mdb);
+            using (var conn = new OleDb64.OleDbConnection(JetConnectionString(keyed)))
+            {
+                conn.Open();
+                var cmd = new OleDb64.OleDbCommand("SELECT \"table\" || '.' || \"to\" AS ref FROM pragma_foreign_key_list(@table)", conn);
+                cmd.Parameters.Add("@table", OleDb64.OleDbType.VarWChar).Value = "Hinges";
+                var r = cmd.ExecuteReader();
+                Assert.True(r.Read());
+                Assert.Equal("Doors.Tag", r["ref"]);
+                r.Close();
             }
         }
 

@@ -21,6 +21,8 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
             m_dict = JsonSerializable.JsonHelper.DeserializeFromJson<Dictionary<string, IDxColumn>>(jsonNode["dictionary"]);
             m_values = JsonSerializable.JsonHelper.DeserializeFromJson<List<IDxColumn>>(jsonNode["values"]);
+            // The list holds the dictionary's own objects, so a removal finds the column in both.
+            m_values = m_values.ConvertAll(column => m_dict[ColumnToKey(column)]);
         }
 
         public JsonNode ToJsonNode()
@@ -62,7 +64,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                 Remove(key);
             }
             m_dict[key] = column;
-            m_values.Insert(index, column);
+            // The removal may have shortened the list, so an index at its old end is kept in range.
+            m_values.Insert(Math.Min(index, m_values.Count), column);
         }
         public void Add(IDxColumn column)
         {

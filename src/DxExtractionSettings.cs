@@ -605,9 +605,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                 int startIndex = template.ExtractSettings.SortExpression.IndexOf('[');
                 int endIndex = template.ExtractSettings.SortExpression.LastIndexOf(']');
 
-                // The condition uses ||, so a string with only one of the brackets still enters
-                // this block.
-                if (startIndex >= 0 || endIndex >= 0)
+                // A string with only a closing bracket still enters this block; one with no ']'
+                // after its '[' is left unconverted.
+                if (endIndex > startIndex)
                 {
                     // to be converted to column global name
                     string columnDisplayName = template.ExtractSettings.SortExpression.Substring(

@@ -23,9 +23,11 @@ namespace Autodesk.AutoCAD.DataExtraction
 
         public void FromJsonNode(JsonNode jsonNode)
         {
-            // When InsertTable is false, the method returns here, so title, notify and the table
-            // style keep their defaults and the later InsertTable fallback is never reached.
-            m_bInsertTable = JsonHelper.DeserializeFromJson<bool>(jsonNode["InsertTable"]);
+            // A missing InsertTable entry means true. When it is false, the method returns after
+            // the title and notify flag, so the table style keeps its default.
+            m_bInsertTable = jsonNode["InsertTable"] == null || JsonHelper.DeserializeFromJson<bool>(jsonNode["InsertTable"]);
+            m_strTitle = JsonHelper.DeserializeFromJson<string>(jsonNode["title"]);
+            m_bNotify = JsonHelper.DeserializeFromJson<bool>(jsonNode["notify"]);
 
             if (!m_bInsertTable)
                 return;
@@ -56,9 +58,6 @@ namespace Autodesk.AutoCAD.DataExtraction
                     }
                 }
             } // end using ReadOnlyTransaction
-            m_strTitle = JsonHelper.DeserializeFromJson<string>(jsonNode["title"]);
-
-            m_bNotify = JsonHelper.DeserializeFromJson<bool>(jsonNode["notify"]);
             // This check only runs after InsertTable has already been read as true above, so it
             // keeps the value true in practice.
             if (jsonNode["InsertTable"] != null)

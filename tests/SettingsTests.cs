@@ -265,6 +265,21 @@ namespace DataExtraction.Tests
             Select(settings);
             Extract(settings);
             Assert.Equal(new[] { "Count|Width|Level", "1|1200|OPEN", "1|900|OPEN", "1|800|OPEN" }, Report(settings));
+
+            // Without a table the title still loads, and a sort with no ']' doesn't stop the conversion.
+            table.GetType().GetProperty("IsInsertTable").SetValue(table, false);
+            template.ExtractSettings.SortExpression = "[Width DESC";
+            using (var stream = File.Create(blk))
+                new BinaryFormatter().Serialize(stream, template);
+            output = ((DxExtractionSettings)DxExtractionSettings.FromFile(blk)).OutputSettings;
+            Assert.Equal((DxOuputFlags.File, "Doors"), (output.OuputFlags, output.TableTitle));
+
+            // The loaded template's columns stay one collection after a removal and a move to the end.
+            var columns = ((Template)typeof(Template).GetMethod("FromFile", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { blk })).ExtractSettings.Columns;
+            columns.Remove("AcDxPropName_EntityLayer");
+            columns.Insert(columns.Count, columns["AcDxPropName_BlockName"]);
+            Assert.Equal(new[] { "AcDxPropName_BlockAttributes.WIDTH_0", "AcDxPropName_BlockPositionX", "AcDxPropName_BlockName" },
+                         columns.Cast<IDxColumn>().Select(c => c.ColumnName));
         }
 
         /// <summary>J8: a pre-JSON block template (.blk) becomes settings for its blocks and columns.</summary>

@@ -690,7 +690,10 @@ namespace Autodesk.AutoCAD.DataExtraction
                         if (bEnableProgressHandler && m_progressEventArgs.CancelExport)
                             return false;
                         if (null == dt)
+                        {
+                            dxErrorEventArgs.Filenames.Add(filename);
                             continue;
+                        }
 
                         foreach (DataRow datarow in dt.Rows)
                             m_extractedData.ImportRow(datarow);
@@ -754,6 +757,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                 }
                 catch (System.Exception)
                 {
+                    m_extractedData = null;
+                    return false;
                 }
             }
             catch (AcEx)

@@ -51,7 +51,7 @@ namespace DataExtraction.Tests
                 new List<string> { "BlockReferenceTypeDescriptor.DOOR", "BlockReferenceTypeDescriptor.XR|DOOR",
                     "Autodesk.AutoCAD.DatabaseServices.Line", "Autodesk.AutoCAD.DatabaseServices.Circle" },
                 new List<string> { "BlockReferenceAttribute.TAG", "Position.X", "Position.Y", "Center", "Length", "EndPoint", "Layer",
-                    "AcDxDwgSummaryDwgTitle", "CustomProperty.Client" });
+                    "AcDxDwgSummaryDwgTitle", "CustomProperty.Client", "BlockReferenceDynamicProperty.Width" });
             return extractor;
         }
 
@@ -144,6 +144,17 @@ namespace DataExtraction.Tests
             TaskDialog.SetAnswer(AcadTaskDialogs.AcDxFilesNotFound, AcadTaskDialogs.AcDxFilesNotFound_DoNotUpdateButon);
             Assert.False(extractor.ExtractData(m_host.Folder));
             Assert.Null(extractor.ExtractedData);
+
+            // A drawing that cannot be read to the end is reported too: its DOOR holds text in the
+            // parameter that the first drawing's DOOR gives as a distance.
+            string Door(string name, string width) => m_host.Drawing(name, @"{ 'blocks': [ { 'name': 'DOOR', 'dynamic': true } ],
+ 'modelSpace': [ { 'type': 'BlockReference', 'block': 'DOOR', 'dynamic': [ { 'name': 'Width', " + width + " } ] } ] }");
+            extractor = Extractor(ExtractFlags.None, Door("a.dwg", "'value': 900, 'units': 'Distance'"), Door("b.dwg", "'value': 'Wide'"));
+            extractor.OnError += DxUtil.DrawingDataExtractor_OnError;
+            TaskDialog.ClearAnswers();
+            Assert.True(extractor.ExtractData(m_host.Folder));
+            Assert.Equal(900 * 25.4, Assert.Single(extractor.ExtractedData.Rows.Cast<DataRow>())["BlockReferenceDynamicProperty.Width"]);
+            Assert.Contains("b.dwg", Assert.Single(TaskDialog.Shown).Value["ListOfDrawingFiles"]);
         }
 
         /// <summary>The wizard's progress handler can cancel the run, also inside a drawing (it is called every 50 objects).</summary>

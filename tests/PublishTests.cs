@@ -98,6 +98,15 @@ namespace DataExtraction.Tests
 
             // A line is not among the template's types: no row, an empty map.
             Assert.Empty(Data(0x34));
+
+            // A drawing whose file is gone when its data is read fails; it gives no empty table.
+            string gone = Path.Combine(m_host.Folder, "gone.dwg");
+            File.Copy(m_db.Filename, gone);
+            var db = new Database(false, true);
+            db.ReadDwgFile(gone, FileShare.Read, true, null);
+            File.Delete(gone);
+            Assert.False(Extractor.ExtractData(db));
+            Assert.Null(Extractor.ExtractedData);
         }
 
         /// <summary>

@@ -69,12 +69,17 @@ namespace Autodesk.AutoCAD.DataExtraction
             m_bExtractAll               = false;
             m_propNames                 = null;
             m_iterToExtractorMap        = null;
+            // The collected previews are released with the map that holds them.
+            if (m_blockNameToImageMap != null)
+                foreach (System.Drawing.Bitmap image in m_blockNameToImageMap.Values)
+                    image.Dispose();
             m_blockNameToImageMap       = null;
             m_report                    = null;
         }
 
         public void Dispose()
         {
+            Clear();
         }
         #endregion
 
@@ -165,9 +170,11 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
             Cursor.Current  = Cursors.WaitCursor;
 
-            // The dataset is emptied before the early returns, so a failed call still leaves no
-            // stale rows.
+            // The dataset is emptied, its property columns too, before the early returns, so a
+            // failed call still leaves no stale rows and each column gets its info row again.
             m_dataset.Clear();
+            while (m_extractedDataTable.Columns.Count > 1)
+                m_extractedDataTable.Columns.RemoveAt(1);
 
            	if (m_template.ExtractSettings.Drawings.Count == 0)
 			{
@@ -692,7 +699,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 	            else
 	            {
 	                // this is only valid for non block-reference type objects
-	                ret.Add(objId.ToString());
+	                ret.Add(objId.Handle.ToString());
 	                return ret;
 	            }
 			}           
@@ -761,15 +768,15 @@ namespace Autodesk.AutoCAD.DataExtraction
                                       ReadOnlyTransaction trans)
         {
             ObjectIdCollection idCol            = null;
-            // processedItems stops cycles and repeated references. A reference met twice
-            // contributes only on its first visit.
+            // processedItems holds the references on this chain only (each branch below gets its
+            // own copy), so it stops cycles while a reference shared by two branches ends both.
             if (processedItems.Contains(blockRefId))
             {
                 return;
             }
 
-       	    // A reference is marked as processed before the visibility check, so an invisible
-       	    // reference is never tried again.
+       	    // A reference is marked as processed before the visibility check, so the rest of its
+       	    // chain never comes back to it.
        	    processedItems[blockRefId] = blockRefId;
             
         	// The reference belongs to an xref when its database is not the drawing being read.
@@ -784,10 +791,11 @@ namespace Autodesk.AutoCAD.DataExtraction
 				return;
 			}
 			
-			// if the block reference is not visible
+			// if the block reference is not visible, the chain that reached it is discarded
 			//
 			if (!blkRef.Visible)
 			{
+				RemoveLastItem(items);
 				return;
 			}
 
@@ -865,7 +873,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 //
             for (int i = 0; i < idCol.Count; )
             {
-                RecurseOwnership(idCol[i], items, processedItems, trans);
+                RecurseOwnership(idCol[i], items, (Hashtable)processedItems.Clone(), trans);
                 // Each branch of the recursion appends to the last string in items. So before
                 // every owner reference except the last, a fresh copy of this level's chain is
                 // pushed for the next branch to extend. For example, with chain "A B" and owners C

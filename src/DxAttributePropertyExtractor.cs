@@ -208,9 +208,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                 DBObject obj = tr.GetObject(objId);
                 if (obj == null)
                 {
-                    // Returning false stops the reading loops, so any ids still pending are not
-                    // read.
-                    return false;
+                    // Only an empty id list ends the reading loops, so an attribute that cannot be
+                    // opened is passed over and the ids still pending are read.
+                    return true;
                 }
                 AttributeReference ar = obj as AttributeReference;
                 if (ar == null)

@@ -137,10 +137,10 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // supplies the value.
                 if (attRef.Tag == m_tag)
                 {
-                  AttributeReference attRefValue = ml.GetBlockAttribute(attRefid);
                   // Multiline attributes return their MText contents, single-line ones their text
-                  // string.
-                  return attRefValue.IsMTextAttribute ? attRefValue.MTextAttribute.Contents : attRefValue.TextString;
+                  // string; the attribute made for the read is released after it.
+                  using (AttributeReference attRefValue = ml.GetBlockAttribute(attRefid))
+                    return attRefValue.IsMTextAttribute ? attRefValue.MTextAttribute.Contents : attRefValue.TextString;
                 }
               }
             }

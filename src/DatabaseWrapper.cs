@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -101,8 +102,8 @@ namespace Autodesk.AutoCAD.DataExtraction
 				throw new NullReferenceException("Selected objects are empty");
 			}
 
-			// build if needed
-			if (flags != m_extractFlags || m_entityTypeIndex == null)
+			// build if needed: the flags or the selection differ from those the index was built for
+			if (flags != m_extractFlags || m_entityTypeIndex == null || m_selection == null || !m_selection.SequenceEqual(selectedObjects))
 			{
 				// Pre-sizing to the class dictionary count gives room for one bucket per
 				// registered runtime class, so the dictionary does not grow during the scan.
@@ -194,6 +195,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 				}
 
 				m_extractFlags = flags;
+				m_selection = new List<Handle>(selectedObjects);
 			}
 
 			return m_entityTypeIndex;
@@ -205,10 +207,9 @@ namespace Autodesk.AutoCAD.DataExtraction
 			if (m_db == null)
 				throw new NullReferenceException("drawing db not initialized");
 
-			// The same cache rule as the handle-based overload applies. A changed flag set
-			// rebuilds the index, otherwise the cached index is returned without touching the
-			// database.
-			if (flags != m_extractFlags || m_entityTypeIndex == null)
+			// A changed flag set, or an index built from a selection of objects, rebuilds the
+			// index, otherwise the cached index is returned without touching the database.
+			if (flags != m_extractFlags || m_entityTypeIndex == null || m_selection != null)
 			{
 				List<Handle> entityList = new List<Handle>();
 
@@ -319,7 +320,8 @@ namespace Autodesk.AutoCAD.DataExtraction
 						}
 					}
 				}
-				return GetEntityTypeIndex(entityList, flags);
+				GetEntityTypeIndex(entityList, flags);
+				m_selection = null;
 			}
 
 			return m_entityTypeIndex;
@@ -552,11 +554,15 @@ namespace Autodesk.AutoCAD.DataExtraction
 			foreach (Type type in types)
 			{
 				ObjectIdCollection ids;
-				// The collection returned for an indexed type is the index's own. When
-				// includeDerived adds ids to it, they go into the cached index as well.
+				// For an indexed type, includeDerived adds to a copy of the index's own
+				// collection, so the cached index is left as it is.
 				if (m_entityTypeIndex.TryGetValue(type, out ids) == false)
 				{
 					ids = new ObjectIdCollection();
+				}
+				else if (includeDerived)
+				{
+					ids = new ObjectIdCollection(ids.Cast<ObjectId>().ToArray());
 				}
 
 				if (includeDerived)
@@ -593,6 +599,10 @@ namespace Autodesk.AutoCAD.DataExtraction
 			if (m_entityTypeIndex.TryGetValue(type, out ids) == false)
 			{
 				ids = new ObjectIdCollection();
+			}
+			else if (includeDerived)
+			{
+				ids = new ObjectIdCollection(ids.Cast<ObjectId>().ToArray());
 			}
 
 			if (includeDerived)
@@ -756,6 +766,8 @@ namespace Autodesk.AutoCAD.DataExtraction
 		protected ReadOnlyTransaction m_trans;
 		protected ObjectId m_modelSpaceId;
 		protected ExtractFlags m_extractFlags;
+		// The selection the index was built from; null when it was built from the whole drawing.
+		protected List<Handle> m_selection;
 		protected ObjectId m_geoID;
 
 		public void Dispose()
@@ -827,10 +839,9 @@ namespace Autodesk.AutoCAD.DataExtraction
 		{
 			ObjectIdCollection ids = new ObjectIdCollection();
 				
-			// The using block disposes the shared transaction held in m_trans, but the field keeps
-			// pointing at it. Later calls to ReadOnlyTransaction would return that disposed
-			// object.
-			using (ReadOnlyTransaction trans = ReadOnlyTransaction)
+			// The using block disposes a transaction of its own, so the shared one in m_trans stays
+			// usable.
+			using (ReadOnlyTransaction trans = new ReadOnlyTransaction(this.db))
 			{
 				BlockTable bt = trans.GetObject(this.db.BlockTableId) as BlockTable;
 

@@ -321,7 +321,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 	}
 
 	/// <summary>
-	/// Declared as int though the value returned is a long file length.
+	/// The long file length is returned as the declared int.
 	/// </summary>
 	class DwgSizePropertyDescriptor : DwgSummaryPropertyDescriptorBase<DwgSizePropertyDescriptor, int>
 	{
@@ -329,7 +329,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
 		protected override object GetValueInternal(object component)
 		{
-			return DwgSummaryCache.GetInfo((component as DBObject).Database).Filesize;
+			return Convert.ToInt32(DwgSummaryCache.GetInfo((component as DBObject).Database).Filesize);
 		}
 	}
 
@@ -444,7 +444,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 	}
 
 	/// <summary>
-	/// Declared as int though the value returned is a double count of minutes.
+	/// The double count of minutes is returned as the declared int.
 	/// </summary>
 	class DwgTotalEditingTimePropertyDescriptor : DwgSummaryPropertyDescriptorBase<DwgTotalEditingTimePropertyDescriptor, int>
 	{
@@ -452,7 +452,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
 		protected override object GetValueInternal(object component)
 		{
-			return DwgSummaryCache.GetInfo((component as DBObject).Database).DwgTotalEditingTime;
+			return Convert.ToInt32(DwgSummaryCache.GetInfo((component as DBObject).Database).DwgTotalEditingTime);
 		}
 	}
 

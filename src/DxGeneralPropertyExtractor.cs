@@ -107,7 +107,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 }
                 MethodInfo rt = FindMethodInfo(tp, name2);
                 // On an unresolved step the constructor stops early, leaving this slot and all
-                // later slots null in the array.
+                // later slots null in the array; GetDxProperty then gives no property.
                 if(rt == null)
                     return;
 
@@ -124,7 +124,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         /// </summary>
         protected MethodInfo FindMethodInfo(Type tp, string name)
         {
-            MemberInfo[] arMems = tp.GetMember(name);
+            MemberInfo[] arMems = tp?.GetMember(name);
             if(arMems == null || arMems.Length == 0)
                 return null;
 
@@ -226,10 +226,12 @@ namespace Autodesk.AutoCAD.DataExtraction
             object oRet  = m_object;
             using (ReadOnlyTransaction localTr = new ReadOnlyTransaction())
             {
-                // Each step's result becomes the target of the next; any null result ends the walk
-                // with no property.
+                // Each step's result becomes the target of the next; an unresolved step or any null
+                // result ends the walk with no property.
                 foreach(MethodInfo method in m_methodInfos)
                 {
+                    if(method == null)
+                        return null;
                     // An ObjectId "Open" step is replaced by a lookup in one read-only
                     // transaction, started only when first needed and shared by later Open steps.
                     if(method.DeclaringType == typeof(ObjectId) &&

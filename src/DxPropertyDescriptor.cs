@@ -34,6 +34,10 @@ namespace Autodesk.AutoCAD.DataExtraction {
         // even if the type is not loaded.
         private Type m_propValueType;
 
+        // The value type's name as loaded, so a type that did not resolve is saved as it was read.
+        [NonSerialized]
+        private string m_propValueTypeName;
+
         [NonSerialized]
         protected bool m_bInitUnitType;
         [NonSerialized]
@@ -79,6 +83,7 @@ namespace Autodesk.AutoCAD.DataExtraction {
             m_displayName = JsonHelper.DeserializeFromJson<string>(jsonNode["displayName"]);
             
             string typeStr = JsonHelper.DeserializeFromJson<string>(jsonNode["propValueType"]);
+            m_propValueTypeName = typeStr;
             // Type.GetType returns null when the value type's assembly cannot be resolved.
             m_propValueType = Type.GetType( typeStr );
             m_unitType = JsonHelper.DeserializeFromJson<UnitType>(jsonNode["unitType"]);
@@ -97,7 +102,7 @@ namespace Autodesk.AutoCAD.DataExtraction {
                 ["typeName"]      = JsonHelper.SerializeToJson((object)m_typeName),
                 ["propName"]      = JsonHelper.SerializeToJson((object)m_propName),
                 ["displayName"]   = JsonHelper.SerializeToJson((object)m_displayName),
-                ["propValueType"] = JsonHelper.SerializeToJson((object)m_propValueType.AssemblyQualifiedName),
+                ["propValueType"] = JsonHelper.SerializeToJson((object)(m_propValueType?.AssemblyQualifiedName ?? m_propValueTypeName)),
                 ["unitType"]      = JsonHelper.SerializeToJson((object)m_unitType ),
             };
         }

@@ -75,18 +75,18 @@ namespace Autodesk.AutoCAD.DataExtraction
     /// <returns> A valid ObjectId instance.</returns>
     public static ObjectId StringToObjectId(Database db, string hand)
     {
-      // Works right to left: everything before the first "|" is resolved in db, and the rest is
-      // resolved inside the xref database it points to. For "4>~zero|2>~child|3>~parent" the first
+      // Works right to left: everything after the last "|" is resolved in db, and the rest is
+      // resolved inside the xref database it points to. For "4>~zero|2>~child|3>~parent" the last
       // part is resolved in db and the remaining parts follow recursively.
       string xrefPath = hand;
 
       // check for xrefs
-      int pos = xrefPath.IndexOf("|", StringComparison.Ordinal);
+      int pos = xrefPath.LastIndexOf("|", StringComparison.Ordinal);
       if (pos >= 0)
       {
         // get the last xref
-        string lastXref = xrefPath.Substring(0, pos);
-        xrefPath = xrefPath.Substring(pos + 1);
+        string lastXref = xrefPath.Substring(pos + 1);
+        xrefPath = xrefPath.Substring(0, pos);
 
         ObjectId lastXrefId = StringToObjectId(db, lastXref);
 
@@ -266,6 +266,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         return ObjectId.Null.Handle;
 
       //Process the result buffer for the handle 
+      using (rb)
       foreach (TypedValue tv in rb)
       {
         // Group code 1005 is an xdata database handle; the first one found is taken as the dynamic
@@ -510,8 +511,8 @@ namespace Autodesk.AutoCAD.DataExtraction
         ProcessStartInfo startInfo = new ProcessStartInfo(exePath, exeArgument);
         startInfo.CreateNoWindow = true;
         startInfo.UseShellExecute = false;
-        // Output is redirected but never read; a large output could fill the pipe and block
-        // WaitForExit.
+        // Output is redirected and read to its end before WaitForExit, so a large output cannot
+        // fill the pipe and block the helper.
         startInfo.RedirectStandardOutput = true;
 
         // Use the using block to ensure proper disposal
@@ -519,6 +520,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
           newProcess.StartInfo = startInfo;
           newProcess.Start();
+          newProcess.StandardOutput.ReadToEnd();
           // Waits with no timeout; any start failure gives false.
           newProcess.WaitForExit();
           // Check exit code. 0 means success, otherwise failure

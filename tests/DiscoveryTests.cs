@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.DataExtraction;
 using Xunit;
 
@@ -117,6 +118,16 @@ namespace DataExtraction.Tests
 
             extractor = Discover(ExtractFlags.None, null, FirstDrawing());
             Assert.DoesNotContain(extractor.DiscoveredTypesAndProperties, t => t.GlobalName == "BlockReferenceTypeDescriptor.SPARE");
+
+            // A path into nested xrefs is resolved from the outermost xref inwards.
+            m_host.Drawing("in.dwg", "{ 'modelSpace': [ { 'type': 'Line', 'handle': '30' } ] }");
+            m_host.Drawing("mid.dwg", "{ 'blocks': [ { 'name': 'IN', 'xref': 'in.dwg' } ] }");
+            using (var top = new DatabaseWrapper(m_host.Drawing("top.dwg", "{ 'blocks': [ { 'name': 'MID', 'xref': 'mid.dwg' } ] }")))
+            {
+                var blocks = (BlockTable)top.ReadOnlyTransaction.GetObject(top.db.BlockTableId);
+                ObjectId line = DxUtil.StringToObjectId(top.db, "30|" + blocks["MID|IN"].Handle + "|" + blocks["MID"].Handle);
+                Assert.Equal(new Handle(0x30), line.Handle);
+            }
         }
     }
 }

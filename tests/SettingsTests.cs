@@ -131,6 +131,12 @@ namespace DataExtraction.Tests
             var copy = new DxExtractionSettings();
             copy.CopyFrom(loaded);
             Assert.Equal((loaded.Filename, loaded.Filesize, loaded.Timestamp), (copy.Filename, copy.Filesize, copy.Timestamp));
+
+            // A value type whose assembly is not loaded here is saved again as it was read.
+            string foreign = File.ReadAllText(file).Replace("\"propValueType\": \"System.Double, mscorlib", "\"propValueType\": \"Pipes.Flow, PipeTools");
+            File.WriteAllText(file, foreign);
+            ((DxExtractionSettings)DxExtractionSettings.FromFile(file)).Save(again);
+            Assert.Equal(foreign, File.ReadAllText(again));
         }
 
         /// <summary>Keys a reader tests for null may be missing or null; a "$type" must fit the declared type.</summary>

@@ -1731,7 +1731,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                             {
                                 // remove the flag for the mergesetting
                                 int nIndex = dxreport.IndexOf(newSetting.ExtractedDataKey);
-                                dxreport[nIndex].Flags &= ~DxColumnFlags.ExternalLinkCol;
+                                if (nIndex >= 0)
+                                    dxreport[nIndex].Flags &= ~DxColumnFlags.ExternalLinkCol;
                                 // remove all succeed mergesetting
                                 m_MergeSettingList.RemoveRange(k - 1, m_MergeSettingList.Count - (k - 1));
                                 break;

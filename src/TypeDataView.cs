@@ -76,7 +76,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         public string Sort
         {
             get { return m_strSort; }
-            set { m_strSort = base.Sort = value; }
+            set { m_strSort = value; base.Sort = value; }
         }
         /// <summary>
         /// When false, Resort returns at once and m_iList stays as it was.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.DataExtraction;
 using ClosedXML.Excel;
@@ -128,6 +129,15 @@ namespace DataExtraction.Tests
             Report.MergeTableRemovePrevious(new MergeSetting { DataLinkHandle = link.ObjectId.Handle.ToString(), UseTopRowAsColName = true,
                 ExtractedDataKey = Tag, ExternalDataKey = "PART", AdditionalCols = new List<string> { "PRICE" } });
             Assert.Equal(new[] { "D1|" + 120.5, "D2|" }, Sorted(Rows(Report.CreateAcDbTable(), "TAG", "PRICE")));
+            // Settings holding a second merge on a key the refreshed report lacks keep the first merge.
+            JsonNode saved = Report.ToJsonNode();
+            JsonNode second = JsonNode.Parse(saved["MergeSettingList"][0].ToJsonString());
+            second["strExtractedDataKey"] = Width;
+            saved["MergeSettingList"].AsArray().Add(second);
+            m_settings.Report = new DxReport();
+            Report.FromJsonNode(saved);
+            Extract(new[] { Tag });
+            Assert.Equal(new[] { "D1|" + 120.5, "D2|" }, Sorted(Rows(Report.CreateAcDbTable(), "TAG", "PRICE")));
 
             Report.RemovePreviousLink();
             DataTable table = Report.CreateAcDbTable();
@@ -218,6 +228,9 @@ namespace DataExtraction.Tests
             report.UpdateSortString(Width, true);
             Assert.Equal(Width + " DESC", report.SortSpecification);
             Assert.Equal(new[] { "1000", "900", "95" }, Rows(report.CreateTable(), Width));
+            // The view itself follows a new sort at once.
+            report.SortSpecification = Width + " ASC";
+            Assert.Equal(new[] { "95", "900", "1000" }, report.ReportView.Cast<DataRowView>().Select(r => r[Width].ToString()));
         }
 
         /// <summary>

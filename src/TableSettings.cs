@@ -58,12 +58,6 @@ namespace Autodesk.AutoCAD.DataExtraction
                     }
                 }
             } // end using ReadOnlyTransaction
-            // This check only runs after InsertTable has already been read as true above, so it
-            // keeps the value true in practice.
-            if (jsonNode["InsertTable"] != null)
-                m_bInsertTable = JsonHelper.DeserializeFromJson<bool>(jsonNode["InsertTable"]);
-            else
-                m_bInsertTable = true;
         }
 
         public JsonNode ToJsonNode()

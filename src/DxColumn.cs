@@ -1,227 +1,186 @@
 using System;
-
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.JsonSerializable;
+using System.ComponentModel.Design;
 using System.Text.Json.Nodes;
-
+using System.Windows.Forms;
 namespace Autodesk.AutoCAD.DataExtraction
 {
-	#region CombineModeChangedEventArgs
+    using JsonSerializable = Autodesk.AutoCAD.JsonSerializable;
+    /// <summary>
+    /// A report column: a display name plus its alias, the extractor property it reads, and flags,
+    /// filter and formatter that shape its values.
+    /// </summary>
+    [Serializable]
+    internal class DxColumn : IDxColumn, JsonSerializable.IJsonSerializable
+    {
+        public DxColumn() { }
+        /// <summary>
+        /// The alias starts equal to the display name, so both read the same until someone renames
+        /// the alias.
+        /// </summary>
+        public DxColumn(IDxProperty prop)
+        {
+            this.DisplayName = prop.DisplayName;
+            this.DisplayNameAlias = prop.DisplayName;
+            this.m_columnName = prop.Name;
+            this.m_extractorName = prop.Extractor.Name;
+            this.m_declaringType = prop.DeclaringType;
+        }
+        public DxColumn(string name, string displayName, string displayNameAlias, string extractorName,
+                             Type declaringType)
+        {
+            this.DisplayName = displayName;
+            this.DisplayNameAlias = displayNameAlias;
+            this.m_columnName = name;
+            this.m_extractorName = extractorName;
+            this.m_declaringType = declaringType;
+        }
+        /// <summary>
+        /// Fields are assigned directly, so the Flags setter rule and the alias fallback in
+        /// DisplayName do not apply to loaded data; a missing key yields whatever the helper
+        /// returns for it.
+        /// </summary>
+        public void FromJsonNode(JsonNode jsonNode)
+        {
+            DisplayName = JsonSerializable.JsonHelper.DeserializeFromJson<string>(jsonNode["displayName"]);
+            DisplayNameAlias = JsonSerializable.JsonHelper.DeserializeFromJson<string>(jsonNode["displayNameAlias"]);
+            m_columnName = JsonSerializable.JsonHelper.DeserializeFromJson<string>(jsonNode["columnName"]);
+            m_extractorName = JsonSerializable.JsonHelper.DeserializeFromJson<string>(jsonNode["extractorName"]);
+            m_declaringType = JsonSerializable.JsonHelper.DeserializeFromJson<Type>(jsonNode["declaringType"]);
+            m_valueFilter = JsonSerializable.JsonHelper.DeserializeFromJson<IDxFilter>(jsonNode["valueFilter"]);
+            m_valueFormatter = JsonSerializable.JsonHelper.DeserializeFromJson<IDxValueFormatter>(jsonNode["formatter"]);
+            m_flags = JsonSerializable.JsonHelper.DeserializeFromJson<PropertyFlags>(jsonNode["flags"]);
+        }
 
-	internal class CombineModeChangedEventArgs : System.EventArgs
-	{
-		DxCombineMode m_oldMode;
-		DxCombineMode m_newMode;
+        public JsonNode ToJsonNode()
+        {
+            throw new NotSupportedException();
+        }
 
-		public CombineModeChangedEventArgs(DxCombineMode oldMode, DxCombineMode newMode)
-		{
-			m_newMode = newMode;
-			m_oldMode = oldMode;
-		}
-
-		public DxCombineMode OldMode
-		{
-			get { return m_oldMode; }
-		}
-
-		public DxCombineMode NewMode
-		{
-			get { return m_newMode; }
-		}
-	}
-
-	internal class CombineModeChangingEventArgs : CombineModeChangedEventArgs
-	{
-		bool m_bCancel;
-
-		public CombineModeChangingEventArgs(DxCombineMode oldMode, DxCombineMode newMode) : base(oldMode, newMode)
-		{
-			m_bCancel = false;
-		}
-
-		public bool	Cancel
-		{
-			get { return m_bCancel; }
-			set	{ m_bCancel = value;}
-		}
-	}
-
-	#endregion
-
-	/// <summary>
-	/// Format info and combine mode are also written out, so older saved columns lacking them still
-	/// load.
-	/// </summary>
-	[Serializable]
-	public class DxColumn2 : IDxColumn2, IJsonSerializable
-	{
-		#region IDxColumn Members
-
-		public DxColumn2()
-		{
-		}
-
-		/// <summary>
-		/// Shallow copy: strings and structs are shared by value and event subscribers are copied
-		/// along too.
-		/// </summary>
-		public DxColumn2 CreateCopy()
-		{
-			return MemberwiseClone() as DxColumn2;
-		}
-
-		public JsonNode ToJsonNode()
-		{
-			return new JsonObject()
-			{
-				["strGlobalName"] = JsonHelper.SerializeToJson(m_strGlobalName),
-				["strDisplayName"] = JsonHelper.SerializeToJson(m_strDisplayName),
-				["strFormula"] = JsonHelper.SerializeToJson(m_strFormula),
-				["strDisplayedFormula"] = JsonHelper.SerializeToJson(m_strDisplayedFormula),
-				["strFilter"] = JsonHelper.SerializeToJson(m_strFilter),
-				["FormatInfo"] = JsonHelper.SerializeToJson(m_formatInfo),
-				["OriginalFormatInfo"] = JsonHelper.SerializeToJson(m_orignalFormatInfo),
-				["flags"] = JsonHelper.SerializeToJson(m_flags),
-				["subTotalMode"] = JsonHelper.SerializeToJson(m_subTotalMode),
-				["combineMode"] = JsonHelper.SerializeToJson(m_combineMode)
-			};
-		}
-
-		public void FromJsonNode(JsonNode jsonNode)
-		{
-			m_strGlobalName = JsonHelper.DeserializeFromJson<string>(jsonNode["strGlobalName"]);
-			m_strDisplayName = JsonHelper.DeserializeFromJson<string>(jsonNode["strDisplayName"]);
-			m_strFormula = JsonHelper.DeserializeFromJson<string>(jsonNode["strFormula"]);
-			m_strDisplayedFormula = JsonHelper.DeserializeFromJson<string>(jsonNode["strDisplayedFormula"]);
-			m_strFilter = JsonHelper.DeserializeFromJson<string>(jsonNode["strFilter"]);
-			m_formatInfo = JsonHelper.DeserializeFromJson<FormatInfo>(jsonNode["FormatInfo"]);
-
-			// Original format info is backwards compatible, so check for it's existance first
-			if (jsonNode["OriginalFormatInfo"] != null)
-				m_orignalFormatInfo = JsonHelper.DeserializeFromJson<FormatInfo>(jsonNode["OriginalFormatInfo"]);
-			else
-				m_orignalFormatInfo = m_formatInfo;
-
-			m_flags = JsonHelper.DeserializeFromJson<DxColumnFlags>(jsonNode["flags"]);
-			m_subTotalMode = JsonHelper.DeserializeFromJson<DxSubTotalMode>(jsonNode["subTotalMode"]);
-
-			// CombineMode is backwards compatible, so check for existance first
-			if (jsonNode["combineMode"] != null)
-				m_combineMode = JsonHelper.DeserializeFromJson<DxCombineMode>(jsonNode["combineMode"]);
-			else
-				m_combineMode = DxCombineMode.Separate;
-		}
-
-		public string GlobalName
-		{
-			get { return m_strGlobalName; }
-			set { m_strGlobalName = value; }
-		}
-
-		public string DisplayName
-		{
-			get { return m_strDisplayName; }
-			set { m_strDisplayName = value; }
-		}
-
-		/// <summary>
-		/// Formula and DisplayedFormula read and write each other's fields; swapping them would
-		/// change what gets saved under each JSON key.
-		/// </summary>
-		public string Formula
-		{
-			get { return m_strDisplayedFormula; }
-			set { m_strDisplayedFormula = value; }
-		}
-
-		public string DisplayedFormula
-		{
-			get { return m_strFormula; }
-			set { m_strFormula = value; }
-		}
-
-		public DxColumnFlags Flags
-		{
-			get { return m_flags; }
-			set { m_flags = value; }
-		}
-
-		public DxSubTotalMode SubTotalMode
-		{
-			get { return m_subTotalMode; }
-			set { m_subTotalMode = value; }
-		}
-
-		public string Filter
-		{
-			get { return m_strFilter; }
-			set { m_strFilter = value; }
-		}
-
-		public FormatInfo FormatInfo
-		{
-			get { return m_formatInfo; }
-			set { m_formatInfo = value; }
-		}
-
-		public FormatInfo OriginalFormatInfo
-		{
-			get { return m_orignalFormatInfo; }
-			// Setting the original format also resets the current format to it.
-			set
-			{
-				m_orignalFormatInfo = value;
-				m_formatInfo = value;
-			}
-		}
-
-		public DxCombineMode CombineMode
-		{
-			get { return m_combineMode; }
-			set
-			{
-				// Setting the same mode does nothing and raises no events.
-				if (m_combineMode != value)
-				{
-					DxCombineMode oldMode = m_combineMode;
-					if (CombineModeChanging != null)
-					{
-						CombineModeChangingEventArgs args = new CombineModeChangingEventArgs(oldMode, value);
-						CombineModeChanging(this, args);
-						// A Changing handler can cancel, leaving the old mode and raising no
-						// Changed event.
-						if (args.Cancel == true)
-							return;
-					}
-
-					m_combineMode = value;
-
-					if (CombineModeChanged != null && oldMode != value)
-						CombineModeChanged(this, new CombineModeChangedEventArgs(oldMode, m_combineMode));
-				}
-			}
-		}
-
-		internal event CombineModeChangedEventHandler CombineModeChanged;
-		internal event CombineModeChangingEventHandler CombineModeChanging;
-
-		string m_strGlobalName;
-		string m_strDisplayName;
-		string m_strFormula;
-		string m_strDisplayedFormula;
-		DxColumnFlags m_flags = DxColumnFlags.None;
-		string m_strFilter = "";
-		DxSubTotalMode m_subTotalMode;
-		DxCombineMode m_combineMode;
-
-		//store original format info away in the column, in case user wants to revert (remove formatting)
-		FormatInfo m_formatInfo;
-		FormatInfo m_orignalFormatInfo;
-
-		#endregion
-	}
+        /// <summary>
+        /// The quantity column has no extractor, which is why its flags are set directly as
+        /// report-only and never UI-editable.
+        /// </summary>
+        public static DxColumn NewCountColumn()
+        {
+            return new DxColumn()
+            {
+                m_columnName = "AcDxProp_ObjectInstanceCount",
+                m_declaringType = null,
+                DisplayName = LocalResources.GetString("AcDxPropName_Quantity"),
+                m_extractorName = null,
+                m_flags = (PropertyFlags.UIEnabled | PropertyFlags.Selected | PropertyFlags.Visible | PropertyFlags.ReportOnly),
+                m_valueFilter = null,
+                m_valueFormatter = null
+            };
+        }
+        public string DisplayName
+        {
+            get
+            {
+                return m_displayName;
+            }
+            // Setting the display name fills the alias only while the alias is still empty; after
+            // that the alias keeps its own value.
+            set
+            {
+                m_displayName = value;
+                // m_displayNameAlias must not be null here, or this throws; the field starts as ""
+                // for this reason.
+                if (m_displayNameAlias.Length == 0)
+                { m_displayNameAlias = m_displayName; }
+            }
+        }
+        public string DisplayNameAlias
+        {
+            get
+            {
+                return m_displayNameAlias;
+            }
+            set
+            {
+                m_displayNameAlias = value;
+            }
+        }
+        public string ColumnName
+        {
+            get
+            {
+                return m_columnName;
+            }
+            set
+            {
+                m_columnName = value;
+            }
+        }
+        public string ExtractorName
+        {
+            get
+            {
+                return m_extractorName;
+            }
+            set
+            {
+                m_extractorName = value;
+            }
+        }
+        public Type DeclaringType
+        {
+            get { return m_declaringType; }
+        }
+        public IDxFilter ValueFilter
+        {
+            get
+            {
+                return m_valueFilter;
+            }
+            set
+            {
+                m_valueFilter = value;
+            }
+        }
+        public PropertyFlags Flags
+        {
+            get
+            {
+                return m_flags;
+            }
+            // A column without an extractor cannot be read from objects, so it is forced to
+            // report-only and the UI flag is cleared whatever the caller passes.
+            set
+            {
+                // Only null counts here; an empty extractor name, the field's default, keeps the
+                // flags as given.
+                if (m_extractorName == null)
+                {
+                    m_flags =
+                         value | PropertyFlags.ReportOnly;
+                    m_flags &= ~(PropertyFlags.UIEnabled);
+                }
+                else
+                { m_flags = value; }
+            }
+        }
+        public IDxValueFormatter ValueFormatter
+        {
+            get
+            {
+                return m_valueFormatter;
+            }
+            set
+            {
+                m_valueFormatter = value;
+            }
+        }
+        private string m_displayName = "";
+        /// <summary>
+        /// Defaults to DisplayName.
+        /// </summary>
+        private string m_displayNameAlias = ""; // defaults to DisplayName
+        private string m_columnName = "";   // the extractor property name
+        private string m_extractorName = "";
+        private Type m_declaringType;
+        private IDxFilter m_valueFilter;
+        private PropertyFlags m_flags;
+        private IDxValueFormatter m_valueFormatter;
+    }
 }

@@ -119,7 +119,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         }
         public IEnumerator GetEnumerator()
         {
-            return (IEnumerator)m_values.GetEnumerator();
+            return m_values.GetEnumerator();
         }
         public int Count
         {

@@ -143,7 +143,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 DxColumn2 dcol = col as DxColumn2;
                 if (DebugUtil.Verify(dcol != null, "Invalid DxColumn2"))
-                    copy.m_ColLists.Add((IDxColumn2)dcol.CreateCopy());
+                    copy.m_ColLists.Add(dcol.CreateCopy());
             }
             // End the operation only if this call began it; an outer caller that began it will end
             // it.
@@ -705,8 +705,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                 String strSort = ReportView.Sort;
                 String strNewSortString = "";
                 // Sort above ObjectType
-                int iCountIndex = (int)IndexOf("AcDxCount");
-                int iObjectTypeIndex = (int)IndexOf("AcDxObjectTypeName");
+                int iCountIndex = IndexOf("AcDxCount");
+                int iObjectTypeIndex = IndexOf("AcDxObjectTypeName");
 
                 if (iCountIndex >= 0 && !(this[iCountIndex].Flags & DxColumnFlags.Hidden)
                         .Equals(DxColumnFlags.Hidden))
@@ -1332,7 +1332,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         {
                             obj = DBNull.Value;
                         }
-                        dr[strColName] = (Object)obj;
+                        dr[strColName] = obj;
                     }
                 }
             }
@@ -2089,9 +2089,9 @@ namespace Autodesk.AutoCAD.DataExtraction
             // reserve the invalid column name
             if (m_invalidColumnNames.ContainsKey(colName))
             {
-                ChangeNameFor(rawTable, (string)m_invalidColumnNames[colName]);
+                ChangeNameFor(rawTable, m_invalidColumnNames[colName]);
                 if (dcol != null)
-                    dcol.ColumnName = (string)m_invalidColumnNames[colName];
+                    dcol.ColumnName = m_invalidColumnNames[colName];
             }
             else if (dcol != null)
             {
@@ -2276,7 +2276,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     // The ColumnName in RawReportData has been changed, so we need to
                     // find out the actual column name in RawReportData.
                     String strCurrentColumnName = m_invalidColumnNames.ContainsKey(strNewColumnName) ?
-                              (string)m_invalidColumnNames[strNewColumnName] : strNewColumnName;
+                              m_invalidColumnNames[strNewColumnName] : strNewColumnName;
 
                     int nColIndex = IndexOf(strCurrentColumnName);
                     if (nColIndex >= 0)
@@ -3171,9 +3171,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                         }
                     }
                     if (nCount == 0)
-                        objSub = (Object)dbSub;
+                        objSub = dbSub;
                     else
-                        objSub = (Object)(dbSub / nCount);
+                        objSub = dbSub / nCount;
                     break;
                 case DxSubTotalMode.Max:
                     double dbMax = Double.MinValue;
@@ -3193,7 +3193,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     }
                     if (!rowEnumerated)
                         dbMax = 0.0;
-                    objSub = (Object)dbMax;
+                    objSub = dbMax;
                     break;
                 case DxSubTotalMode.Min:
                     rowEnumerated = false;
@@ -3213,7 +3213,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     }
                     if (!rowEnumerated)
                         dbMin = 0.0;
-                    objSub = (Object)dbMin;
+                    objSub = dbMin;
                     break;
                 case DxSubTotalMode.Sum:
                     dbSub = 0;
@@ -3225,7 +3225,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                             dbSub += (Double)Convert.ChangeType(
                                 row[this[nColIndex].GlobalName], typeof(Double));
                     }
-                    objSub = (Object)dbSub;
+                    objSub = dbSub;
                     break;
                 default:
                     throw new ArgumentException();
@@ -3529,7 +3529,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         public string GetGlobalNameFromRawTableColName(string strName)
         {
             if (m_invalidColumnNames.ContainsKey(strName))
-                return (string)m_invalidColumnNames[strName];
+                return m_invalidColumnNames[strName];
             else if (IndexOf(strName) < 0)
                 throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput);
             else
@@ -3547,7 +3547,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 foreach (string key in m_invalidColumnNames.Keys)
                 {
-                    if ((string)m_invalidColumnNames[key] == strName)
+                    if (m_invalidColumnNames[key] == strName)
                         return key;
                 }
                 throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput);

@@ -28,7 +28,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             string valStr = val.ToString();
             if (m_dict.ContainsKey(valStr))
             {
-                return (Object)(m_dict[valStr].ToString());
+                return m_dict[valStr].ToString();
             }
             else
             {

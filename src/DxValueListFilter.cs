@@ -67,7 +67,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         }
         public virtual IEnumerator GetEnumerator()
         {
-            return (IEnumerator)m_dict.Values.GetEnumerator();
+            return m_dict.Values.GetEnumerator();
         }
         public virtual bool Contains(Object val)
         {

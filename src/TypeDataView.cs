@@ -117,7 +117,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                             return base[i]; // row hasn't been deleted to catch up to base
                     }
                     else
-                        i = (int)m_iList[i];
+                        i = m_iList[i];
                 }
                 return base[i];
             }
@@ -152,8 +152,8 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
             if (x == y)
                 return 0;
-            DataRowView _px = base[(int)x];
-            DataRowView _py = base[(int)y];
+            DataRowView _px = base[x];
+            DataRowView _py = base[y];
             for (int _ii = 0; _ii < m_sortColumns.Length; _ii++)
             {
                 DataColumn _dc = m_sortColumns[_ii];
@@ -213,7 +213,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 else if (_o1 != System.DBNull.Value &&
                          _o2 == System.DBNull.Value)
                 {
-                    return (int)(_d);
+                    return _d;
                 }
                 else if (_o1 == System.DBNull.Value &&
                          _o2 != System.DBNull.Value)
@@ -224,7 +224,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 {
                     int _rv = CompareTwoObjects(_o1, _o2);
                     if (_rv != 0)
-                        return (int)(_d * _rv);
+                        return _d * _rv;
                 }
             }
             return 0;
@@ -280,7 +280,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 m_iList.Clear();
                 for (int ii = 0; ii < Count; ii++)
-                    m_iList.Add((int)ii);
+                    m_iList.Add(ii);
                 if (m_dxReport != null)
                 {
                     if (m_dxReport.HasSubTotalRow)
@@ -300,7 +300,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 m_iList.Clear();
                 for (int ii = 0; ii < Count; ii++)
-                    m_iList.Add((int)ii);
+                    m_iList.Add(ii);
                 if (m_dxReport != null)
                 {
                     if (m_dxReport.HasSubTotalRow)

@@ -810,8 +810,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
 
             // If Count column is involved, we have to aggregate rows.
-            bool bAggregationRequired = bCountExists;
-            if (bAggregationRequired && m_bInAggregateMode)
+            if (bCountExists && m_bInAggregateMode)
                 HandleIdenticalRows(removeList, null);
 
         }
@@ -2928,14 +2927,12 @@ namespace Autodesk.AutoCAD.DataExtraction
                     }
                     else
                     {
-                        string strSort = ReplaceColFromSortString(SortSpecification, strName, strAcsend);
-                        SortSpecification = strSort;
+                        SortSpecification = ReplaceColFromSortString(SortSpecification, strName, strAcsend);
                     }
                 }
                 else
                 {
-                    string strSort = ReplaceColFromSortString(SortSpecification, strName, strDesend);
-                    SortSpecification = strSort;
+                    SortSpecification = ReplaceColFromSortString(SortSpecification, strName, strDesend);
                 }
             }
             ReportView.Sort = SortSpecification;

@@ -46,11 +46,10 @@ namespace Autodesk.AutoCAD.DataExtraction
         /// </summary>
         public void FromJsonNode(JsonNode jsonNode)
         {
-            object dictionary = null;
-            dictionary = JsonSerializable.JsonHelper.DeserializeFromJson<Dictionary<string, string>>(jsonNode["dictionary"]);
+            Dictionary<string, string> dictionary = JsonSerializable.JsonHelper.DeserializeFromJson<Dictionary<string, string>>(jsonNode["dictionary"]);
             if (dictionary != null)
             {
-                m_dict = dictionary as Dictionary<string, string>;
+                m_dict = dictionary;
             }
         }
 

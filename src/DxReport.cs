@@ -1357,7 +1357,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             List<string> cols = mergeSetting.AdditionalCols;
             String EDFKey = mergeSetting.ExtractedDataKey;
             String strKey = mergeSetting.ExternalDataKey;
-            bool cp = mergeSetting.IsCaseSensitive;
+            bool bCaseSensitive = mergeSetting.IsCaseSensitive;
             bool bTrimSpace = mergeSetting.IsTrimSpace;
 
             // Unmodified copies for the stored setting are taken before the external table's
@@ -1408,7 +1408,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 ExternalDt.Columns.Remove(col);
             }
             // if this report is case sensitive.
-            ExternalDt.CaseSensitive = cp;
+            ExternalDt.CaseSensitive = bCaseSensitive;
 
             // handle the key column
             String strName = EDFKey;
@@ -1523,7 +1523,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // from it.
                 setting.Report = tempReport;
                 setting.MergingTable = temp;
-                setting.IsCaseSensitive = cp;
+                setting.IsCaseSensitive = bCaseSensitive;
                 setting.IsTrimSpace = bTrimSpace;
                 setting.ExternalDataKey = strKey;
                 setting.ExtractedDataKey = EDFKey;
@@ -2011,7 +2011,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                 List<String> newColumnNames = new List<string>();
                 List<String> usedNonconsec = new List<string>();
-                Random nextNum = new Random();
+                Random random = new Random();
                 // Every current name and caption is reserved, so a random temporary name can never
                 // collide with a caption assigned in the next loop.
                 foreach (DataColumn col in table.Columns)
@@ -2023,11 +2023,11 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                 foreach (DataColumn col in table.Columns)
                 {
-                    String strCurrName = nextNum.Next().ToString();
+                    String strCurrName = random.Next().ToString();
                     while (newColumnNames.Contains(strCurrName) ||
                            usedNonconsec.Contains(strCurrName))
                     {
-                        strCurrName = nextNum.Next().ToString();
+                        strCurrName = random.Next().ToString();
                     }
                     col.ColumnName = strCurrName;
                     usedNonconsec.Add(strCurrName);
@@ -2487,16 +2487,16 @@ namespace Autodesk.AutoCAD.DataExtraction
 
             bool bTablePersistent = BeginDataTablePersistentOperation();
 
-            String strCountCol = GetNewFormulaColName();
+            String strGlobalName = GetNewFormulaColName();
             DxColumn2 dxCol = CreateDxColumn2();
             dxCol.Flags = DxColumnFlags.Formula;
-            dxCol.GlobalName = strCountCol;
+            dxCol.GlobalName = strGlobalName;
             dxCol.DisplayName = strColName;
 
             dxCol.Formula = strExpression;
             dxCol.DisplayedFormula = strDisplayedExpression;
             // Formula results are always stored as double.
-            DataColumn col = new DataColumn(strCountCol, typeof(double));
+            DataColumn col = new DataColumn(strGlobalName, typeof(double));
             col.Caption = strColName;
 
             // add the col to dt
@@ -2504,7 +2504,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             SetFormatInfo(dxCol, col);
             m_ColLists.Insert(nColIndex, dxCol);
             // Evaluated on unaggregated rows; End then aggregates and restores footers.
-            EvaluateFormulaCol(strCountCol);
+            EvaluateFormulaCol(strGlobalName);
             if (bTablePersistent)
                 EndDataTablePersistentOperation();
         }

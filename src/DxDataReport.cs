@@ -193,14 +193,14 @@ namespace Autodesk.AutoCAD.DataExtraction
 			// output the extracted data and the key table
 			if (!summaryOnly && m_dds.Template.ExtractSettings.Drawings.CurrentDwgOnly)
 			{
-				DataTable boundsTable = BuildChangeTrackingTable(true);
-				if (boundsTable != null)
+				DataTable detailsTable = BuildChangeTrackingTable(true);
+				if (detailsTable != null)
 				{
-					boundsTable.TableName = "Details";
+					detailsTable.TableName = "Details";
 					DataTable keyTable = m_dds.KeyTable;
 					DataTable keyTable_dt = keyTable.Clone();
 					keyTable_dt.Rows.Clear();
-					foreach (DataRow row in boundsTable.Rows)
+					foreach (DataRow row in detailsTable.Rows)
 					{
 						// AcDxKeyId must be an Int32 and present in the key table; Find needs a
 						// primary key on KeyTable.
@@ -211,7 +211,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 						keyTable_dt.Rows.Add(newRow);
 					}
 					ds.Tables.Add(keyTable_dt);
-					ds.Tables.Add(boundsTable);
+					ds.Tables.Add(detailsTable);
 				}
 			}
 
@@ -391,8 +391,8 @@ namespace Autodesk.AutoCAD.DataExtraction
 			int i = 0;
 			foreach (DataRow dr in dt.Rows)
 			{
-				string stampString = dr[dc] as string;
-				if (!DxRealFormatter.StringToDouble(stampString, out temps[i++]))
+				string stringValue = dr[dc] as string;
+				if (!DxRealFormatter.StringToDouble(stringValue, out temps[i++]))
 					return dc;
 			}
 			// create a temporary column of type double to sort with

@@ -1856,11 +1856,11 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
             else if (finfo.Format.Contains("%lu3"))      // Fractional
             {
-                return GetFormatValue(obj, finfo, 3);
+                return GetFormatValue(obj, finfo, (int)DistanceUnitFormat.Engineering);
             }
             else if (finfo.Format.Contains("%lu4"))      // Architecturla
             {
-                return GetFormatValue(obj, finfo, 4);
+                return GetFormatValue(obj, finfo, (int)DistanceUnitFormat.Architectural);
             }
             else
                 return Utils.ApplyAcValueFormat(obj,finfo.Format);
@@ -2552,7 +2552,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 case UnitType.Area:
                 case UnitType.Volume:
                     int unitNumber = HostApplicationServices.WorkingDatabase.Lunits;
-                    if (unitNumber != 3 && unitNumber != 4)
+                    if (unitNumber != (int)DistanceUnitFormat.Engineering && unitNumber != (int)DistanceUnitFormat.Architectural)
                         return false; // all other situation is same to original representation
 
                     if (unit == UnitType.Distance)
@@ -2582,7 +2582,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 if (objval is Double && (finfo.UnitType == UnitType.Area || finfo.UnitType == UnitType.Volume))
                 {
-                    if (lunitnumber == 3 || lunitnumber == 4)
+                    if (lunitnumber == (int)DistanceUnitFormat.Engineering || lunitnumber == (int)DistanceUnitFormat.Architectural)
                     {
                         String s = "%lu2";
                         if (finfo.UnitType == UnitType.Area)

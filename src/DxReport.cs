@@ -143,7 +143,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 DxColumn2 dcol = col as DxColumn2;
                 if (DebugUtil.Verify(dcol != null, "Invalid DxColumn2"))
-                    copy.m_ColLists.Add((IDxColumn2)dcol.CreateCopy());
+                    copy.m_ColLists.Add(dcol.CreateCopy());
             }
             // End the operation only if this call began it; an outer caller that began it will end
             // it.
@@ -705,8 +705,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                 String strSort = ReportView.Sort;
                 String strNewSortString = "";
                 // Sort above ObjectType
-                int iCountIndex = (int)IndexOf("AcDxCount");
-                int iObjectTypeIndex = (int)IndexOf("AcDxObjectTypeName");
+                int iCountIndex = IndexOf("AcDxCount");
+                int iObjectTypeIndex = IndexOf("AcDxObjectTypeName");
 
                 if (iCountIndex >= 0 && !(this[iCountIndex].Flags & DxColumnFlags.Hidden)
                         .Equals(DxColumnFlags.Hidden))
@@ -810,8 +810,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
 
             // If Count column is involved, we have to aggregate rows.
-            bool bAggregationRequired = bCountExists;
-            if (bAggregationRequired && m_bInAggregateMode)
+            if (bCountExists && m_bInAggregateMode)
                 HandleIdenticalRows(removeList, null);
 
         }
@@ -1332,7 +1331,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         {
                             obj = DBNull.Value;
                         }
-                        dr[strColName] = (Object)obj;
+                        dr[strColName] = obj;
                     }
                 }
             }
@@ -1358,7 +1357,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             List<string> cols = mergeSetting.AdditionalCols;
             String EDFKey = mergeSetting.ExtractedDataKey;
             String strKey = mergeSetting.ExternalDataKey;
-            bool cp = mergeSetting.IsCaseSensitive;
+            bool bCaseSensitive = mergeSetting.IsCaseSensitive;
             bool bTrimSpace = mergeSetting.IsTrimSpace;
 
             // Unmodified copies for the stored setting are taken before the external table's
@@ -1409,7 +1408,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 ExternalDt.Columns.Remove(col);
             }
             // if this report is case sensitive.
-            ExternalDt.CaseSensitive = cp;
+            ExternalDt.CaseSensitive = bCaseSensitive;
 
             // handle the key column
             String strName = EDFKey;
@@ -1524,7 +1523,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // from it.
                 setting.Report = tempReport;
                 setting.MergingTable = temp;
-                setting.IsCaseSensitive = cp;
+                setting.IsCaseSensitive = bCaseSensitive;
                 setting.IsTrimSpace = bTrimSpace;
                 setting.ExternalDataKey = strKey;
                 setting.ExtractedDataKey = EDFKey;
@@ -1857,11 +1856,11 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
             else if (finfo.Format.Contains("%lu3"))      // Fractional
             {
-                return GetFormatValue(obj, finfo, 3);
+                return GetFormatValue(obj, finfo, (int)DistanceUnitFormat.Engineering);
             }
             else if (finfo.Format.Contains("%lu4"))      // Architecturla
             {
-                return GetFormatValue(obj, finfo, 4);
+                return GetFormatValue(obj, finfo, (int)DistanceUnitFormat.Architectural);
             }
             else
                 return Utils.ApplyAcValueFormat(obj,finfo.Format);
@@ -2012,7 +2011,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                 List<String> newColumnNames = new List<string>();
                 List<String> usedNonconsec = new List<string>();
-                Random nextNum = new Random();
+                Random random = new Random();
                 // Every current name and caption is reserved, so a random temporary name can never
                 // collide with a caption assigned in the next loop.
                 foreach (DataColumn col in table.Columns)
@@ -2024,11 +2023,11 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                 foreach (DataColumn col in table.Columns)
                 {
-                    String strCurrName = nextNum.Next().ToString();
+                    String strCurrName = random.Next().ToString();
                     while (newColumnNames.Contains(strCurrName) ||
                            usedNonconsec.Contains(strCurrName))
                     {
-                        strCurrName = nextNum.Next().ToString();
+                        strCurrName = random.Next().ToString();
                     }
                     col.ColumnName = strCurrName;
                     usedNonconsec.Add(strCurrName);
@@ -2089,9 +2088,9 @@ namespace Autodesk.AutoCAD.DataExtraction
             // reserve the invalid column name
             if (m_invalidColumnNames.ContainsKey(colName))
             {
-                ChangeNameFor(rawTable, (string)m_invalidColumnNames[colName]);
+                ChangeNameFor(rawTable, m_invalidColumnNames[colName]);
                 if (dcol != null)
-                    dcol.ColumnName = (string)m_invalidColumnNames[colName];
+                    dcol.ColumnName = m_invalidColumnNames[colName];
             }
             else if (dcol != null)
             {
@@ -2276,7 +2275,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     // The ColumnName in RawReportData has been changed, so we need to
                     // find out the actual column name in RawReportData.
                     String strCurrentColumnName = m_invalidColumnNames.ContainsKey(strNewColumnName) ?
-                              (string)m_invalidColumnNames[strNewColumnName] : strNewColumnName;
+                              m_invalidColumnNames[strNewColumnName] : strNewColumnName;
 
                     int nColIndex = IndexOf(strCurrentColumnName);
                     if (nColIndex >= 0)
@@ -2488,16 +2487,16 @@ namespace Autodesk.AutoCAD.DataExtraction
 
             bool bTablePersistent = BeginDataTablePersistentOperation();
 
-            String strCountCol = GetNewFormulaColName();
+            String strGlobalName = GetNewFormulaColName();
             DxColumn2 dxCol = CreateDxColumn2();
             dxCol.Flags = DxColumnFlags.Formula;
-            dxCol.GlobalName = strCountCol;
+            dxCol.GlobalName = strGlobalName;
             dxCol.DisplayName = strColName;
 
             dxCol.Formula = strExpression;
             dxCol.DisplayedFormula = strDisplayedExpression;
             // Formula results are always stored as double.
-            DataColumn col = new DataColumn(strCountCol, typeof(double));
+            DataColumn col = new DataColumn(strGlobalName, typeof(double));
             col.Caption = strColName;
 
             // add the col to dt
@@ -2505,7 +2504,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             SetFormatInfo(dxCol, col);
             m_ColLists.Insert(nColIndex, dxCol);
             // Evaluated on unaggregated rows; End then aggregates and restores footers.
-            EvaluateFormulaCol(strCountCol);
+            EvaluateFormulaCol(strGlobalName);
             if (bTablePersistent)
                 EndDataTablePersistentOperation();
         }
@@ -2553,7 +2552,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 case UnitType.Area:
                 case UnitType.Volume:
                     int unitNumber = HostApplicationServices.WorkingDatabase.Lunits;
-                    if (unitNumber != 3 && unitNumber != 4)
+                    if (unitNumber != (int)DistanceUnitFormat.Engineering && unitNumber != (int)DistanceUnitFormat.Architectural)
                         return false; // all other situation is same to original representation
 
                     if (unit == UnitType.Distance)
@@ -2583,7 +2582,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 if (objval is Double && (finfo.UnitType == UnitType.Area || finfo.UnitType == UnitType.Volume))
                 {
-                    if (lunitnumber == 3 || lunitnumber == 4)
+                    if (lunitnumber == (int)DistanceUnitFormat.Engineering || lunitnumber == (int)DistanceUnitFormat.Architectural)
                     {
                         String s = "%lu2";
                         if (finfo.UnitType == UnitType.Area)
@@ -2928,14 +2927,12 @@ namespace Autodesk.AutoCAD.DataExtraction
                     }
                     else
                     {
-                        string strSort = ReplaceColFromSortString(SortSpecification, strName, strAcsend);
-                        SortSpecification = strSort;
+                        SortSpecification = ReplaceColFromSortString(SortSpecification, strName, strAcsend);
                     }
                 }
                 else
                 {
-                    string strSort = ReplaceColFromSortString(SortSpecification, strName, strDesend);
-                    SortSpecification = strSort;
+                    SortSpecification = ReplaceColFromSortString(SortSpecification, strName, strDesend);
                 }
             }
             ReportView.Sort = SortSpecification;
@@ -3171,9 +3168,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                         }
                     }
                     if (nCount == 0)
-                        objSub = (Object)dbSub;
+                        objSub = dbSub;
                     else
-                        objSub = (Object)(dbSub / nCount);
+                        objSub = dbSub / nCount;
                     break;
                 case DxSubTotalMode.Max:
                     double dbMax = Double.MinValue;
@@ -3193,7 +3190,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     }
                     if (!rowEnumerated)
                         dbMax = 0.0;
-                    objSub = (Object)dbMax;
+                    objSub = dbMax;
                     break;
                 case DxSubTotalMode.Min:
                     rowEnumerated = false;
@@ -3213,7 +3210,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     }
                     if (!rowEnumerated)
                         dbMin = 0.0;
-                    objSub = (Object)dbMin;
+                    objSub = dbMin;
                     break;
                 case DxSubTotalMode.Sum:
                     dbSub = 0;
@@ -3225,7 +3222,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                             dbSub += (Double)Convert.ChangeType(
                                 row[this[nColIndex].GlobalName], typeof(Double));
                     }
-                    objSub = (Object)dbSub;
+                    objSub = dbSub;
                     break;
                 default:
                     throw new ArgumentException();
@@ -3529,7 +3526,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         public string GetGlobalNameFromRawTableColName(string strName)
         {
             if (m_invalidColumnNames.ContainsKey(strName))
-                return (string)m_invalidColumnNames[strName];
+                return m_invalidColumnNames[strName];
             else if (IndexOf(strName) < 0)
                 throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput);
             else
@@ -3547,7 +3544,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 foreach (string key in m_invalidColumnNames.Keys)
                 {
-                    if ((string)m_invalidColumnNames[key] == strName)
+                    if (m_invalidColumnNames[key] == strName)
                         return key;
                 }
                 throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput);

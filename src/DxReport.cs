@@ -1854,11 +1854,11 @@ namespace Autodesk.AutoCAD.DataExtraction
                 int nUnit = HostApplicationServices.WorkingDatabase.Lunits;
                 return GetFormatValue(obj, finfo, nUnit);
             }
-            else if (finfo.Format.Contains("%lu3"))      // Fractional
+            else if (finfo.Format.Contains("%lu3"))      // Engineering
             {
                 return GetFormatValue(obj, finfo, (int)DistanceUnitFormat.Engineering);
             }
-            else if (finfo.Format.Contains("%lu4"))      // Architecturla
+            else if (finfo.Format.Contains("%lu4"))      // Architectural
             {
                 return GetFormatValue(obj, finfo, (int)DistanceUnitFormat.Architectural);
             }

@@ -210,7 +210,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     // It doesn't make sense to call this when we have > 1 file
                     // in the file list, so just use the first one.
                     string filename = (this.Settings.DrawingList.Files[0]).ToString();
-                    if (this.SetCurrentDb(filename) != 0)
+                    if (this.SetCurrentDb(filename) != ErrorStatus.OK)
                         return false;
                     DatabaseWrapper dbw = this.CurrentDb;
                     var typemap = dbw.GetEntityTypeIndex(

@@ -55,9 +55,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                 }
 
                 m_ids = new ObjectIdCollection();
-                foreach (long hextStrHandle in handles)
+                foreach (long handleValue in handles)
                 {
-                    Handle itemHandle = new Handle(hextStrHandle);
+                    Handle itemHandle = new Handle(handleValue);
                     // Handles always resolve against the working database, not against m_db.
                     Database db = HostApplicationServices.WorkingDatabase;
                     ObjectId objID = ObjectId.Null;

@@ -403,8 +403,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                     {
                         // The part after the last "|" is the block name without its xref prefix; a
                         // "|" as the last character is excluded by the length check.
-                        int x = l = td.GlobalName.LastIndexOf("|", StringComparison.Ordinal);
-                        if (x >= 0 && l < (td.GlobalName.Length - 1) &&
+                        l = td.GlobalName.LastIndexOf("|", StringComparison.Ordinal);
+                        if (l >= 0 && l < (td.GlobalName.Length - 1) &&
                             ded.BlkBlockNames.Contains(td.GlobalName.Substring(l + 1)) &&
                             !m_extractionsettings.WizardSettings.SelectedTypeNames.Contains(td.GlobalName))
                             m_extractionsettings.WizardSettings.SelectedTypeNames.Add(td.GlobalName);

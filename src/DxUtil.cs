@@ -485,9 +485,8 @@ namespace Autodesk.AutoCAD.DataExtraction
     /// </summary>
     public static string GetApplicationFolder()
     {
-      string curExeFolder = System.IO.Path.GetDirectoryName(
+      return System.IO.Path.GetDirectoryName(
           System.Reflection.Assembly.GetExecutingAssembly().Location);
-      return curExeFolder;
     }
 
     /// <summary>

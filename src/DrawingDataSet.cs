@@ -953,12 +953,11 @@ namespace Autodesk.AutoCAD.DataExtraction
         
         protected DataColumn GetColumn(DataTable tbl, string colname)
         {
-            string colName      = colname;
-            if (!tbl.Columns.Contains(colName))
+            if (!tbl.Columns.Contains(colname))
             {
-                return tbl.Columns.Add(colName);
+                return tbl.Columns.Add(colname);
             }
-            return tbl.Columns[colName];
+            return tbl.Columns[colname];
         }
 
         protected DataColumn GetExtractedDataColumnFromProp(IDxProperty prop)

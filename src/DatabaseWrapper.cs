@@ -66,9 +66,8 @@ namespace Autodesk.AutoCAD.DataExtraction
 					{
 						m_geoID = m_db.GeoDataObject;
 					}
-					catch (System.Exception ex)
+					catch (System.Exception)
 					{
-						string x = ex.Message;
 						m_geoID = ObjectId.Null;
 					}
 				}
@@ -221,9 +220,8 @@ namespace Autodesk.AutoCAD.DataExtraction
 				{
 					geoId = m_db.GeoDataObject;
 				}
-				catch (System.Exception ex)
+				catch (System.Exception)
 				{
-					string x = ex.Message;
 					geoId = ObjectId.Null;
 				}
 

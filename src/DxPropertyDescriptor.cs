@@ -99,11 +99,11 @@ namespace Autodesk.AutoCAD.DataExtraction {
 
         public virtual JsonNode ToJsonNode() {
             return new JsonObject() {
-                ["typeName"]      = JsonHelper.SerializeToJson((object)m_typeName),
-                ["propName"]      = JsonHelper.SerializeToJson((object)m_propName),
-                ["displayName"]   = JsonHelper.SerializeToJson((object)m_displayName),
-                ["propValueType"] = JsonHelper.SerializeToJson((object)(m_propValueType?.AssemblyQualifiedName ?? m_propValueTypeName)),
-                ["unitType"]      = JsonHelper.SerializeToJson((object)m_unitType ),
+                ["typeName"]      = JsonHelper.SerializeToJson(m_typeName),
+                ["propName"]      = JsonHelper.SerializeToJson(m_propName),
+                ["displayName"]   = JsonHelper.SerializeToJson(m_displayName),
+                ["propValueType"] = JsonHelper.SerializeToJson(m_propValueType?.AssemblyQualifiedName ?? m_propValueTypeName),
+                ["unitType"]      = JsonHelper.SerializeToJson(m_unitType ),
             };
         }
         #endregion

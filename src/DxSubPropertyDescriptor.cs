@@ -44,7 +44,7 @@ namespace Autodesk.AutoCAD.DataExtraction {
         #region Json Serialization
         public override JsonNode ToJsonNode() {
             JsonNode jsonNode =  base.ToJsonNode();
-            jsonNode["SubPropertyName"] = JsonHelper.SerializeToJson((object)m_subpropName);
+            jsonNode["SubPropertyName"] = JsonHelper.SerializeToJson(m_subpropName);
             return jsonNode;
         }
 

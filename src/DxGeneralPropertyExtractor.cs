@@ -48,11 +48,11 @@ namespace Autodesk.AutoCAD.DataExtraction
         /// </summary>
         public void FromJsonNode(JsonNode jsonNode)
         {
-            m_declaringType = (Type)JsonHelper.DeserializeFromJson<Type>(jsonNode["declaringType"]);
-            m_methodInfoNames = (string[])JsonHelper.DeserializeFromJson<string[]>(jsonNode["methodInfoNames"]);
-            m_methodInfos = (MethodInfo[])JsonHelper.DeserializeFromJson<MethodInfo[]>(jsonNode["methodInfos"]);
-            m_name = (string)JsonHelper.DeserializeFromJson<string>(jsonNode["name"]);
-            m_flags = (PropertyFlags)JsonHelper.DeserializeFromJson<PropertyFlags>(jsonNode["flags"]);
+            m_declaringType = JsonHelper.DeserializeFromJson<Type>(jsonNode["declaringType"]);
+            m_methodInfoNames = JsonHelper.DeserializeFromJson<string[]>(jsonNode["methodInfoNames"]);
+            m_methodInfos = JsonHelper.DeserializeFromJson<MethodInfo[]>(jsonNode["methodInfos"]);
+            m_name = JsonHelper.DeserializeFromJson<string>(jsonNode["name"]);
+            m_flags = JsonHelper.DeserializeFromJson<PropertyFlags>(jsonNode["flags"]);
 
         }
 

@@ -87,34 +87,33 @@ namespace Autodesk.AutoCAD.DataExtraction
             this.m_methodInfos = new MethodInfo[m_methodInfoNames.Length];
             for(int i=0;i<m_methodInfoNames.Length; i++)
             {
-                string name2 = m_methodInfoNames[i];
+                string stepName = m_methodInfoNames[i];
 
                 // A step without ')' splits into one element and keeps the running type; with a
                 // cast, the part after ')' is the method name.
-                string [] rets = name2.Split(')');
-                if( rets != null && rets.Length > 1)
+                string [] parts = stepName.Split(')');
+                if( parts != null && parts.Length > 1)
                 {
-                    name2 = rets[1];
-                    string typeName = rets[0].TrimStart('(');
+                    stepName = parts[1];
+                    string typeName = parts[0].TrimStart('(');
                     // A short type name is not found by Type.GetType, so it is retried as a
                     // DatabaseServices type in the assembly that defines Database.
                     tp = Type.GetType(typeName);
                     if(tp == null)
                     {
-                        Type tTest = typeof(Database);
-                        tp = tTest.Assembly.GetType("Autodesk.AutoCAD.DatabaseServices."+typeName);
+                        tp = typeof(Database).Assembly.GetType("Autodesk.AutoCAD.DatabaseServices."+typeName);
                     }
                 }
-                MethodInfo rt = FindMethodInfo(tp, name2);
+                MethodInfo method = FindMethodInfo(tp, stepName);
                 // On an unresolved step the constructor stops early, leaving this slot and all
                 // later slots null in the array; GetDxProperty then gives no property.
-                if(rt == null)
+                if(method == null)
                     return;
 
-                m_methodInfos[i] = rt;
+                m_methodInfos[i] = method;
                 // The next step is looked up on this step's return type, which is how the chain
                 // advances, e.g. Property getter "get_Layer" then its string methods.
-                tp = rt.ReturnType;
+                tp = method.ReturnType;
             }
         }
 

@@ -32,7 +32,6 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
             if(m_object == null)
                 return null;
-            object oRet  = m_object;
             if(!(m_object is Entity))
                 return null;
             HyperLinkCollection col = (m_object as Entity).Hyperlinks;

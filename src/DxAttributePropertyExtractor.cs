@@ -199,9 +199,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                 return false;
             }
             // retrieve last element of ids array and delete it
-            int id = m_objectids.Count - 1;
-            ObjectId objId = m_objectids[id];
-            m_objectids.RemoveAt(id);
+            int lastIndex = m_objectids.Count - 1;
+            ObjectId objId = m_objectids[lastIndex];
+            m_objectids.RemoveAt(lastIndex);
 
             using (ReadOnlyTransaction tr = new ReadOnlyTransaction(objId.Database))
             {

@@ -230,13 +230,11 @@ namespace Autodesk.AutoCAD.DataExtraction
                 else
                     cnt = (int)m_counts[upperCaseTag] + 1;
 
-                string displayName = upperCaseTag;
-
                 // always use tag name if is not the first time encountered
                 // as we can't rely on the indexes
                 AttribItem item;
                 item.tag = upperCaseTag;
-                item.displayName = displayName;
+                item.displayName = upperCaseTag;
                 item.val = ar.TextString;
 
                 string globalName = Template.TagToGlobalName(upperCaseTag, cnt);

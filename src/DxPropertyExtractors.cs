@@ -43,8 +43,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
 		public IDxProperty[] GetDxProperties(DBObject dbobj)
 		{
-			string[] props = null;
-			return GetDxProperties(dbobj, props);
+			return GetDxProperties(dbobj, null);
 		}
 
 		private bool FindStringInArray(string item, string[] items)

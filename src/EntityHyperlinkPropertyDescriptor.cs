@@ -51,8 +51,7 @@ namespace Autodesk.AutoCAD.DataExtraction {
             if ( m_initialized )
                 return;
 
-            TypeManager tm = TypeManager.Instance;
-            tm[typeof(Entity)].AddProperty(new EntityHyperlinkPropertyDescriptor());
+            TypeManager.Instance[typeof(Entity)].AddProperty(new EntityHyperlinkPropertyDescriptor());
 
             m_initialized = true;
         }

@@ -62,8 +62,7 @@ namespace Autodesk.AutoCAD.DataExtraction {
             if ( m_initialized )
                 return;
 
-            TypeManager tm = TypeManager.Instance;
-            tm[typeof(DBObject)].AddProperty(new ObjectTypeGlobalNamePropertyDescriptor());
+            TypeManager.Instance[typeof(DBObject)].AddProperty(new ObjectTypeGlobalNamePropertyDescriptor());
 
             m_initialized = true;
         }

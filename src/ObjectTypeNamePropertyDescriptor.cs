@@ -59,8 +59,7 @@ namespace Autodesk.AutoCAD.DataExtraction {
             if ( m_initialized )
                 return;
 
-            TypeManager tm = TypeManager.Instance;
-            tm[typeof(DBObject)].AddProperty(new ObjectTypeNamePropertyDescriptor());
+            TypeManager.Instance[typeof(DBObject)].AddProperty(new ObjectTypeNamePropertyDescriptor());
 
             m_initialized = true;
         }

@@ -143,15 +143,13 @@ namespace Autodesk.AutoCAD.DataExtraction
     {
       // The assembly-qualified name is stored so FromJsonNode can resolve the type from another
       // assembly.
-      var result = new JsonObject()
+      return new JsonObject()
       {
         ["type"] = m_type.AssemblyQualifiedName.SerializeToJson(),
         ["props"] = m_props.SerializeToJson(),
         ["displayName"] = m_displayName.SerializeToJson(),
         ["inUse"] = m_inUse.SerializeToJson(),
       };
-
-      return result;
     }
 
     public DxTypeDescriptor(Type type)
@@ -263,8 +261,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         // create a property description and add it
         if (!m_props.ContainsKey(pd.Name))
         {
-          DxPropertyDescriptor dxpd = new DxPropertyDescriptor(pd);
-          AddProperty(dxpd);
+          AddProperty(new DxPropertyDescriptor(pd));
         }
       }
     }

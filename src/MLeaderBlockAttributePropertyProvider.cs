@@ -46,15 +46,15 @@ namespace Autodesk.AutoCAD.DataExtraction
           {
             List<PropertyDescriptor> props = new List<PropertyDescriptor>();
             // Only attribute definitions in the block supply tags; other entities are skipped.
-            foreach (ObjectId attRefid in btr)
+            foreach (ObjectId attDefId in btr)
             {
-              using (DBObject obj = roTr.GetObject(attRefid))
+              using (DBObject obj = roTr.GetObject(attDefId))
               {
-                AttributeDefinition attRef = obj as AttributeDefinition;
-                if (attRef == null)
+                AttributeDefinition attDef = obj as AttributeDefinition;
+                if (attDef == null)
                   continue;
 
-                props.Add(new MLeaderBlockAttributePropertyDescriptor(attRef.Tag));
+                props.Add(new MLeaderBlockAttributePropertyDescriptor(attDef.Tag));
               }
             }
 
@@ -125,21 +125,21 @@ namespace Autodesk.AutoCAD.DataExtraction
             if (!btr.HasAttributeDefinitions)
               return null;
 
-            foreach (ObjectId attRefid in btr)
+            foreach (ObjectId attDefId in btr)
             {
-              using (DBObject obj = roTr.GetObject(attRefid))
+              using (DBObject obj = roTr.GetObject(attDefId))
               {
-                AttributeDefinition attRef = obj as AttributeDefinition;
-                if (attRef == null)
+                AttributeDefinition attDef = obj as AttributeDefinition;
+                if (attDef == null)
                   continue;
 
                 // The tag comparison is ordinal and case-sensitive; the first matching definition
                 // supplies the value.
-                if (attRef.Tag == m_tag)
+                if (attDef.Tag == m_tag)
                 {
                   // Multiline attributes return their MText contents, single-line ones their text
                   // string; the attribute made for the read is released after it.
-                  using (AttributeReference attRefValue = ml.GetBlockAttribute(attRefid))
+                  using (AttributeReference attRefValue = ml.GetBlockAttribute(attDefId))
                     return attRefValue.IsMTextAttribute ? attRefValue.MTextAttribute.Contents : attRefValue.TextString;
                 }
               }

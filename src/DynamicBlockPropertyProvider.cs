@@ -71,7 +71,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         private static readonly string kKey = "BlockReferenceDynamicProperty.";
 
         private string m_name;
-        private DynamicBlockReferencePropertyUnitsType m_type;
+        private DynamicBlockReferencePropertyUnitsType m_unitsType;
 
         /// <summary>
         /// Caches where the name last matched, because the same descriptor reads many references
@@ -88,7 +88,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             : base(kKey + name, att)
         {
             m_name = name;
-            m_type = dtype;
+            m_unitsType = dtype;
         }
 
         public override object GetValue(object component)
@@ -156,7 +156,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 // Distance, angle and area values are reported as double so they can be formatted
                 // with units.
-                switch (m_type)
+                switch (m_unitsType)
                 {
                     case DynamicBlockReferencePropertyUnitsType.NoUnits:
                         return typeof(string);
@@ -174,7 +174,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         protected override void FillAttributes(System.Collections.IList attributeList)
         {
             UnitTypeAttribute uta;
-            switch (m_type)
+            switch (m_unitsType)
             {
                 case DynamicBlockReferencePropertyUnitsType.Area:
                     uta = new UnitTypeAttribute(UnitType.Area);

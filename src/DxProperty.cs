@@ -1,4 +1,5 @@
 using System;
+using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DataExtraction
 {
@@ -64,9 +65,9 @@ namespace Autodesk.AutoCAD.DataExtraction
 			if ((column.Flags & PropertyFlags.FloatTypeDistance) == PropertyFlags.FloatTypeDistance)
 				column.ValueFormatter = new DxRealFormatter(FloatType.Distance, -1);
 			else if ((column.Flags & PropertyFlags.FloatTypeAngle) == PropertyFlags.FloatTypeAngle)
-				column.ValueFormatter = new DxRealFormatter(FloatType.Angle, -1);
+				column.ValueFormatter = new DxRealFormatter(FloatType.Angle, (int)AngularUnitFormat.Current);
 			else if ((column.Flags & PropertyFlags.FloatTypeScaleFactor) == PropertyFlags.FloatTypeScaleFactor)
-				column.ValueFormatter = new DxRealFormatter(FloatType.ScaleFactor, 2);
+				column.ValueFormatter = new DxRealFormatter(FloatType.ScaleFactor, (int)DistanceUnitFormat.Decimal);
 			return column;
 		}
 	}//class

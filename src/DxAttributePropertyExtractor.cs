@@ -199,9 +199,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                 return false;
             }
             // retrieve last element of ids array and delete it
-            int id = m_objectids.Count - 1;
-            ObjectId objId = m_objectids[id];
-            m_objectids.RemoveAt(id);
+            int lastIndex = m_objectids.Count - 1;
+            ObjectId objId = m_objectids[lastIndex];
+            m_objectids.RemoveAt(lastIndex);
 
             using (ReadOnlyTransaction tr = new ReadOnlyTransaction(objId.Database))
             {
@@ -230,13 +230,11 @@ namespace Autodesk.AutoCAD.DataExtraction
                 else
                     cnt = (int)m_counts[upperCaseTag] + 1;
 
-                string displayName = upperCaseTag;
-
                 // always use tag name if is not the first time encountered
                 // as we can't rely on the indexes
                 AttribItem item;
                 item.tag = upperCaseTag;
-                item.displayName = displayName;
+                item.displayName = upperCaseTag;
                 item.val = ar.TextString;
 
                 string globalName = Template.TagToGlobalName(upperCaseTag, cnt);

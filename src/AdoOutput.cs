@@ -1282,15 +1282,15 @@ namespace Autodesk.AutoCAD.DataExtraction
       /// <summary>
       /// Native JET/ACE access db
       /// </summary>
-      mdb = (int)2,
+      mdb = 2,
       // Pure XML based format 
-      xml = (int)3,
-      csvSystemDefault = (int)4,
-      csvAnsi = (int)5,
-      csvUnicode = (int)6,
-      tabSystemDefault = (int)7,
-      tabAnsi = (int)8,
-      tabUnicode = (int)9,
+      xml = 3,
+      csvSystemDefault = 4,
+      csvAnsi = 5,
+      csvUnicode = 6,
+      tabSystemDefault = 7,
+      tabAnsi = 8,
+      tabUnicode = 9,
 
     }
 

@@ -296,7 +296,6 @@ namespace Autodesk.AutoCAD.DataExtraction
       }
       catch (Exception ex)
       {
-        string tmp = ex.Message;
         throw ex;
       }
     }
@@ -424,7 +423,6 @@ namespace Autodesk.AutoCAD.DataExtraction
       }
       catch (Exception ex)
       {
-        string tmp = ex.Message;
         // Rethrow
         throw ex;
 

@@ -170,7 +170,7 @@ namespace Autodesk.AutoCAD.OleDb64
         internal OleDbParameter(OleDb32.IOleDbParameter Self) => m_Self = Self;
 
         public OleDbParameter(string paramString, OleDbType oleDbType)
-            => m_Self = ((OleDb32.IJetDbMgr)CJetDbMgr.GetJetDbMgr()).CreateOleDbParameter(paramString, (int)oleDbType);
+            => m_Self = CJetDbMgr.GetJetDbMgr().CreateOleDbParameter(paramString, (int)oleDbType);
 
         public object Value { get => m_Self.Value; set => m_Self.Value = value; }
 
@@ -199,7 +199,7 @@ namespace Autodesk.AutoCAD.OleDb64
         OleDb32.IOleDbCommand m_Self = null;
         internal OleDbCommand(OleDb32.IOleDbCommand Self) => m_Self = Self;
         public OleDbCommand(string cmdText, OleDbConnection connection)
-            => m_Self = ((OleDb32.IJetDbMgr)CJetDbMgr.GetJetDbMgr()).CreateOleDbCommand(cmdText, connection.GetOleDbConnection());
+            => m_Self = CJetDbMgr.GetJetDbMgr().CreateOleDbCommand(cmdText, connection.GetOleDbConnection());
         public string CommandText { get => m_Self.CommandText; set => m_Self.CommandText = value; }
     
         public CommandType CommandType { get => (CommandType)m_Self.CommandType; set => m_Self.CommandType = (int)value; }
@@ -218,9 +218,9 @@ namespace Autodesk.AutoCAD.OleDb64
         OleDb32.IOleDbConnection m_Self = null;
         internal OleDb32.IOleDbConnection GetOleDbConnection() => m_Self;
         public OleDbConnection() 
-            => m_Self = ((OleDb32.IJetDbMgr)CJetDbMgr.GetJetDbMgr()).CreateOleDbConnection("");
+            => m_Self = CJetDbMgr.GetJetDbMgr().CreateOleDbConnection("");
         public OleDbConnection(string connectionString)
-            => m_Self = ((OleDb32.IJetDbMgr)CJetDbMgr.GetJetDbMgr()).CreateOleDbConnection(connectionString);
+            => m_Self = CJetDbMgr.GetJetDbMgr().CreateOleDbConnection(connectionString);
 
         public void Open() => m_Self.Open();
 
@@ -228,7 +228,7 @@ namespace Autodesk.AutoCAD.OleDb64
 
         public void Dispose() => m_Self.Dispose();
 
-        public DataTable GetOleDbSchemaTable(Guid schema, object[] restrictions) => (DataTable)(object)m_Self.GetOleDbSchemaTable(schema, restrictions);
+        public DataTable GetOleDbSchemaTable(Guid schema, object[] restrictions) => (DataTable)m_Self.GetOleDbSchemaTable(schema, restrictions);
 
         public OleDbCommand CreateCommand() => new OleDbCommand(m_Self.CreateCommand());
 

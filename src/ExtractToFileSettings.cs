@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 // OutputExt is stored as its integer value and cast to the enum.
                 m_OutputExt = (AdoOutput.OutputType)JsonHelper.DeserializeFromJson<int>(jsonNode["OutputExt"]);
-                m_strFileName = (string?)JsonHelper.DeserializeFromJson<string>(jsonNode["ExportFileName"]);
+                m_strFileName = JsonHelper.DeserializeFromJson<string>(jsonNode["ExportFileName"]);
                 m_bExportFile = JsonHelper.DeserializeFromJson<bool>(jsonNode["ExportFile"]);
             }
             else

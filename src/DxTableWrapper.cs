@@ -558,8 +558,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         /// </summary>
         static uint GetCheckSum(Table table)
         {
-            uint check = 0;
-            return check;
+            return 0;
         }
     }
 

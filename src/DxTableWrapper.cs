@@ -50,8 +50,8 @@ namespace Autodesk.AutoCAD.DataExtraction
     		if( !DxUtil.IsValidObjectId(id) )
     			return null;
 
-			using ( ReadOnlyTransaction Acg = new ReadOnlyTransaction(HostApplicationServices.WorkingDatabase) )
-				using( Table table = (Table)Acg.GetObject(id) )
+			using ( ReadOnlyTransaction tr = new ReadOnlyTransaction(HostApplicationServices.WorkingDatabase) )
+				using( Table table = (Table)tr.GetObject(id) )
 					return Create(table);
 		}
 
@@ -66,9 +66,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                 return tmp;
             try
             {
-                using (ReadOnlyTransaction Acg = new ReadOnlyTransaction(HostApplicationServices.WorkingDatabase))
+                using (ReadOnlyTransaction tr = new ReadOnlyTransaction(HostApplicationServices.WorkingDatabase))
                 {
-                    DBDictionary dict = Acg.GetObject(table.ExtensionDictionary) as DBDictionary;
+                    DBDictionary dict = tr.GetObject(table.ExtensionDictionary) as DBDictionary;
                     if(dict == null)
                         return null;
 
@@ -76,12 +76,12 @@ namespace Autodesk.AutoCAD.DataExtraction
                         return null;
 
                     ObjectId id = dict.GetAt(m_sDictHeaderName);
-                    Xrecord rec = Acg.GetObject(id) as Xrecord;
+                    Xrecord rec = tr.GetObject(id) as Xrecord;
                     if(!tmp.ReadDxHeader(rec))
                         return null;
 
                     id = dict.GetAt(m_sDictTemplateName);
-                    rec = Acg.GetObject(id) as Xrecord;
+                    rec = tr.GetObject(id) as Xrecord;
                     if(!tmp.ReadDxTemplate(rec))
                         return null;
 
@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     if(dict.Contains(m_sDictTrackingTableName))
                     {
                         id = dict.GetAt(m_sDictTrackingTableName);
-                        rec = Acg.GetObject(id) as Xrecord;
+                        rec = tr.GetObject(id) as Xrecord;
                         if(!tmp.ReadDxTrackingTable(rec))
                             return null;
                     }
@@ -445,8 +445,8 @@ namespace Autodesk.AutoCAD.DataExtraction
 
             try
             {
-                using ( ReadOnlyTransaction Acg = new ReadOnlyTransaction(HostApplicationServices.WorkingDatabase) )
-				using( Table table = Acg.GetObject(tableId) as Table )
+                using ( ReadOnlyTransaction tr = new ReadOnlyTransaction(HostApplicationServices.WorkingDatabase) )
+				using( Table table = tr.GetObject(tableId) as Table )
                 {
                     if(table == null)
                         return false;
@@ -468,9 +468,9 @@ namespace Autodesk.AutoCAD.DataExtraction
     			return false;
             try
             {
-                using (ReadOnlyTransaction Acg = new ReadOnlyTransaction(table.Database))
+                using (ReadOnlyTransaction tr = new ReadOnlyTransaction(table.Database))
                 {
-                    DBDictionary dict = Acg.GetObject(table.ExtensionDictionary) as DBDictionary;
+                    DBDictionary dict = tr.GetObject(table.ExtensionDictionary) as DBDictionary;
                     if(dict == null)
                         return false;
                     if(!dict.Contains(m_sDictHeaderName) || !dict.Contains(m_sDictTemplateName))
@@ -478,7 +478,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     DxTableWrapper tmp = new DxTableWrapper(table.ObjectId);
 
                     ObjectId id = dict.GetAt(m_sDictHeaderName);
-                    Xrecord rec = Acg.GetObject(id) as Xrecord;
+                    Xrecord rec = tr.GetObject(id) as Xrecord;
                     if(!tmp.ReadDxHeader(rec))
                         return false;
                     if(tmp.IsNotificationEnabled && 
@@ -548,8 +548,8 @@ namespace Autodesk.AutoCAD.DataExtraction
     		if( !DxUtil.IsValidObjectId(tableId) )
     			return 0;
 
-            using ( ReadOnlyTransaction Acg = new ReadOnlyTransaction(HostApplicationServices.WorkingDatabase) )
-				using( Table table = Acg.GetObject(tableId) as Table )
+            using ( ReadOnlyTransaction tr = new ReadOnlyTransaction(HostApplicationServices.WorkingDatabase) )
+				using( Table table = tr.GetObject(tableId) as Table )
 					return GetCheckSum(table);
         }
 

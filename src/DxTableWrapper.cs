@@ -356,13 +356,13 @@ namespace Autodesk.AutoCAD.DataExtraction
                 return true;
             }
 
-            ResultBuffer rb2 = new ResultBuffer();
+            ResultBuffer rest = new ResultBuffer();
             // From version 7 each XrefObjectId consumes part of the buffer and hands back the
             // remainder until none is left.
             while(buff != null)
             {
-                XrefObjectId id = XrefObjectId.Deserialize(buff, ref rb2);
-                buff = rb2;
+                XrefObjectId id = XrefObjectId.Deserialize(buff, ref rest);
+                buff = rest;
                 m_blockRecords.Add(id);
             }
 

@@ -165,8 +165,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 {
                     for (int k = 0; k < nCount2; k++)
                     {
-                        var item = dataTable.Rows[j][k].ToString();
-                        tableContent.SetValue(j + (bInspectPropertyForColumnTitle ? 1 : 0), k, item);
+                        tableContent.SetValue(j + (bInspectPropertyForColumnTitle ? 1 : 0), k, dataTable.Rows[j][k].ToString());
                     }
                 }
             }

@@ -143,18 +143,18 @@ namespace Autodesk.AutoCAD.DataExtraction
                 {
                     tableContent.DeleteRow(nCount, tableContent.NumberOfRows - nCount);
                 }
-                int nCount2 = dataTable.Columns.Count;
-                if (tableContent.NumberOfColumns < nCount2)
+                int nColumnCount = dataTable.Columns.Count;
+                if (tableContent.NumberOfColumns < nColumnCount)
                 {
-                    tableContent.AppendColumn(nCount2 - tableContent.NumberOfColumns);
+                    tableContent.AppendColumn(nColumnCount - tableContent.NumberOfColumns);
                 }
-                else if (tableContent.NumberOfColumns > nCount2)
+                else if (tableContent.NumberOfColumns > nColumnCount)
                 {
-                    tableContent.DeleteColumn(nCount2, tableContent.NumberOfColumns - nCount2);
+                    tableContent.DeleteColumn(nColumnCount, tableContent.NumberOfColumns - nColumnCount);
                 }
                 if (bInspectPropertyForColumnTitle)
                 {
-                    for (int i = 0; i < nCount2; i++)
+                    for (int i = 0; i < nColumnCount; i++)
                     {
                         tableContent.SetValue(0, i, dataTable.Columns[i].Caption);
                     }
@@ -163,7 +163,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // not preserved.
                 for (int j = 0; j < dataTable.Rows.Count; j++)
                 {
-                    for (int k = 0; k < nCount2; k++)
+                    for (int k = 0; k < nColumnCount; k++)
                     {
                         tableContent.SetValue(j + (bInspectPropertyForColumnTitle ? 1 : 0), k, dataTable.Rows[j][k].ToString());
                     }

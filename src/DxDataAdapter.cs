@@ -53,8 +53,8 @@ namespace Autodesk.AutoCAD.DataExtraction
             if (dataLink.DataAdapterId != this.DataAdapterId)
                 return false;
 
-            FileInfo link = new FileInfo(this.GetDxeFilePathName(dataLink));
-            if (!link.Exists)
+            FileInfo dxeFile = new FileInfo(this.GetDxeFilePathName(dataLink));
+            if (!dxeFile.Exists)
             {
                 return false;
             }
@@ -96,8 +96,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                 {
                     throw new Exception(ErrorStatus.FileNotFound);
                 }
-                FileInfo link = new FileInfo(dxeFilePathName);
-                if (!link.Exists)
+                FileInfo dxeFile = new FileInfo(dxeFilePathName);
+                if (!dxeFile.Exists)
                 {
                     throw new Exception(ErrorStatus.FileNotFound);
                 }
@@ -119,7 +119,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 settings.DrawingDataExtractor.OnError += new DxErrorHandler(DxUtil.DrawingDataExtractor_OnError);
                 // Extraction runs relative to the settings file's folder, falling back to the
                 // process's current directory when the file has no parent directory.
-                string strFolderPath = link.Directory == null ? String.Empty : link.Directory.FullName;
+                string strFolderPath = dxeFile.Directory == null ? String.Empty : dxeFile.Directory.FullName;
                 if (String.IsNullOrEmpty(strFolderPath))
                     strFolderPath = Environment.CurrentDirectory;
                 if (!settings.DrawingDataExtractor.ExtractData(strFolderPath))

@@ -53,8 +53,8 @@ namespace Autodesk.AutoCAD.DataExtraction
             if (dataLink.DataAdapterId != this.DataAdapterId)
                 return false;
 
-            FileInfo link = new FileInfo(this.GetDxeFilePathName(dataLink));
-            if (!link.Exists)
+            FileInfo dxeFile = new FileInfo(this.GetDxeFilePathName(dataLink));
+            if (!dxeFile.Exists)
             {
                 return false;
             }
@@ -96,8 +96,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                 {
                     throw new Exception(ErrorStatus.FileNotFound);
                 }
-                FileInfo link = new FileInfo(dxeFilePathName);
-                if (!link.Exists)
+                FileInfo dxeFile = new FileInfo(dxeFilePathName);
+                if (!dxeFile.Exists)
                 {
                     throw new Exception(ErrorStatus.FileNotFound);
                 }
@@ -119,7 +119,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 settings.DrawingDataExtractor.OnError += new DxErrorHandler(DxUtil.DrawingDataExtractor_OnError);
                 // Extraction runs relative to the settings file's folder, falling back to the
                 // process's current directory when the file has no parent directory.
-                string strFolderPath = link.Directory == null ? String.Empty : link.Directory.FullName;
+                string strFolderPath = dxeFile.Directory == null ? String.Empty : dxeFile.Directory.FullName;
                 if (String.IsNullOrEmpty(strFolderPath))
                     strFolderPath = Environment.CurrentDirectory;
                 if (!settings.DrawingDataExtractor.ExtractData(strFolderPath))
@@ -143,18 +143,18 @@ namespace Autodesk.AutoCAD.DataExtraction
                 {
                     tableContent.DeleteRow(nCount, tableContent.NumberOfRows - nCount);
                 }
-                int nCount2 = dataTable.Columns.Count;
-                if (tableContent.NumberOfColumns < nCount2)
+                int nColumnCount = dataTable.Columns.Count;
+                if (tableContent.NumberOfColumns < nColumnCount)
                 {
-                    tableContent.AppendColumn(nCount2 - tableContent.NumberOfColumns);
+                    tableContent.AppendColumn(nColumnCount - tableContent.NumberOfColumns);
                 }
-                else if (tableContent.NumberOfColumns > nCount2)
+                else if (tableContent.NumberOfColumns > nColumnCount)
                 {
-                    tableContent.DeleteColumn(nCount2, tableContent.NumberOfColumns - nCount2);
+                    tableContent.DeleteColumn(nColumnCount, tableContent.NumberOfColumns - nColumnCount);
                 }
                 if (bInspectPropertyForColumnTitle)
                 {
-                    for (int i = 0; i < nCount2; i++)
+                    for (int i = 0; i < nColumnCount; i++)
                     {
                         tableContent.SetValue(0, i, dataTable.Columns[i].Caption);
                     }
@@ -163,10 +163,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // not preserved.
                 for (int j = 0; j < dataTable.Rows.Count; j++)
                 {
-                    for (int k = 0; k < nCount2; k++)
+                    for (int k = 0; k < nColumnCount; k++)
                     {
-                        var item = dataTable.Rows[j][k].ToString();
-                        tableContent.SetValue(j + (bInspectPropertyForColumnTitle ? 1 : 0), k, item);
+                        tableContent.SetValue(j + (bInspectPropertyForColumnTitle ? 1 : 0), k, dataTable.Rows[j][k].ToString());
                     }
                 }
             }

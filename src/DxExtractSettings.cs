@@ -42,27 +42,27 @@ namespace Autodesk.AutoCAD.DataExtraction
         /// </summary>
         public void FromJsonNode(JsonNode jsonNode)
         {
-            m_dwgObjectEnumerators = (DxDwgObjectEnumerators?)JsonHelper.DeserializeFromJson<DxDwgObjectEnumerators>(jsonNode["objects"]);
+            m_dwgObjectEnumerators = JsonHelper.DeserializeFromJson<DxDwgObjectEnumerators>(jsonNode["objects"]);
             if (m_dwgObjectEnumerators == null)
             {
                 m_dwgObjectEnumerators = new DxDwgObjectEnumerators();
                 m_dwgObjectEnumerators.Add(new DxBlockReferenceEnumerator());
             }
-            m_extractors = (IDxPropertyExtractors?)JsonHelper.DeserializeFromJson<IDxPropertyExtractors>(jsonNode["extractors"]);
+            m_extractors = JsonHelper.DeserializeFromJson<IDxPropertyExtractors>(jsonNode["extractors"]);
             if (m_extractors == null)
             {
                 m_extractors = DefaultPropertyExtractors.Extractors;
             }
-            m_dwgs = (IDxDrawingList?)JsonHelper.DeserializeFromJson<IDxDrawingList>(jsonNode["dwgs"]);
-            m_columns = (IDxColumns?)JsonHelper.DeserializeFromJson<IDxColumns>(jsonNode["columns"]);
-            m_rowFilter = (IDxFilter?)JsonHelper.DeserializeFromJson<IDxFilter>(jsonNode["filter"]);
-            m_sortExpression = (string?)JsonHelper.DeserializeFromJson<string>(jsonNode["sortString"]);
-            m_trackingTable = (System.Data.DataTable?)JsonHelper.DeserializeFromJson<System.Data.DataTable>(jsonNode["trackingtable"]);
+            m_dwgs = JsonHelper.DeserializeFromJson<IDxDrawingList>(jsonNode["dwgs"]);
+            m_columns = JsonHelper.DeserializeFromJson<IDxColumns>(jsonNode["columns"]);
+            m_rowFilter = JsonHelper.DeserializeFromJson<IDxFilter>(jsonNode["filter"]);
+            m_sortExpression = JsonHelper.DeserializeFromJson<string>(jsonNode["sortString"]);
+            m_trackingTable = JsonHelper.DeserializeFromJson<System.Data.DataTable>(jsonNode["trackingtable"]);
             // Presence is tested first because the flags are a non-nullable enum. The fallback
             // below must stay equal to the field initializer.
             if (jsonNode["extractFlags"] != null)
             {
-                m_extractFlags = (ExtractFlags)JsonHelper.DeserializeFromJson<ExtractFlags>(jsonNode["extractFlags"]);
+                m_extractFlags = JsonHelper.DeserializeFromJson<ExtractFlags>(jsonNode["extractFlags"]);
             }
             else
             {

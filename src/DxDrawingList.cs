@@ -162,7 +162,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 				return false;
 
 			// store filename
-			m_items[keyName]  = (object)filename;
+			m_items[keyName]  = filename;
 			return true;
 		}
 
@@ -179,7 +179,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 			if (keyName == null) return false;
 
 			// store database object
-			m_items[keyName] = (object)db;
+			m_items[keyName] = db;
 			return true;
 		}
 

@@ -202,7 +202,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     Database db = (sender as ApplicationServices.Document).Database;
                     // DxEval is read as a short and reinterpreted as the flag set. Flags above the
                     // short range cannot appear.
-                    DxEval etype = (DxEval)(short)db.DxEval;
+                    DxEval etype = (DxEval)db.DxEval;
 
                     // The list of updated tables is cleared at the start of each command.
                     // CommandEnded then refreshes only this command's tables.
@@ -238,7 +238,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 else if (string.Compare(e.GlobalCommandName, "Plot", StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     Database db = (sender as ApplicationServices.Document).Database;
-                    DxEval etype = (DxEval)(short)db.DxEval;
+                    DxEval etype = (DxEval)db.DxEval;
 
                     m_updateTableIds.Clear();
                     ResetNotificationSettings();
@@ -254,7 +254,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 else if (string.Compare(e.GlobalCommandName, "Etransmit", StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     Database db = (sender as ApplicationServices.Document).Database;
-                    DxEval etype = (DxEval)(short)db.DxEval;
+                    DxEval etype = (DxEval)db.DxEval;
 
                     // For Etransmit only the per-command state is cleared. The tables are handled
                     // through SetEtransmitFiles and UpdateTransmittedDwgDxTables.
@@ -416,7 +416,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
             using (dbW)
             {
-                DxEval etype = (DxEval)(short)dbW.db.DxEval;
+                DxEval etype = (DxEval)dbW.db.DxEval;
                 if ((etype & DxEval.PublishAutoUpdate) != DxEval.PublishAutoUpdate &&
                     (etype & DxEval.Publish) != DxEval.Publish)
                 {
@@ -525,7 +525,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                     ht.Add(path, true);
 
-                    DxEval etype = (DxEval)(short)dbW.db.DxEval;
+                    DxEval etype = (DxEval)dbW.db.DxEval;
                     // Auto-update drawings need no question now. Their tables are updated when each
                     // sheet begins.
                     if ((etype & DxEval.PublishAutoUpdate) == DxEval.PublishAutoUpdate)
@@ -665,7 +665,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 // Check for table requiring update.  By definition we don't
                 // know the current date/time on the extraction file.
-                if (((short)doc.Database.DxEval & (short)DxEval.Open) == (short)DxEval.Open)
+                if ((doc.Database.DxEval & (short)DxEval.Open) == (short)DxEval.Open)
                 {
                     m_updateTableIds.Clear();
                     this.CheckAndUpdate(doc.Database, false);
@@ -938,7 +938,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                             continue;
                         }
                         List<Handle> updateTblIds = null;
-                        DxEval etype = (DxEval)(short)dbw.db.DxEval;
+                        DxEval etype = (DxEval)dbw.db.DxEval;
                         if ((etype & DxEval.EtransmitAutoUpdate) == DxEval.EtransmitAutoUpdate)
                             updateTblIds = GetUpdateTableHandles(dbw.db, true);
                         else if ((etype & DxEval.Etransmit) == DxEval.Etransmit)
@@ -1012,7 +1012,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         {
                             // During a foreground publish no dialog is shown here. The choices
                             // were already made in OnBeginPublish.
-                            DxEval etype = (DxEval)(short)db.DxEval;
+                            DxEval etype = (DxEval)db.DxEval;
 
                             if ((etype & DxEval.Publish) != DxEval.Publish)
                             {

@@ -799,11 +799,9 @@ namespace Autodesk.AutoCAD.DataExtraction
             if (es == null)
                 throw new ArgumentNullException("IExtractionSettings is null");
 
-            IDxExtractionSettings dxData = es as IDxExtractionSettings;
-
             // Any source or xref file newer than its stored timestamp makes the table stale. An
             // unresolved or missing file never counts as a change.
-            List<IDxFileReference> spds = dxData.DrawingDataExtractor.Settings.DrawingList.GetAllFiles(Path.GetDirectoryName(es.Filename));
+            List<IDxFileReference> spds = es.DrawingDataExtractor.Settings.DrawingList.GetAllFiles(Path.GetDirectoryName(es.Filename));
             List<string> fullPaths = new List<string>();
 
             // Check selected drawings from explorer
@@ -811,7 +809,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 string parentPath = "";
                 // Get the parent path
-                parentPath = Path.GetDirectoryName(dxData.Filename);
+                parentPath = Path.GetDirectoryName(es.Filename);
 
                 string fn = spd.Resolve(parentPath);
                 if (!string.IsNullOrEmpty(fn))
@@ -829,13 +827,13 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
 
             // Check xrefs
-            if (dxData != null)
+            if (es != null)
             {
-                foreach (IDxFileReference xrefSpd in dxData.DrawingDataExtractor.Settings.DrawingList.XrefFiles)
+                foreach (IDxFileReference xrefSpd in es.DrawingDataExtractor.Settings.DrawingList.XrefFiles)
                 {
                     string parentPath = "";
                     // Get the parent path
-                    parentPath = Path.GetDirectoryName(dxData.Filename);
+                    parentPath = Path.GetDirectoryName(es.Filename);
 
                     string fn = xrefSpd.Resolve(parentPath);
                     if (!string.IsNullOrEmpty(fn))

@@ -1024,12 +1024,12 @@ namespace Autodesk.AutoCAD.DataExtraction
                             {
                                 // The stored value can name several .dxe files joined with '*'.
                                 // Each one is compared as a file, not as a raw string.
-                                string[] outdIds = ((string)m_htPublishSkipDxUpdate[dname.ToLower()]).Split(new char[] { '*' });
+                                string[] skippedDxeFiles = ((string)m_htPublishSkipDxUpdate[dname.ToLower()]).Split(new char[] { '*' });
                                 bool skipUpdate = false;
 
-                                foreach (string outdId in outdIds)
+                                foreach (string skippedDxeFile in skippedDxeFiles)
                                 {
-                                    if (CoreUtils.AreFilesSame(outdId, es_filename))
+                                    if (CoreUtils.AreFilesSame(skippedDxeFile, es_filename))
                                     {
                                         skipUpdate = true;
                                         break;

@@ -104,18 +104,18 @@ namespace Autodesk.AutoCAD.DataExtraction
         static DxFileReference()
         {
             m_specialFolders = new System.Collections.Generic.Dictionary<string, string>();
-            Array specialfiles =
+            Array specialFolders =
                 Enum.GetValues(typeof(Environment.SpecialFolder));
-            foreach (Environment.SpecialFolder specialfile
-                                in specialfiles)
+            foreach (Environment.SpecialFolder specialFolder
+                                in specialFolders)
             {
                 // Folders that don't exist on this machine come back empty and are skipped.
                 // Several enum names can share one value, and since the key is taken from
                 // ToString, a duplicate simply overwrites the earlier entry.
-                string foldername = Environment.GetFolderPath(specialfile).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+                string foldername = Environment.GetFolderPath(specialFolder).TrimEnd(System.IO.Path.DirectorySeparatorChar);
                 if (foldername.Length != 0)
                 {
-                    string key = String.Concat("<", specialfile.ToString(), ">");
+                    string key = String.Concat("<", specialFolder.ToString(), ">");
                     m_specialFolders[key] = foldername;
                 }
             }
@@ -391,10 +391,10 @@ namespace Autodesk.AutoCAD.DataExtraction
                 return String.Empty;
             }
 
-            System.IO.FileInfo rootdirInfo = new FileInfo(filename);
-            if (rootdirInfo.Exists)
+            System.IO.FileInfo fileInfo = new FileInfo(filename);
+            if (fileInfo.Exists)
             {
-                return rootdirInfo.FullName;
+                return fileInfo.FullName;
             }
 
             DirectoryInfo dirInfo = new DirectoryInfo(filename);
@@ -733,10 +733,10 @@ namespace Autodesk.AutoCAD.DataExtraction
                 m_iters.Add(files.Values.GetEnumerator());
                 foreach (IDxFolder folder in folders.Values)
                 {
-                    // Only DxFolder is supported here. Any other IDxFolder makes folder2 null, and
+                    // Only DxFolder is supported here. Any other IDxFolder makes dxFolder null, and
                     // the next line throws.
-                    DxFolder folder2 = folder as DxFolder;
-                    m_iters.Add(folder2.SelectedFiles.GetEnumerator());
+                    DxFolder dxFolder = folder as DxFolder;
+                    m_iters.Add(dxFolder.SelectedFiles.GetEnumerator());
                 }
 
                 m_iter = m_iters.GetEnumerator();

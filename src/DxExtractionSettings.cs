@@ -429,11 +429,11 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                 else if (col.ColumnName == "AcDxPropName_BlockAlias")
                 {
-                    var blackAliasFormatter = col.ValueFormatter as DxAliasFormatter;
+                    var blockAliasFormatter = col.ValueFormatter as DxAliasFormatter;
 
-                    if (blackAliasFormatter != null)
+                    if (blockAliasFormatter != null)
                     {
-                        var dict = blackAliasFormatter.dict;
+                        var dict = blockAliasFormatter.dict;
                         foreach (string blockName in dict.Keys)
                         {
                             // Dictionary.Add throws if a key is already present, so two alias
@@ -455,11 +455,11 @@ namespace Autodesk.AutoCAD.DataExtraction
 
             // update report format
             //
-            DataTable data2 = new DataTable();
+            DataTable reportData = new DataTable();
 
             // The report table always begins with a handle column, ahead of every template column.
             DataColumn column = new DataColumn("AcDxHandleData");
-            data2.Columns.Add(column);
+            reportData.Columns.Add(column);
 
             List<string> columns = new List<string>();
 
@@ -489,7 +489,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         {
                             columns.Add(newName);
 
-                            data2.Columns.Add(column2);
+                            reportData.Columns.Add(column2);
                             settings.WizardSettings.PropertyNameAlias[newName] = col.DisplayNameAlias;
                         }
                     }
@@ -511,7 +511,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 column1.Caption = LocalResources.GetString("ObjectTypeColumnName");
                 column1.DataType = typeof(String);
 
-                data2.Columns.Add(column1);
+                reportData.Columns.Add(column1);
                 settings.WizardSettings.SelectedPropertyNames.Add("AcDxObjectTypeName");
             }
 
@@ -522,7 +522,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 // Without discovery, the report is built from whatever types and properties are
                 // already selected.
-                settings.Report.CreateReport(data2,
+                settings.Report.CreateReport(reportData,
                     settings.DrawingDataExtractor.Settings.SelectedTypesAndProperties);
 
                 // reset column formatting that may have been set during the type discovery.
@@ -575,7 +575,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 }
 
                 // create report w/ extracted types & properties
-                settings.Report.CreateReport(data2, settings.DrawingDataExtractor.Settings.SelectedTypesAndProperties);
+                settings.Report.CreateReport(reportData, settings.DrawingDataExtractor.Settings.SelectedTypesAndProperties);
             }
 
             // if the Component.ObjectType was not one of the columns in the template,
@@ -1203,9 +1203,9 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 if (folder.LiveFolder)
                 {
-                    string s = Path.GetDirectoryName(Filename)!;
+                    string dxeFolder = Path.GetDirectoryName(Filename)!;
 
-                    IEnumerator<FileInfo> enumerator = folder.GetEnumerator(s);
+                    IEnumerator<FileInfo> enumerator = folder.GetEnumerator(dxeFolder);
 
                     // The selected list is cleared before the folder is scanned, so files that no
                     // longer exist are dropped.
@@ -1215,12 +1215,12 @@ namespace Autodesk.AutoCAD.DataExtraction
                         FileInfo fi = enumerator.Current;
                         if (Path.GetExtension(fi.FullName).ToUpper() != ".DWG")
                             continue;
-                        DxFileReference fileReference = new DxFileReference(s, fi.FullName);
+                        DxFileReference fileReference = new DxFileReference(dxeFolder, fi.FullName);
 
                         bool exists = false;
                         foreach (IDxFileReference unselFileReference in folder.UnSelectedFiles)
                         {
-                            if (unselFileReference!.Resolve(s) == fi.FullName)
+                            if (unselFileReference!.Resolve(dxeFolder) == fi.FullName)
                             {
                                 exists = true; break;
                             }

@@ -56,8 +56,6 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                     System.Data.DataTable dtOneRowSummaryTable = drawingDataSet.DataReport.BuildSummaryTable(true);
 
-                    int rowCount = dtOneRowSummaryTable.Rows.Count;
-
                     foreach (System.Data.DataRow row in dtOneRowSummaryTable.Rows)
                     {
                         foreach (System.Data.DataColumn col in dtOneRowSummaryTable.Columns)

@@ -35,7 +35,6 @@ namespace Autodesk.AutoCAD.DataExtraction
             // Look up the table style by name
             string strSavedTableStyleName = JsonHelper.DeserializeFromJson<string>(jsonNode["TableStyleName"]);
             Database db = HostApplicationServices.WorkingDatabase;
-            TransactionManager tm = db.TransactionManager;
             // Get the current table style
             TableStyle = db.Tablestyle;
             using (ReadOnlyTransaction ropentr = new ReadOnlyTransaction(db))

@@ -1119,19 +1119,19 @@ namespace Autodesk.AutoCAD.DataExtraction
                     {
                         while (fie.MoveNext())
                         {
-                            FileInfo fullpath = fie.Current;
+                            FileInfo fileInfo = fie.Current;
                             // A wildcard folder can list other file types, so only .dwg files are
                             // kept, with the extension compared case-insensitively.
-                            if (System.IO.Path.GetExtension(fullpath.FullName).ToUpper() != ".DWG")
+                            if (System.IO.Path.GetExtension(fileInfo.FullName).ToUpper() != ".DWG")
                             {
                                 continue;
                             }
 
                             // Compared as files, so a path stored in another letter case or form
                             // still matches.
-                            if (!compiledExcludeFiles.Exists(f => CoreUtils.AreFilesSame(f, fullpath.FullName)))
+                            if (!compiledExcludeFiles.Exists(f => CoreUtils.AreFilesSame(f, fileInfo.FullName)))
                             {
-                                DxFileReference dfr = new DxFileReference(rootdir, fullpath.FullName);
+                                DxFileReference dfr = new DxFileReference(rootdir, fileInfo.FullName);
                                 // The last write time is cleared on files found this way, so they
                                 // carry no recorded time.
                                 dfr.LastWriteTime = DateTime.MinValue;

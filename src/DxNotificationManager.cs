@@ -202,7 +202,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     Database db = (sender as ApplicationServices.Document).Database;
                     // DxEval is read as a short and reinterpreted as the flag set. Flags above the
                     // short range cannot appear.
-                    DxEval etype = (DxEval)(short)db.DxEval;
+                    DxEval etype = (DxEval)db.DxEval;
 
                     // The list of updated tables is cleared at the start of each command.
                     // CommandEnded then refreshes only this command's tables.
@@ -238,7 +238,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 else if (string.Compare(e.GlobalCommandName, "Plot", StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     Database db = (sender as ApplicationServices.Document).Database;
-                    DxEval etype = (DxEval)(short)db.DxEval;
+                    DxEval etype = (DxEval)db.DxEval;
 
                     m_updateTableIds.Clear();
                     ResetNotificationSettings();
@@ -254,7 +254,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 else if (string.Compare(e.GlobalCommandName, "Etransmit", StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     Database db = (sender as ApplicationServices.Document).Database;
-                    DxEval etype = (DxEval)(short)db.DxEval;
+                    DxEval etype = (DxEval)db.DxEval;
 
                     // For Etransmit only the per-command state is cleared. The tables are handled
                     // through SetEtransmitFiles and UpdateTransmittedDwgDxTables.
@@ -416,7 +416,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
             using (dbW)
             {
-                DxEval etype = (DxEval)(short)dbW.db.DxEval;
+                DxEval etype = (DxEval)dbW.db.DxEval;
                 if ((etype & DxEval.PublishAutoUpdate) != DxEval.PublishAutoUpdate &&
                     (etype & DxEval.Publish) != DxEval.Publish)
                 {
@@ -525,7 +525,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
                     ht.Add(path, true);
 
-                    DxEval etype = (DxEval)(short)dbW.db.DxEval;
+                    DxEval etype = (DxEval)dbW.db.DxEval;
                     // Auto-update drawings need no question now. Their tables are updated when each
                     // sheet begins.
                     if ((etype & DxEval.PublishAutoUpdate) == DxEval.PublishAutoUpdate)
@@ -665,7 +665,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 // Check for table requiring update.  By definition we don't
                 // know the current date/time on the extraction file.
-                if (((short)doc.Database.DxEval & (short)DxEval.Open) == (short)DxEval.Open)
+                if ((doc.Database.DxEval & (short)DxEval.Open) == (short)DxEval.Open)
                 {
                     m_updateTableIds.Clear();
                     this.CheckAndUpdate(doc.Database, false);
@@ -799,11 +799,9 @@ namespace Autodesk.AutoCAD.DataExtraction
             if (es == null)
                 throw new ArgumentNullException("IExtractionSettings is null");
 
-            IDxExtractionSettings dxData = es as IDxExtractionSettings;
-
             // Any source or xref file newer than its stored timestamp makes the table stale. An
             // unresolved or missing file never counts as a change.
-            List<IDxFileReference> spds = dxData.DrawingDataExtractor.Settings.DrawingList.GetAllFiles(Path.GetDirectoryName(es.Filename));
+            List<IDxFileReference> spds = es.DrawingDataExtractor.Settings.DrawingList.GetAllFiles(Path.GetDirectoryName(es.Filename));
             List<string> fullPaths = new List<string>();
 
             // Check selected drawings from explorer
@@ -811,7 +809,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             {
                 string parentPath = "";
                 // Get the parent path
-                parentPath = Path.GetDirectoryName(dxData.Filename);
+                parentPath = Path.GetDirectoryName(es.Filename);
 
                 string fn = spd.Resolve(parentPath);
                 if (!string.IsNullOrEmpty(fn))
@@ -829,13 +827,13 @@ namespace Autodesk.AutoCAD.DataExtraction
             }
 
             // Check xrefs
-            if (dxData != null)
+            if (es != null)
             {
-                foreach (IDxFileReference xrefSpd in dxData.DrawingDataExtractor.Settings.DrawingList.XrefFiles)
+                foreach (IDxFileReference xrefSpd in es.DrawingDataExtractor.Settings.DrawingList.XrefFiles)
                 {
                     string parentPath = "";
                     // Get the parent path
-                    parentPath = Path.GetDirectoryName(dxData.Filename);
+                    parentPath = Path.GetDirectoryName(es.Filename);
 
                     string fn = xrefSpd.Resolve(parentPath);
                     if (!string.IsNullOrEmpty(fn))
@@ -938,7 +936,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                             continue;
                         }
                         List<Handle> updateTblIds = null;
-                        DxEval etype = (DxEval)(short)dbw.db.DxEval;
+                        DxEval etype = (DxEval)dbw.db.DxEval;
                         if ((etype & DxEval.EtransmitAutoUpdate) == DxEval.EtransmitAutoUpdate)
                             updateTblIds = GetUpdateTableHandles(dbw.db, true);
                         else if ((etype & DxEval.Etransmit) == DxEval.Etransmit)
@@ -1012,7 +1010,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         {
                             // During a foreground publish no dialog is shown here. The choices
                             // were already made in OnBeginPublish.
-                            DxEval etype = (DxEval)(short)db.DxEval;
+                            DxEval etype = (DxEval)db.DxEval;
 
                             if ((etype & DxEval.Publish) != DxEval.Publish)
                             {
@@ -1026,12 +1024,12 @@ namespace Autodesk.AutoCAD.DataExtraction
                             {
                                 // The stored value can name several .dxe files joined with '*'.
                                 // Each one is compared as a file, not as a raw string.
-                                string[] outdIds = ((string)m_htPublishSkipDxUpdate[dname.ToLower()]).Split(new char[] { '*' });
+                                string[] skippedDxeFiles = ((string)m_htPublishSkipDxUpdate[dname.ToLower()]).Split(new char[] { '*' });
                                 bool skipUpdate = false;
 
-                                foreach (string outdId in outdIds)
+                                foreach (string skippedDxeFile in skippedDxeFiles)
                                 {
-                                    if (CoreUtils.AreFilesSame(outdId, es_filename))
+                                    if (CoreUtils.AreFilesSame(skippedDxeFile, es_filename))
                                     {
                                         skipUpdate = true;
                                         break;

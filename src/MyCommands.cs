@@ -104,18 +104,18 @@ namespace Autodesk.AutoCAD.DataExtraction
         static DxFileReference()
         {
             m_specialFolders = new System.Collections.Generic.Dictionary<string, string>();
-            Array specialfiles =
+            Array specialFolders =
                 Enum.GetValues(typeof(Environment.SpecialFolder));
-            foreach (Environment.SpecialFolder specialfile
-                                in specialfiles)
+            foreach (Environment.SpecialFolder specialFolder
+                                in specialFolders)
             {
                 // Folders that don't exist on this machine come back empty and are skipped.
                 // Several enum names can share one value, and since the key is taken from
                 // ToString, a duplicate simply overwrites the earlier entry.
-                string foldername = Environment.GetFolderPath(specialfile).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+                string foldername = Environment.GetFolderPath(specialFolder).TrimEnd(System.IO.Path.DirectorySeparatorChar);
                 if (foldername.Length != 0)
                 {
-                    string key = String.Concat("<", specialfile.ToString(), ">");
+                    string key = String.Concat("<", specialFolder.ToString(), ">");
                     m_specialFolders[key] = foldername;
                 }
             }
@@ -391,10 +391,10 @@ namespace Autodesk.AutoCAD.DataExtraction
                 return String.Empty;
             }
 
-            System.IO.FileInfo rootdirInfo = new FileInfo(filename);
-            if (rootdirInfo.Exists)
+            System.IO.FileInfo fileInfo = new FileInfo(filename);
+            if (fileInfo.Exists)
             {
-                return rootdirInfo.FullName;
+                return fileInfo.FullName;
             }
 
             DirectoryInfo dirInfo = new DirectoryInfo(filename);
@@ -733,10 +733,10 @@ namespace Autodesk.AutoCAD.DataExtraction
                 m_iters.Add(files.Values.GetEnumerator());
                 foreach (IDxFolder folder in folders.Values)
                 {
-                    // Only DxFolder is supported here. Any other IDxFolder makes folder2 null, and
+                    // Only DxFolder is supported here. Any other IDxFolder makes dxFolder null, and
                     // the next line throws.
-                    DxFolder folder2 = folder as DxFolder;
-                    m_iters.Add(folder2.SelectedFiles.GetEnumerator());
+                    DxFolder dxFolder = folder as DxFolder;
+                    m_iters.Add(dxFolder.SelectedFiles.GetEnumerator());
                 }
 
                 m_iter = m_iters.GetEnumerator();
@@ -1119,19 +1119,19 @@ namespace Autodesk.AutoCAD.DataExtraction
                     {
                         while (fie.MoveNext())
                         {
-                            FileInfo fullpath = fie.Current;
+                            FileInfo fileInfo = fie.Current;
                             // A wildcard folder can list other file types, so only .dwg files are
                             // kept, with the extension compared case-insensitively.
-                            if (System.IO.Path.GetExtension(fullpath.FullName).ToUpper() != ".DWG")
+                            if (System.IO.Path.GetExtension(fileInfo.FullName).ToUpper() != ".DWG")
                             {
                                 continue;
                             }
 
                             // Compared as files, so a path stored in another letter case or form
                             // still matches.
-                            if (!compiledExcludeFiles.Exists(f => CoreUtils.AreFilesSame(f, fullpath.FullName)))
+                            if (!compiledExcludeFiles.Exists(f => CoreUtils.AreFilesSame(f, fileInfo.FullName)))
                             {
-                                DxFileReference dfr = new DxFileReference(rootdir, fullpath.FullName);
+                                DxFileReference dfr = new DxFileReference(rootdir, fileInfo.FullName);
                                 // The last write time is cleared on files found this way, so they
                                 // carry no recorded time.
                                 dfr.LastWriteTime = DateTime.MinValue;
